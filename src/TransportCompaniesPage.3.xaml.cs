@@ -1,0 +1,8 @@
+using Microsoft.Maui.Controls;
+
+namespace BrireLor
+{
+    public partial class TransportCompaniesPage : ContentPage
+    {
+    }
+}
