@@ -19,5 +19,10 @@ namespace BrireLor.Models
         /// was received.
         /// </summary>
         public DateTimeOffset accessTokenExpiresAtUtc { get; set; }
+
+        /// <summary>
+        /// The tab rights of the session; AppAccess follows them.
+        /// </summary>
+        public List<TabAccessAssignmentModel> tabAccess { get; set; } = [];
     }
 }

@@ -1,0 +1,7 @@
+namespace BrireLor.Models;
+
+public class LoginRequest
+{
+    public string login { get; set; } = string.Empty;
+    public string password { get; set; } = string.Empty;
+}
