@@ -49,10 +49,10 @@ namespace BrireLor
                 {
                     var dataItem = new DataItem
                     {
-                        Categ = svech.категория.ToString(), // Конкретные столбцы
-                        Name = svech.наименование.ToString(),
-                        Stock = svech.остаток,
-                        Sale = svech.продано
+                        Categ = svech.Category.ToString(), // Конкретные столбцы
+                        Name = svech.Name.ToString(),
+                        Stock = svech.Stock,
+                        Sale = svech.Sold
                     };
                     DataItems.Add(dataItem);
                 }
@@ -73,7 +73,7 @@ namespace BrireLor
             var data = await _skladsvech.SkladySvechReading(Preferences.Get("UserMode", "")); // Загружаем список складов
             foreach (var svech in data)
             {
-                Categor.Items.Add(svech.склады); // Добавляем в Picker
+                Categor.Items.Add(svech.Sklady); // Добавляем в Picker
             }
             return true;
         }

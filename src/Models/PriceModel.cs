@@ -13,4 +13,18 @@ namespace BrireLor.Models
         public int wholesale { get; set; }
         public decimal? website { get; set; }
     }
+
+    /// <summary>
+    /// Price row of the older services (paths "api/price/..."), keyed in Russian.
+    /// </summary>
+    public class Price
+    {
+        public string наименование { get; set; }
+        public string категория { get; set; }
+        public int себестоимость { get; set; }
+        public int розница { get; set; }
+        public int с_налогом { get; set; }
+        public int маркетплейсы { get; set; }
+        public int оптовая { get; set; }
+    }
 }

@@ -13,6 +13,20 @@ namespace BrireLor.Models
         public long IdSklada { get; set; }
     }
 
+    public class ReceiptItem
+    {
+        public long OstatokId { get; set; }
+        public long IdTovara { get; set; }
+        public string Articul { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Category { get; set; } = "";
+        public string Barcode { get; set; } = "";
+        public string Ozonbarcode { get; set; } = "";
+        public int Price { get; set; }
+        public int Quantity { get; set; }
+        public int Sum => Price * Quantity;
+    }
+
     public class ReceiptForShipment
     {
         public List<ReceiptItem> Items { get; set; } = new List<ReceiptItem>();

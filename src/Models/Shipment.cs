@@ -54,6 +54,11 @@ namespace BrireLor.Models
         public bool canGenerateAct { get; set; }
         public bool hasSignedAct { get; set; }
     }
+    public class ShipmentDocumentOperationResult
+    {
+        public bool Success { get; set; }
+        public string? Message { get; set; }
+    }
     public static class ShipmentFilter
     {
         /// <summary>

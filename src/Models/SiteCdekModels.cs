@@ -102,6 +102,15 @@ namespace BrireLor.Models
         public override string ToString() => Display;
     }
 
+    public sealed class CdekPointOption
+    {
+        public string Code { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Address { get; set; } = "";
+        public string Display => string.IsNullOrWhiteSpace(Name) ? Address : Name + ", " + Address;
+        public override string ToString() => Display;
+    }
+
     public sealed class TransportCdekPreviewModel
     {
         public List<TransportCdekPreviewLineModel> Items { get; set; } = new();

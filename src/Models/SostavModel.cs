@@ -28,6 +28,15 @@ public class SkladyNamesModel
     public string name { get; set; }
     public bool activ { get; set; }
 }
+public class SostavModel
+{
+    public long id { get; set; }
+    public string Name { get; set; }
+    public string Categr { get; set; }
+    public string Metr { get; set; }
+    public string EntryText { get; set; }
+    public bool IsSwitchToggled { get; set; }
+}
 public class SostavGroup
 {
     public string Category { get; set; }

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using static BrireLor.DTO.ProductDTO;
 namespace BrireLor.Models
 {
     /// <summary>

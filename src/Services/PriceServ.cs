@@ -1,4 +1,5 @@
 using BrireLor;
+using BrireLor.Models;
 using BrireLor.Services;
 using System.Net.Http.Json;
 using System.Text.Json;

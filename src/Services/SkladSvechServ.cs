@@ -1,4 +1,5 @@
 using BrireLor;
+using BrireLor.Models;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -12,10 +13,10 @@ namespace BrireLor.Services
         {
             var sklad = new SkladSvech
             {
-                наименование = naim,
-                категория = categ,
-                остаток = ost,
-                продано = prod
+                Name = naim,
+                Category = categ,
+                Stock = ost,
+                Sold = prod
             };
             string Prl = $"api/skladsvech/edit?mode={Uri.EscapeDataString(mode)}&table={Uri.EscapeDataString(table)}";
             try
@@ -52,13 +53,13 @@ namespace BrireLor.Services
                         // partial rows still appear in the list.
                         var skladItem = new SkladSvech
                         {
-                            наименование = item.TryGetValue("наименование", out var nameValue) && nameValue is JsonElement nameElement
+                            Name = item.TryGetValue("наименование", out var nameValue) && nameValue is JsonElement nameElement
                                 ? nameElement.GetString() : "",
-                            остаток = item.TryGetValue("остаток", out var ostValue) && ostValue is JsonElement ostElement && ostElement.TryGetInt32(out int ostInt)
+                            Stock = item.TryGetValue("остаток", out var ostValue) && ostValue is JsonElement ostElement && ostElement.TryGetInt32(out int ostInt)
                                 ? ostInt : 0,
-                            продано = item.TryGetValue("продано", out var prodValue) && prodValue is JsonElement prodElement && prodElement.TryGetInt32(out int prodInt)
+                            Sold = item.TryGetValue("продано", out var prodValue) && prodValue is JsonElement prodElement && prodElement.TryGetInt32(out int prodInt)
                                 ? prodInt : 0,
-                            категория = item.TryGetValue("категория", out var categValue) && categValue is JsonElement categElement
+                            Category = item.TryGetValue("категория", out var categValue) && categValue is JsonElement categElement
                                 ? categElement.GetString() : ""
                         };
                         list.Add(skladItem);
@@ -84,7 +85,7 @@ namespace BrireLor.Services
                 return new List<SkladSvech>();
             }
         }
-        public async Task<List<SkladySvech>> SkladySvechReading(string mode)
+        public async Task<List<SkladySvechModel>> SkladySvechReading(string mode)
         {
             // Only mode is sent. The leading "&" leaves an empty parameter, which is harmless.
             string Prl = $"api/skladsvech/skladynames?&mode={Uri.EscapeDataString(mode)}";
@@ -98,12 +99,12 @@ namespace BrireLor.Services
                 var wrapper = JsonSerializer.Deserialize<WrapperClass>(json, options);
                 if (wrapper?.Data != null)
                 {
-                    var list = new List<SkladySvech>();
+                    var list = new List<SkladySvechModel>();
                     foreach (var item in wrapper.Data)
                     {
-                        var skladItem = new SkladySvech
+                        var skladItem = new SkladySvechModel
                         {
-                            склады = item.ContainsKey("склады") ? item["склады"]?.ToString() : ""
+                            Sklady = item.ContainsKey("склады") ? item["склады"]?.ToString() : ""
                         };
                         list.Add(skladItem);
                     }
@@ -112,18 +113,18 @@ namespace BrireLor.Services
                 else
                 {
                     // Попробуем десериализовать как список SkladySvech напрямую
-                    return JsonSerializer.Deserialize<List<SkladySvech>>(json, options) ?? new List<SkladySvech>();
+                    return JsonSerializer.Deserialize<List<SkladySvechModel>>(json, options) ?? new List<SkladySvechModel>();
                 }
             }
             catch (JsonException ex)
             {
                 Console.WriteLine($"Ошибка десериализации: {ex.Message}. JSON: {json}");
-                return new List<SkladySvech>();
+                return new List<SkladySvechModel>();
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"Общая ошибка: {ex.Message}");
-                return new List<SkladySvech>();
+                return new List<SkladySvechModel>();
             }
         }
         /// <summary>
@@ -132,12 +133,12 @@ namespace BrireLor.Services
         /// </summary>
         public async Task<bool> SpisanieAsync(string mode, string naim, DateOnly date, int kol, string skld)
         {
-            var spisSklad = new Spisasnie
+            var spisSklad = new SpisanieDTO
             {
-                наименование = naim,
-                дата = date,
-                колво = kol,
-                склад = skld
+                Name = naim,
+                DateOfSpis = date,
+                Kolvo = kol,
+                SkladSpis = skld
             };
 
 

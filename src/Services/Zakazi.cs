@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using BrireLor.Models;
 using System.Text.Json;
 
 namespace BrireLor.Services;
