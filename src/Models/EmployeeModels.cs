@@ -155,6 +155,15 @@ public class EmployeeMetadataModel
     public List<ApplicationTabChoiceModel> ApplicationTabs { get; set; } = [];
 }
 
+/// <summary>Вкладка приложения для настройки прав; SortOrder задаёт порядок строк в карточке.</summary>
+public class ApplicationTabChoiceModel
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Group { get; set; } = string.Empty;
+    public int SortOrder { get; set; }
+}
+
 /// <summary>
 /// Success and Message should be checked before Id or EmployeeNumber; those are nullable and may be
 /// unset when the operation fails.

@@ -55,6 +55,22 @@ namespace BrireLor.Models
         public int Intensity { get; set; } = 2;
         public bool IsActive { get; set; } = true;
     }
+    public sealed class SiteScentOptionEditorModel
+    {
+        /// <summary>
+        /// Kind is "family", "scene" or "mood"; Code is unique only within its kind.
+        /// </summary>
+        public string Kind { get; set; } = "";
+        public string Code { get; set; } = "";
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+        public int SortOrder { get; set; }
+        /// <summary>
+        /// Defaults to true: a new option is sent without it and must stay visible in the quiz.
+        /// </summary>
+        public bool IsActive { get; set; } = true;
+    }
+
     public sealed class SiteArticleImageUploadResult
     {
         public string Url { get; set; } = "";

@@ -63,9 +63,37 @@ public class WorkServiceContractChoiceModel
     public string Display => $"№ {Number} · {CounterpartyName}";
 }
 
+/// <summary>
+/// Employee entry for the responsible picker; Display is the text the server builds.
+/// </summary>
+public class EmployeeChoiceModel
+{
+    public long Id { get; set; }
+    public string Display { get; set; } = string.Empty;
+}
 
+/// <summary>
+/// Task card for the list; the details model adds the rest of the form on top of it.
+/// </summary>
+public class WorkServiceTaskListModel
+{
+    public long Id { get; set; }
+    public string Number { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string ObligationType { get; set; } = WorkServiceTaskClientValues.Service;
+    public string Status { get; set; } = string.Empty;
+    public DateOnly DueDate { get; set; }
+    public decimal TotalAmount { get; set; }
+    public string ContractNumber { get; set; } = string.Empty;
+    public string CounterpartyName { get; set; } = string.Empty;
+    public string? ResponsibleEmployeeName { get; set; }
 
-
+    public string StatusText => WorkServiceTaskClientValues.StatusText(Status);
+    public string TypeText => WorkServiceTaskClientValues.TypeText(ObligationType);
+    public string ContractText => $"Договор № {ContractNumber} · {CounterpartyName}";
+    public string DueText => $"Срок: {DueDate:dd.MM.yyyy}";
+    public string AmountText => $"{TotalAmount:N2} ₽";
+}
 
 public class WorkServiceTaskMetadataModel
 {
