@@ -1,0 +1,65 @@
+// Part of the backend stand-in: its start. `dotnet run --project stubs/Backend` serves on the address of
+// BRIRELOR_API_URL (default http://127.0.0.1:5080/); tests start it in-process with BackendServer.StartAsync.
+using System.Globalization;
+using BrireLor.Backend;
+
+var url = Environment.GetEnvironmentVariable("BRIRELOR_API_URL");
+await using var server = await BackendServer.StartAsync(string.IsNullOrWhiteSpace(url) ? "http://127.0.0.1:5080/" : url, log: true);
+if (double.TryParse(Environment.GetEnvironmentVariable("BRIRELOR_API_TOKEN_MINUTES"), NumberStyles.Float, CultureInfo.InvariantCulture, out var minutes))
+{
+    server.Store.AccessTokenLifetime = TimeSpan.FromMinutes(minutes);
+}
+Console.WriteLine($"Backend stand-in on {server.BaseAddress}; access tokens live {server.Store.AccessTokenLifetime}.");
+await server.WaitForShutdownAsync();
+
+namespace BrireLor.Backend
+{
+    /// <summary>
+    /// A running backend stand-in: its base address (ending in "/") and its Store. Each area maps its
+    /// endpoints with one line in StartAsync.
+    /// </summary>
+    public sealed class BackendServer : IAsyncDisposable
+    {
+        private readonly WebApplication _app;
+
+        public Store Store { get; }
+        public Uri BaseAddress { get; }
+
+        private BackendServer(WebApplication app, Store store, Uri baseAddress) => (_app, Store, BaseAddress) = (app, store, baseAddress);
+
+        /// <summary>Starts on a loopback address; port 0 takes a free port.</summary>
+        public static async Task<BackendServer> StartAsync(string url = "http://127.0.0.1:0", bool log = false)
+        {
+            var uri = new Uri(url);
+            if (!uri.IsLoopback)
+            {
+                throw new ArgumentException($"The backend stand-in listens on loopback only, not {url}.", nameof(url));
+            }
+            var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
+            {
+                Args = ["--hostBuilder:reloadConfigOnChange=false"],
+                ContentRootPath = AppContext.BaseDirectory
+            });
+            if (!log)
+            {
+                builder.Logging.ClearProviders();
+            }
+            builder.WebHost.UseUrls(uri.GetLeftPart(UriPartial.Authority));
+            var app = builder.Build();
+            using var seed = typeof(Store).Assembly.GetManifestResourceStream("seed.json")!;
+            var store = new Store(new StreamReader(seed).ReadToEnd());
+            store.MapAuth(app);
+            await app.StartAsync();
+            // With port 0 the listed address carries the port taken.
+            return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));
+        }
+
+        public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
+        public async ValueTask DisposeAsync()
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+    }
+}
