@@ -28,6 +28,56 @@ public partial class NewPage1 : ContentPage, INotifyPropertyChanged
 		InitializeComponent();
 	}
 
+	private static readonly HttpClient Client = new();
+
+	/// <summary>
+	/// The row of every section list: LoadItemTemplate's name, stock, switch and entry.
+	/// </summary>
+	private class SectionItemTemplate
+	{
+		public NewPage1 root { get; set; }
+
+		public object LoadDataTemplate() => LoadItemTemplate();
+	}
+
+	private sealed class VoskItemTemplate : SectionItemTemplate { }
+	private sealed class OtdushkiItemTemplate : SectionItemTemplate { }
+	private sealed class ConteinerItemTemplate : SectionItemTemplate { }
+	private sealed class FitilItemTemplate : SectionItemTemplate { }
+	private sealed class UpackItemTemplate : SectionItemTemplate { }
+	private sealed class EticItemTemplate : SectionItemTemplate { }
+	private sealed class InoeItemTemplate : SectionItemTemplate { }
+
+	/// <summary>
+	/// Shows the section whose button was tapped and hides the others.
+	/// </summary>
+	private void Button_Clicked(object sender, EventArgs e)
+	{
+		var text = ((Button)sender).Text;
+		dataSvechi.IsVisible = text == "Данные свечи";
+		VoskView.IsVisible = text == "Воск";
+		OtdushkiView.IsVisible = text == "Отдушки";
+		ConteinerView.IsVisible = text == "Контейнеры";
+		FitilView.IsVisible = text == "Фитили";
+		UpackView.IsVisible = text == "Упаковка";
+		EticView.IsVisible = text == "Этикетки";
+		InoeView.IsVisible = text == "Иное";
+	}
+
+	/// <summary>
+	/// "Добавить" sends the open section; the candle data and "Иное" go through DataSpingo.
+	/// </summary>
+	private async void Button_Clicked_1(object sender, EventArgs e)
+	{
+		if (VoskView.IsVisible) await VoskSpingo();
+		else if (OtdushkiView.IsVisible) await OtdSpingo();
+		else if (ConteinerView.IsVisible) await ConteinerSpingo();
+		else if (FitilView.IsVisible) await FitSpingo();
+		else if (UpackView.IsVisible) await UpakSpingo();
+		else if (EticView.IsVisible) await EticSpingo();
+		else await DataSpingo();
+	}
+
 	private static object LoadItemTemplate()
 	{
 		var nameLabel = new Label { FontAttributes = FontAttributes.Bold };

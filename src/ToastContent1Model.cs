@@ -1,4 +1,3 @@
-using CidBack2;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
