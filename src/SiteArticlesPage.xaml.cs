@@ -26,6 +26,7 @@ public partial class SiteArticlesPage : ContentPage
         InitializeComponent();
         SetNavigationBar(this);
         ArticleList.ItemsSource = _articles;
+        ArticleList.ItemTemplate = LoadDataTemplate();
         // Default schedule is tomorrow at 9:00 local time.
         ArticlePublishDate.Date = DateTime.Today.AddDays(1);
         ArticlePublishTime.Time = new TimeSpan(9, 0, 0);
@@ -112,7 +113,7 @@ public partial class SiteArticlesPage : ContentPage
         _isLoading = true;
         try
         {
-            var articles = await _api.GetArticlesAsync(includeDrafts: true);
+            var articles = await _api.GetArticlesAsync(admin: true);
             _articles.Clear();
             foreach (var article in articles)
             {

@@ -101,7 +101,7 @@ public partial class SiteScentEditorPage : ContentPage
             // All three loads finish before any collection is cleared. A failed request therefore
             // leaves the old data on screen.
             var products = await _api.GetPublishedProductsAsync();
-            var profiles = await _api.GetScentProfilesAsync(includeInactive: true);
+            var profiles = await _api.GetScentProfilesAsync(admin: true);
             var options = await _api.GetScentOptionsAsync();
 
             _products.Clear();
