@@ -345,4 +345,50 @@ public partial class AccountingOperationPage : ContentPage
         ArrangeGrid(DetailGrid, compact ? 1 : 3);
         ArrangeGrid(ActionButtonsGrid, compact ? 1 : 2);
     }
+
+    private string? Mode()
+    {
+        var mode = Preferences.Get("UserMode", string.Empty);
+        if (!string.IsNullOrWhiteSpace(mode)) return mode;
+        // Not awaited: callers stop on null while the alert is shown.
+        _ = DisplayAlertAsync("Бухгалтерия", "Не выбран режим работы приложения.", "ОК");
+        return null;
+    }
+
+    /// <summary>
+    /// Commas become dots and the invariant culture reads the result, so "12,50" and "12.50" are
+    /// both 12.5 on any device culture; the spaces of a grouped "1 500" are dropped.
+    /// </summary>
+    private static bool TryAmount(string? value, out decimal amount) =>
+        decimal.TryParse(string.Concat((value ?? string.Empty).Where(c => !char.IsWhiteSpace(c))).Replace(',', '.'),
+            System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount);
+
+    private static DateTime PickerDate(DatePicker picker) => picker.Date ?? DateTime.Today;
+
+    private static string? EmptyToNull(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    private static void ArrangeGrid(Grid grid, int columns) => Arrange(grid, columns, grid.Children.ToList());
+
+    /// <summary>Hidden fields take no cell, so the visible ones close up in reading order.</summary>
+    private static void ArrangeVisibleGrid(Grid grid, int columns) =>
+        Arrange(grid, columns, grid.Children.Where(x => x is VisualElement { IsVisible: true }).ToList());
+
+    private static void Arrange(Grid grid, int columns, IList<IView> children)
+    {
+        grid.ColumnDefinitions.Clear();
+        grid.RowDefinitions.Clear();
+        for (var i = 0; i < columns; i++) grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        for (var i = 0; i < Math.Max(1, (children.Count + columns - 1) / columns); i++) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        for (var i = 0; i < children.Count; i++)
+        {
+            Grid.SetRow((BindableObject)children[i], i / columns);
+            Grid.SetColumn((BindableObject)children[i], i % columns);
+        }
+    }
+
+    private static string SafeFileName(string name)
+    {
+        name = string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
+        return string.IsNullOrWhiteSpace(name) ? "Документ" : name;
+    }
 }

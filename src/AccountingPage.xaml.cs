@@ -1,4 +1,4 @@
-using BrireLor.Controls;
+using System.Collections.ObjectModel;
 using BrireLor.Models;
 using BrireLor.Services;
 
@@ -8,6 +8,81 @@ namespace BrireLor;
 
 public partial class AccountingPage : Microsoft.Maui.Controls.ContentPage
 {
+    private static readonly string[] OperationTypeCodes =
+    [
+        "income", "expense", "transfer", "receivable", "payable", "payment_received", "payment_made",
+        "owner_contribution", "owner_withdrawal", "opening_balance", "sale", "reversal"
+    ];
+
+    /// <summary>Source codes of the operations filter; the server stores one of them per operation.</summary>
+    private static readonly IReadOnlyList<AccountingChoiceModel> OperationSources =
+    [
+        new("", "Все источники"),
+        new("manual", "Вручную"),
+        new("sale", "Продажи"),
+        new("purchase", "Закупки"),
+        new("cdek", "СДЭК"),
+        new("ozon", "Ozon")
+    ];
+
+    private readonly ApiServices _api = new();
+    private readonly ObservableCollection<AccountingOperationModel> _operations = [];
+    private readonly ObservableCollection<AccountingSettlementModel> _settlements = [];
+    private readonly ObservableCollection<AccountingReportRowModel> _reportRows = [];
+    private readonly CashFlowDrawable _chart = new();
+    private CancellationTokenSource? _loadCancellation;
+    private CancellationTokenSource? _searchCancellation;
+    private string _activeSection = "overview";
+    private bool _filtersInitializing;
+
+    public AccountingPage()
+    {
+        InitializeComponent();
+        OperationsCollection.ItemsSource = _operations;
+        SettlementsCollection.ItemsSource = _settlements;
+        SettlementsCollection.ItemTemplate = CreateSettlementTemplate();
+        ReportRowsCollection.ItemsSource = _reportRows;
+        ReportRowsCollection.ItemTemplate = ReportRowTemplate;
+        CashFlowChart.Drawable = _chart;
+        ReportTypePicker.ItemsSource = ReportTypes.ToList();
+        ReportTypePicker.SelectedIndex = 0;
+        // The "all" entry comes first: resetting the filters selects index 0.
+        OperationTypePicker.ItemsSource = OperationTypeCodes
+            .Select(code => new AccountingChoiceModel(code, OperationTypeName(code)))
+            .Prepend(new AccountingChoiceModel(string.Empty, "Все виды"))
+            .ToList();
+        OperationTypePicker.SelectedIndex = 0;
+        OperationSourcePicker.ItemsSource = OperationSources.ToList();
+        OperationSourcePicker.SelectedIndex = 0;
+        var monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        foreach (DatePicker picker in new[] { OverviewFromPicker, OperationsFromPicker, ReportFromPicker })
+            picker.Date = monthStart;
+        foreach (DatePicker picker in new[] { OverviewToPicker, OperationsToPicker, ReportToPicker })
+            picker.Date = DateTime.Today;
+        SelectSection("overview");
+        if (DeviceInfo.Platform == DevicePlatform.Android)
+            Shell.SetNavBarIsVisible(this, true);
+        else if (DeviceInfo.Platform == DevicePlatform.WinUI)
+            Shell.SetNavBarIsVisible(this, false);
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Reloaded on every appearance, so an operation or payment saved on a sub-page shows at once.
+        string? mode = CurrentMode();
+        if (mode is not null)
+            await RunBusyAsync(token => LoadActiveSectionAsync(mode, token));
+    }
+
+    private Task LoadActiveSectionAsync(string mode, CancellationToken token) => _activeSection switch
+    {
+        "operations" => LoadOperationsAsync(mode, token),
+        "settlements" => LoadSettlementsAsync(mode, token),
+        "reports" => LoadReportAsync(mode, token),
+        _ => LoadOverviewAsync(mode, token)
+    };
+
     private async Task LoadOverviewAsync(string mode, CancellationToken token)
     {
         DateOnly from = DateOnly.FromDateTime(PickerDate(OverviewFromPicker));
