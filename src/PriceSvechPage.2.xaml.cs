@@ -17,6 +17,18 @@ namespace BrireLor
         private const double FiltersColumnMaximumWidth = 720;
         private const double SearchColumnMaximumWidth = 840;
 
+        private Grid PageContent;
+        private Picker Categor;
+        private Label ViborPreview;
+        private SearchBar SearchBar;
+        private VerticalStackLayout SiteSettingsSection;
+        private Button SiteSettingsToggle;
+        private Border SiteSettingsPanel;
+        private Entry AcquiringEntry, TaxEntry, ProfitEntry, ExtraEntry, RoundingEntry, SiteMonthlyEntry, MailMonthlyEntry,
+            AdsMonthlyEntry, ProjectedUnitsEntry, AdsPerOrderEntry, DeliveryPerOrderEntry, UnitsPerOrderEntry;
+        private Button SiteSettingsSave;
+        private CollectionView PriceTable;
+
         /// <summary>
         /// Builds the page in code and stores each named control in its field at the end.
         /// </summary>
@@ -592,12 +604,7 @@ namespace BrireLor
             PriceEmptyPanel.Content = (View)PriceEmptyStack;
             PriceTable.EmptyView = PriceEmptyPanel;
 
-            var priceItemTemplate = new DataTemplate();
-            var priceItemTemplateLoader = new PriceSvechPage.rz();
-            priceItemTemplateLoader.parentValues = new object[] { priceItemTemplate, PriceTable, PageContent, RootGrid, this };
-            priceItemTemplateLoader.root = this;
-            priceItemTemplate.LoadTemplate = priceItemTemplateLoader.LoadDataTemplate;
-            PriceTable.ItemTemplate = priceItemTemplate;
+            PriceTable.ItemTemplate = CreateProductCardTemplate();
             PageContent.Children.Add(PriceTable);
             RootGrid.Children.Add(PageContent);
             this.Content = (View)RootGrid;

@@ -1,5 +1,3 @@
-using BrireLor.ViewModels;
-
 namespace BrireLor;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
@@ -8,10 +6,11 @@ public partial class SostavSvechPage : ContentPage
     public SostavSvechPage()
     {
         InitializeComponent();
+        TabsCollection.ItemTemplate = CreateSostavItemTemplate();
 
         // The factory runs once for each row it builds, so every row gets its own Grid, Border and
         // Spans; shared instances could not sit in more than one row.
-        ListForSostavSvech.ItemTemplate = new DataTemplate(() =>
+        IngridientsCollection.ItemTemplate = new DataTemplate(() =>
         {
             var frame = new Grid
             {

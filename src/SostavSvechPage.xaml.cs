@@ -26,11 +26,6 @@ namespace BrireLor
         private SostavAnswer _data= new();
         private readonly ApiServices _apiServices = new();
 
-        public SostavSvechPage()
-        {
-            InitializeComponent();
-        }
-
         protected override async void OnAppearing()
         {
             base.OnAppearing();

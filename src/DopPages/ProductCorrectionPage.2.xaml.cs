@@ -1,4 +1,3 @@
-using BrireLor.CustomCntrl;
 using BrireLor.Models;
 using BrireLor.Services;
 using System.Globalization;
@@ -9,6 +8,17 @@ namespace BrireLor.DopPages;
 
 public partial class ProductCorrectionPage : ContentPage
 {
+    private static readonly JsonSerializerOptions GalleryJsonOptions = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+    };
+
+    private static readonly HashSet<string> AllowedPhotoExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".jpg", ".jpeg", ".png", ".webp", ".avif"
+    };
+
     /// <summary>
     /// Replaces the photo at the current carousel position with the first picked file. The new
     /// photo is resized and re-encoded as JPEG before it goes into the gallery.

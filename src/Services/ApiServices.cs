@@ -655,6 +655,10 @@ namespace BrireLor.Services
             }
         }
 
+        // Печать этикетки товара: {type, id, mode}
+        public Task<ApiFileResult?> GenerateDocumentAsync(string type, long id, string mode)
+            => GenerateDocumentAsync(new { type, id, mode });
+
 
         // Чтение Склады и категории
 
@@ -1326,6 +1330,22 @@ namespace BrireLor.Services
                 Console.WriteLine("API ERROR: " + ex.Message);
                 return null;
             }
+        }
+
+        // Переименование склада
+        public async Task<bool> EditSkladNameAsync(long id, string name, string mode)
+        {
+            var url = $"administrirovanie/sklady/{id}?mode={Uri.EscapeDataString(mode)}";
+            using var response = await _httpClient.PutAsJsonAsync(url, new { name });
+            return response.IsSuccessStatusCode;
+        }
+
+        // Удаление склада
+        public async Task<bool> DeleteSkladAsync(long id, string mode)
+        {
+            var url = $"administrirovanie/sklady/{id}?mode={Uri.EscapeDataString(mode)}";
+            using var response = await _httpClient.DeleteAsync(url);
+            return response.IsSuccessStatusCode;
         }
 
         // === РЕЕСТР ДОГОВОРОВ ===
