@@ -1,21 +1,9 @@
-using BrireLor.ViewModels;
-using NorlaRelModels;
-using NorlaRelQueries;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace BrireLor;
 
-[QueryProperty(nameof(EmployeeId), "id")]
 public partial class EmployeePage : ContentPage
 {
-    /// <summary>
-    /// The service is injected through the constructor and handles both loading and saving.
-    /// </summary>
-    private readonly IEmployeeService _service;
-
-    private int _employeeId;
-    private bool _isNew;
-
     private Label HeaderLabel = null!;
     private Label NumberLabel = null!;
     private Label ModeLabel = null!;
@@ -58,31 +46,6 @@ public partial class EmployeePage : ContentPage
     private VerticalStackLayout AccessList = null!;
     private Button SaveButton = null!;
     private ActivityIndicator BusyIndicator = null!;
-
-    /// <summary>
-    /// Shell sets this from the "id" query parameter. A value of 0 marks a new record.
-    /// </summary>
-    public int EmployeeId
-    {
-        get => _employeeId;
-        set
-        {
-            // The mode is applied before the load starts, so the mode badge and access panel are
-            // correct while the data arrives.
-            _employeeId = value;
-            _isNew = value == 0;
-            ApplyMode();
-            // The load runs without being awaited. The page controls the busy state itself while
-            // it waits.
-            _ = LoadAsync();
-        }
-    }
-
-    public EmployeePage(IEmployeeService service)
-    {
-        _service = service;
-        InitializeComponent();
-    }
 
     private void InitializeComponent()
     {
@@ -375,7 +338,7 @@ public partial class EmployeePage : ContentPage
             TextColor = dark,
             FontAttributes = FontAttributes.Bold,
         };
-        ModeChangeButton.Clicked += ModeChangeButton_Clicked;
+        ModeChangeButton.Clicked += ToggleAccess_Clicked;
 
         ModeManagementPanel = new Border
         {
@@ -479,7 +442,7 @@ public partial class EmployeePage : ContentPage
             TextColor = dark,
             FontAttributes = FontAttributes.Bold,
         };
-        SaveButton.Clicked += SaveButton_Clicked;
+        SaveButton.Clicked += Save_Clicked;
 
         BusyIndicator = new ActivityIndicator
         {
@@ -507,258 +470,5 @@ public partial class EmployeePage : ContentPage
                 BusyIndicator,
             },
         };
-    }
-
-    private async Task LoadAsync()
-    {
-        BusyIndicator.IsVisible = true;
-        BusyIndicator.IsRunning = true;
-        SaveButton.IsEnabled = false;
-
-        // The service is called even when the id is 0 for a new record. If it returns null, the
-        // header shows "not found" and saving is blocked.
-        EmployeeEditView? view = await _service.GetAsync(_employeeId);
-
-        BusyIndicator.IsVisible = false;
-        BusyIndicator.IsRunning = false;
-        SaveButton.IsEnabled = true;
-
-        if (view == null)
-        {
-            HeaderLabel.Text = "Сотрудник не найден";
-            SaveButton.IsEnabled = false;
-            return;
-        }
-
-        FullNameEntry.Text = view.FullName;
-        PositionEntry.Text = view.Position;
-        DepartmentEntry.Text = view.Department;
-        // Picker index 1 means Fired and every other index means Active. SaveButton_Clicked reads
-        // the index with the same mapping.
-        StatusPicker.SelectedIndex = view.Status == EmployeeStatus.Fired ? 1 : 0;
-        HireDatePicker.Date = view.HireDate;
-
-        // Дата увольнения видна только если сотрудник уволен
-        bool fired = view.Status == EmployeeStatus.Fired;
-        DismissalPanel.IsVisible = fired;
-        // A date is always shown here, even with no dismissal. It is only saved when the status is
-        // Fired.
-        DismissalDatePicker.Date = view.DismissalDate ?? DateTime.Today;
-
-        BirthDateSwitch.IsToggled = view.BirthDate != null;
-        BirthDatePanel.IsVisible = view.BirthDate != null;
-        // The fallback date only gives the picker a starting value. Nothing is saved unless the
-        // switch is on.
-        BirthDatePicker.Date = view.BirthDate ?? new DateTime(1990, 1, 1);
-
-        PassportSeriesEntry.Text = view.PassportSeries;
-        PassportNumberEntry.Text = view.PassportNumber;
-        PassportIssueDatePicker.Date = view.PassportIssueDate ?? DateTime.Today;
-        PassportDepartmentCodeEntry.Text = view.PassportDepartmentCode;
-        PassportIssuedByEditor.Text = view.PassportIssuedBy;
-        BirthPlaceEntry.Text = view.BirthPlace;
-        RegistrationAddressEditor.Text = view.RegistrationAddress;
-
-        PhoneEntry.Text = view.Phone;
-        EmailEntry.Text = view.Email;
-        AddressEntry.Text = view.Address;
-
-        InnEntry.Text = view.Inn;
-        SnilsEntry.Text = view.Snils;
-
-        EmploymentPicker.SelectedIndex = view.EmploymentType == EmploymentType.PartTime ? 1 : 0;
-        // A rate of zero or below is shown as "1". Saving parses the text and also falls back to 1
-        // when it is unparsable or not positive.
-        RateEntry.Text = view.EmploymentRate <= 0 ? "1" : view.EmploymentRate.ToString();
-        SalaryTypePicker.SelectedIndex = view.SalaryType == SalaryType.COAT ? 1 : 0;
-        // A zero salary leaves the field empty so the "0" placeholder shows. Saving turns empty or
-        // unparsable text back into 0.
-        SalaryEntry.Text = view.Salary > 0 ? view.Salary.ToString("0.##") : string.Empty;
-        NotesEditor.Text = view.Notes;
-
-        // The personal number only appears for an existing record. A new record keeps the text
-        // saying the number comes after saving.
-        if (_isNew)
-            HeaderLabel.Text = "Новый сотрудник";
-        else if (view.PersonalNumber != 0)
-            NumberLabel.Text = "Табельный № " + view.PersonalNumber;
-        else
-            NumberLabel.Text = "Табельный номер не назначен";
-    }
-
-    private void BirthDateSwitch_Toggled(object? sender, ToggledEventArgs e)
-    {
-        BirthDatePanel.IsVisible = e.Value;
-    }
-
-    private void ApplyMode()
-    {
-        // The setter can call this before the controls exist. Without this guard it would
-        // dereference null.
-        if (ModeLabel == null || ModeChangeButton == null || AccessList == null)
-            return;
-
-        AppSession.AppMode mode = SessionContext.Session.AccessMode;
-        ModeLabel.Text = mode == AppSession.AppMode.work ? "Рабочая база" : "Тестовая база";
-        AccessModeLabel.Text = ModeLabel.Text;
-        // The list is cleared first because this method runs again after a mode switch. Otherwise
-        // the notices would pile up.
-        AccessList.Children.Clear();
-        // This is called in both modes, so the orange outline always follows the mode switch.
-        MarkupRestrictedGroups(FormFields);
-
-        if (mode == AppSession.AppMode.work)
-        {
-            ModeChangeButton.IsVisible = false;
-            ApplicationAccessCard.IsVisible = AuthContext.Context.IsMasterUser;
-            AccessPanel.IsVisible = AuthContext.Context.IsMasterUser;
-            AccessList.Children.Add(new Label
-            {
-                Text = "Режим рабочей базы ограничен правами доступа",
-                TextColor = Color.FromArgb("#796E68"),
-                FontSize = 13,
-            });
-        }
-        else
-        {
-            ModeChangeButton.IsVisible = true;
-            ModeChangeButton.BackgroundColor = Color.FromArgb("#F3996E");
-            ModeChangeButton.TextColor = Color.FromArgb("#3D302B");
-            ModeChangeButton.BorderColor = Colors.Transparent;
-            // The button is visible in test mode but can only be pressed when MainPage allows
-            // production mode.
-            ModeChangeButton.IsEnabled = MainPage.CanUseProductionMode;
-            FormFields.IsEnabled = true;
-            ApplicationAccessCard.IsVisible = AuthContext.Context.IsMasterUser;
-            // In test mode the access fields open only for a new employee, and only for a master
-            // user who has turned the switch on.
-            AccessPanel.IsVisible = _isNew && AuthContext.Context.IsMasterUser && ApplicationAccessSwitch.IsToggled;
-            AccessList.Children.Add(new Label
-            {
-                Text = "Тестовая база. Рабочие данные отображаются без права записи.",
-                TextColor = Color.FromArgb("#4B78A8"),
-                BackgroundColor = Color.FromArgb("#E7F1FF"),
-                FontSize = 13,
-                Padding = new Thickness(10, 8),
-            });
-        }
-    }
-
-    /// <summary>
-    /// This recurses through nested layouts and outlines only the visible Border elements. It does
-    /// not look inside a border's content, so nested inputs keep their styled stroke.
-    /// </summary>
-    private static void MarkupRestrictedGroups(Layout layout)
-    {
-        foreach (IView view in layout.Children)
-        {
-            if (view is Border border)
-            {
-                if (border.IsVisible)
-                {
-                    border.Stroke = new SolidColorBrush(Color.FromArgb("#D97842"));
-                    border.StrokeThickness = 2;
-                }
-            }
-            else if (view is Layout child)
-                MarkupRestrictedGroups(child);
-        }
-    }
-
-    private void ApplicationAccessSwitch_Toggled(object? sender, ToggledEventArgs e)
-    {
-        AccessPanel.IsVisible = e.Value;
-    }
-
-    private async void ModeChangeButton_Clicked(object? sender, EventArgs e)
-    {
-        // A click does nothing unless the global session mode is still test. A repeated switch is
-        // therefore ignored.
-        if (AppSession.Mode != AppSession.AppMode.test)
-            return;
-
-        if (await DisplayAlert("Рабочая база", "Переключить режим?", "Переключить", "Отмена"))
-        {
-            // The shared session is changed, not page state. ApplyMode then redraws the labels and
-            // panels for work mode.
-            SessionContext.Session.AccessMode = AppSession.AppMode.work;
-            ApplyMode();
-        }
-    }
-
-    private async void SaveButton_Clicked(object? sender, EventArgs e)
-    {
-        // The full name is the only field required before saving. A name made only of spaces is
-        // rejected as well.
-        if (string.IsNullOrWhiteSpace(FullNameEntry.Text))
-        {
-            await DisplayAlert("Проверка", "Введите ФИО сотрудника", "ОК");
-            return;
-        }
-
-        // All text is trimmed, and null becomes an empty string, so the service never receives
-        // null text.
-        EmployeeEditView view = new()
-        {
-            Id = _employeeId,
-            FullName = FullNameEntry.Text?.Trim() ?? string.Empty,
-            Position = PositionEntry.Text?.Trim() ?? string.Empty,
-            Department = DepartmentEntry.Text?.Trim() ?? string.Empty,
-            Status = StatusPicker.SelectedIndex == 1 ? EmployeeStatus.Fired : EmployeeStatus.Active,
-            HireDate = HireDatePicker.Date,
-            DismissalDate = StatusPicker.SelectedIndex == 1 ? DismissalDatePicker.Date : null,
-            BirthDate = BirthDateSwitch.IsToggled ? BirthDatePicker.Date : null,
-            PassportSeries = PassportSeriesEntry.Text?.Trim() ?? string.Empty,
-            PassportNumber = PassportNumberEntry.Text?.Trim() ?? string.Empty,
-            PassportIssueDate = PassportSeriesEntry.Text?.Trim().Length > 0 || PassportNumberEntry.Text?.Trim().Length > 0 || PassportDepartmentCodeEntry.Text?.Trim().Length > 0 || PassportIssuedByEditor.Text?.Trim().Length > 0 ? PassportIssueDatePicker.Date : null,
-            PassportDepartmentCode = PassportDepartmentCodeEntry.Text?.Trim() ?? string.Empty,
-            PassportIssuedBy = PassportIssuedByEditor.Text?.Trim() ?? string.Empty,
-            BirthPlace = BirthPlaceEntry.Text?.Trim() ?? string.Empty,
-            RegistrationAddress = RegistrationAddressEditor.Text?.Trim() ?? string.Empty,
-            Phone = PhoneEntry.Text?.Trim() ?? string.Empty,
-            Email = EmailEntry.Text?.Trim() ?? string.Empty,
-            Address = AddressEntry.Text?.Trim() ?? string.Empty,
-            Inn = InnEntry.Text?.Trim() ?? string.Empty,
-            Snils = SnilsEntry.Text?.Trim() ?? string.Empty,
-            EmploymentType = EmploymentPicker.SelectedIndex == 1 ? EmploymentType.PartTime : EmploymentType.FullTime,
-            EmploymentRate = decimal.TryParse(RateEntry.Text, out decimal rate) && rate > 0 ? rate : 1,
-            SalaryType = SalaryTypePicker.SelectedIndex == 1 ? SalaryType.COAT : SalaryType.Salary,
-            Salary = decimal.TryParse(SalaryEntry.Text, out decimal salary) ? salary : 0m,
-            Notes = NotesEditor.Text?.Trim() ?? string.Empty,
-            CreateApplicationAccess = ApplicationAccessCard.IsVisible && ApplicationAccessSwitch.IsToggled,
-            ApplicationLogin = LoginEntry.Text?.Trim() ?? string.Empty,
-            ApplicationPassword = PasswordEntry.Text?.Trim() ?? string.Empty,
-        };
-
-        BusyIndicator.IsVisible = true;
-        BusyIndicator.IsRunning = true;
-        // The button stays disabled during the await so a second click cannot send a duplicate
-        // save.
-        SaveButton.IsEnabled = false;
-
-        bool ok = await _service.SaveAsync(view);
-
-        BusyIndicator.IsVisible = false;
-        BusyIndicator.IsRunning = false;
-        SaveButton.IsEnabled = true;
-
-        if (!ok)
-        {
-            await DisplayAlert("Ошибка", "Не удалось сохранить сотрудника", "ОК");
-            return;
-        }
-
-        // The page leaves only after a successful save. On failure the form keeps what was
-        // entered.
-        await Shell.Current.GoToAsync("..");
-    }
-
-    /// <summary>
-    /// This matches the Fired mapping at index 1 used by LoadAsync and SaveButton_Clicked.
-    /// </summary>
-    private void StatusPicker_SelectedIndexChanged(object? sender, EventArgs e)
-    {
-        // Поле даты увольнения видно только для уволенного статуса
-        DismissalPanel.IsVisible = StatusPicker.SelectedIndex == 1;
     }
 }

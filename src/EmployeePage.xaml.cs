@@ -27,11 +27,12 @@ public partial class EmployeePage : ContentPage
     public EmployeePage()
     {
         InitializeComponent();
+        BindableLayout.SetItemTemplate(AccessList, new DataTemplate(CreateTabAccessItem));
         BindableLayout.SetItemsSource(AccessList, _access);
 
-        StatusPicker.ItemsSource = ["Работает", "В отпуске", "На больничном", "Уволен"];
-        EmploymentPicker.ItemsSource = ["Полная занятость", "Неполная занятость"];
-        SalaryTypePicker.ItemsSource = ["Оклад за месяц", "Почасовая оплата"];
+        StatusPicker.ItemsSource = new List<string> { "Работает", "В отпуске", "На больничном", "Уволен" };
+        EmploymentPicker.ItemsSource = new List<string> { "Полная занятость", "Неполная занятость" };
+        SalaryTypePicker.ItemsSource = new List<string> { "Оклад за месяц", "Почасовая оплата" };
         PassportIssueDatePicker.MaximumDate = DateTime.Today;
 
         if (DeviceInfo.Platform == DevicePlatform.Android)
@@ -134,72 +135,6 @@ public partial class EmployeePage : ContentPage
         UpdateModeManagement();
     }
 
-    private async void SaveButton_Clicked(object sender, EventArgs e)
-    {
-        if (_busy || _metadata == null) return;
-        // The login must be a number from 1000 to 9999. "0123" parses as 123 and is rejected.
-        if (!int.TryParse(LoginEntry.Text, out var login) || login < 1000 || login > 9999)
-        {
-            await DisplayAlertAsync("Сотрудник", "Логин приложения должен состоять из 4 цифр.", "ОК");
-            return;
-        }
-        // The || short-circuits, so the salary is parsed only if the rate is valid. Both must be
-        // greater than zero.
-        if (!TryDecimal(RateEntry.Text, out var rate) || rate <= 0 ||
-            !TryDecimal(SalaryEntry.Text, out var salary) || salary <= 0)
-        {
-            await DisplayAlertAsync("Сотрудник", "Размер ставки и зарплаты должен быть положительным числом.", "ОК");
-            return;
-        }
-        var accessMode = IsWorkMode ? "test" : "work";
-        // The dictionary starts from the saved assignments so codes missing from the current
-        // metadata are kept. Codes that appear on screen are then overwritten.
-        var access = _current?.TabAccess?.ToDictionary(x => x.Code, x => x.Level, StringComparer.OrdinalIgnoreCase)
-                     ?? new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        foreach (var item in _access)
-            access[item.Code] = Math.Clamp(item.SelectedIndex, 0, 2);
-
-        SetBusy(true);
-        try
-        {
-            var request = new EmployeeDetailsModel
-            {
-                FullName = FullNameEntry.Text, BirthDate = BirthDateSwitch.IsToggled ? DateOnly.FromDateTime(BirthDatePicker.Date.Value) : null,
-                Phone = PhoneEntry.Text, Email = EmailEntry.Text, Address = AddressEntry.Text,
-                PassportSeries = PassportSeriesEntry.Text, PassportNumber = PassportNumberEntry.Text,
-                PassportIssueDate = DateOnly.FromDateTime(PassportIssueDatePicker.Date.Value),
-                PassportIssuedBy = PassportIssuedByEditor.Text, PassportDepartmentCode = PassportDepartmentCodeEntry.Text,
-                BirthPlace = BirthPlaceEntry.Text, RegistrationAddress = RegistrationAddressEditor.Text,
-                Inn = InnEntry.Text, Snils = SnilsEntry.Text, Position = PositionEntry.Text,
-                Department = DepartmentEntry.Text, EmploymentFormat = EmploymentPicker.SelectedIndex == 0 ? "full_time" : "part_time",
-                WorkRate = rate, SalaryType = SalaryTypePicker.SelectedIndex == 0 ? "monthly" : "hourly",
-                SalaryAmount = salary,
-                HireDate = DateOnly.FromDateTime(HireDatePicker.Date.Value),
-                Status = StatusCode(StatusPicker.SelectedIndex), Notes = NotesEditor.Text,
-                DismissalDate = StatusPicker.SelectedIndex == 3 ? DateOnly.FromDateTime(DismissalDatePicker.Date.Value) : null,
-                HasApplicationAccess = StatusPicker.SelectedIndex != 3 && ApplicationAccessSwitch.IsVisible && ApplicationAccessSwitch.IsToggled,
-                AccessMode = ApplicationAccessSwitch.IsVisible && ApplicationAccessSwitch.IsToggled && accessMode == "test" ? "test" : null,
-                ProfileLogin = login.ToString(CultureInfo.InvariantCulture), ProfilePassword = Clean(PasswordEntry.Text),
-                TabAccess = access.Select(x => new TabAccessAssignmentModel { Code = x.Key, Level = x.Value }).ToList()
-            };
-            // After a create, the reload below uses the id the server returns. That makes
-            // _loadedId non-zero, so the next save updates instead of creating a duplicate.
-            var result = _loadedId == 0
-                ? await _api.CreateEmployeeAsync(request)
-                : await _api.UpdateEmployeeAsync(_loadedId, request);
-            await DisplayAlertAsync("Сохранено", result.Message, "ОК");
-            await LoadAsync(result.EmployeeId);
-        }
-        catch (Exception ex)
-        {
-            await DisplayAlertAsync("Сотрудник", ex.Message, "ОК");
-        }
-        finally
-        {
-            SetBusy(false);
-        }
-    }
-
     private void StatusPicker_SelectedIndexChanged(object sender, EventArgs e)
     {
         // Dismissal (index 3) turns app access off at once, before the panels are recalculated.
@@ -208,51 +143,6 @@ public partial class EmployeePage : ContentPage
     }
     private void BirthDateSwitch_Toggled(object sender, ToggledEventArgs e) => UpdateConditionalPanels();
     private void ApplicationAccessSwitch_Toggled(object sender, ToggledEventArgs e) => UpdateConditionalPanels();
-
-    private async void ModeChangeButton_Clicked(object sender, EventArgs e)
-    {
-        // Mode can be switched only for an employee who already has a sign-in profile.
-        if (_busy || _current?.ProfileId is not { } profileId) return;
-        var targetMode = _current.AccessMode == "work" ? "test" : "work";
-        var title = targetMode == "work" ? "Рабочая база" : "Тестовая база — обучение";
-        if (!await DisplayAlertAsync(
-            title,
-            targetMode == "work"
-                ? "Переключить сотрудника в рабочей приложении?"
-                : "Вернуть сотрудника в тестовый режим?",
-            "Да",
-            "Нет"))
-        {
-            return;
-        }
-
-        SetBusy(true);
-        try
-        {
-            var result = await _api.SetEmployeeAccessModeAsync(profileId, targetMode);
-            // The reset flag is stored only when switching to test mode and the server names
-            // exactly this preference key.
-            if (targetMode == "test" && string.Equals(
-                result.ResetAppStatePreferenceName,
-                "TestModeRestartProgressReset",
-                StringComparison.Ordinal))
-            {
-                Preferences.Default.Set("TestModeRestartProgressReset", true);
-            }
-            await DisplayAlertAsync(title, result.Message, "ОК");
-            // The page reloads so the label, button and permissions reflect the mode the server
-            // now holds.
-            await LoadAsync(_loadedId);
-        }
-        catch (Exception ex)
-        {
-            await DisplayAlertAsync("Режим доступа", ex.Message, "ОК");
-        }
-        finally
-        {
-            SetBusy(false);
-        }
-    }
 
     private void UpdateConditionalPanels()
     {

@@ -1,4 +1,5 @@
 using BrireLor.Models;
+using BrireLor.Services;
 using System.Globalization;
 using System.IO;
 
@@ -6,6 +7,127 @@ namespace BrireLor;
 
 public partial class WorkServiceTaskPage : ContentPage
 {
+    private readonly ApiServices _api = new();
+    private WorkServiceTaskDetailsModel? _current;
+    private bool _busy;
+    /// <summary>
+    /// -1 means nothing has loaded yet and 0 means a new task; callers reset it to -1 to force a
+    /// reload of the same id.
+    /// </summary>
+    private long _loadedId = -1;
+    private bool _additionalVisible;
+
+    public string? TaskId { get; set; }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // A missing or non-numeric id becomes 0, which opens an empty draft.
+        await LoadAsync(long.TryParse(TaskId, out var value) ? value : 0);
+    }
+
+    private async Task LoadAsync(long id)
+    {
+        if (id == _loadedId)
+            return;
+
+        SetBusy(true);
+        try
+        {
+            var metadata = await _api.GetWorkServiceTaskMetadataAsync();
+            _current = id == 0 ? null : await _api.GetWorkServiceTaskAsync(id);
+            FillPickers(metadata, _current);
+            FillForm(_current);
+            _loadedId = id;
+            ApplyEditMode();
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("Задание", ex.Message, "ОК");
+        }
+        finally
+        {
+            SetBusy(false);
+        }
+    }
+
+    private void FillPickers(WorkServiceTaskMetadataModel metadata, WorkServiceTaskDetailsModel? task)
+    {
+        TypePicker.ItemsSource = new List<string> { "Работы", "Услуги", "Работы и услуги" };
+        PaymentTypePicker.ItemsSource = new List<string> { "Предоплата", "Частичная предоплата", "Постоплата", "Поэтапная оплата", "Периодическая оплата", "Иное" };
+
+        // The task's own contract and responsible employee stay selectable even when they are no
+        // longer active.
+        var contracts = metadata.Contracts;
+        if (task != null && contracts.All(x => x.Id != task.ContractId))
+            contracts.Add(new WorkServiceContractChoiceModel { Id = task.ContractId, Number = task.ContractNumber, CounterpartyName = task.CounterpartyName });
+        ContractPicker.ItemsSource = contracts;
+        ContractPicker.SelectedItem = contracts.FirstOrDefault(x => x.Id == task?.ContractId);
+
+        var employees = new List<EmployeeChoiceModel> { new() { Display = "Не назначен" } };
+        employees.AddRange(metadata.Employees);
+        if (task?.ResponsibleEmployeeId is long employeeId && employees.All(x => x.Id != employeeId))
+            employees.Add(new EmployeeChoiceModel { Id = employeeId, Display = task.ResponsibleEmployeeName ?? string.Empty });
+        EmployeePicker.ItemsSource = employees;
+        EmployeePicker.SelectedItem = employees.FirstOrDefault(x => x.Id == (task?.ResponsibleEmployeeId ?? 0));
+    }
+
+    private void FillForm(WorkServiceTaskDetailsModel? value)
+    {
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var task = value ?? new WorkServiceTaskDetailsModel { StartDate = today, DueDate = today };
+        HeaderLabel.Text = value?.Title ?? "Новое задание";
+        NumberLabel.Text = value == null ? "Номер сформируется автоматически" : "№ " + value.Number;
+        StatusLabel.Text = value?.StatusText ?? "Черновик";
+        TypePicker.SelectedIndex = TypeIndex(task.ObligationType);
+        TitleEntry.Text = task.Title; SubjectEditor.Text = task.Subject; PurposeEditor.Text = task.Purpose;
+        StartDatePicker.Date = task.StartDate.ToDateTime(TimeOnly.MinValue);
+        DueDatePicker.Date = task.DueDate.ToDateTime(TimeOnly.MinValue);
+        StartConditionsEntry.Text = task.StartConditions;
+        WorkResultsEditor.Text = task.WorkResults; TechnicalEditor.Text = task.TechnicalRequirements; SourceFilesEditor.Text = task.SourceFiles;
+        ServicesEditor.Text = task.ServicesDescription; ReportingEditor.Text = task.ReportingRequirements; IndicatorsEntry.Text = task.PerformanceIndicators;
+        QualityEditor.Text = task.QualityCriteria; StagesEditor.Text = task.Stages; TransferEntry.Text = task.TransferMethod;
+        InspectionDaysEntry.Text = task.InspectionDays.ToString(CultureInfo.InvariantCulture);
+        ConfirmationEntry.Text = task.ConfirmationDocuments; AcceptanceEntry.Text = task.AcceptanceCriteria; CorrectionEntry.Text = task.CorrectionProcedure;
+        // The total is set first: its TextChanged handler copies it into the work or service amount,
+        // which are then set to the stored values.
+        TotalAmountEntry.Text = value?.TotalAmount.ToString(CultureInfo.CurrentCulture);
+        WorkAmountEntry.Text = value?.WorkAmount.ToString(CultureInfo.CurrentCulture);
+        ServiceAmountEntry.Text = value?.ServiceAmount.ToString(CultureInfo.CurrentCulture);
+        PaymentTypePicker.SelectedIndex = PaymentIndex(task.PaymentType);
+        PaymentTermsEditor.Text = task.PaymentTerms;
+        PaymentDueSwitch.IsToggled = task.PaymentDueDate != null;
+        PaymentDuePanel.IsVisible = PaymentDueSwitch.IsToggled;
+        PaymentDuePicker.Date = (task.PaymentDueDate ?? today).ToDateTime(TimeOnly.MinValue);
+        TaxEntry.Text = task.TaxTerms; ExpensesEntry.Text = task.ReimbursableExpenses;
+        IntellectualPropertyEditor.Text = task.IntellectualPropertyTerms; FormatsEntry.Text = task.SourceFormats;
+        PreexistingEntry.Text = task.PreexistingComponents; ThirdPartyEntry.Text = task.ThirdPartyMaterials; PortfolioEntry.Text = task.PortfolioPermission;
+        CustomerMaterialsEntry.Text = task.CustomerMaterials; DigitalAccessEntry.Text = task.DigitalAccess; ReturnEntry.Text = task.ReturnProcedure;
+        SecurityEntry.Text = task.InformationSecurity; SubcontractorsEntry.Text = task.Subcontractors; AdvertisingEditor.Text = task.AdvertisingTerms;
+        AdvertisingRewardEntry.Text = task.AdvertisingReward?.ToString(CultureInfo.CurrentCulture);
+        AdvertisingBudgetEntry.Text = task.AdvertisingBudget?.ToString(CultureInfo.CurrentCulture);
+        AdvertisingBudgetControlEditor.Text = task.AdvertisingBudgetControl; PersonalDataEntry.Text = task.PersonalDataTerms;
+        LicensesEntry.Text = task.Licenses; SpecialConditionsEditor.Text = task.SpecialConditions;
+        PaymentStateLabel.IsVisible = value?.PayableTransactionId != null;
+        PaymentStateLabel.Text = $"Оплата начислена в бухгалтерии: операция № {value?.PayableTransactionId}";
+        UpdateTypePanels();
+    }
+
+    private void ApplyEditMode()
+    {
+        var edit = AppAccess.CanEdit("WT");
+        EditableFields.IsEnabled = edit;
+        SaveButton.IsVisible = edit;
+        ConfigureNextAction(edit);
+        // Documents and stage actions exist only for a saved task.
+        var status = _current?.Status;
+        DocumentsCard.IsVisible = _current != null;
+        CancelTaskButton.IsVisible = edit && _current != null && status is not ("completed" or "cancelled");
+        ActPanel.IsVisible = status is "acceptance" or "completed";
+        DownloadSignedTaskButton.IsVisible = _current?.HasSignedTask == true;
+        DownloadSignedActButton.IsVisible = _current?.HasSignedAct == true;
+    }
+
     private void ConfigureNextAction(bool canEdit)
     {
         if (_current == null || !canEdit)

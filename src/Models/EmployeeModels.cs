@@ -164,6 +164,18 @@ public class ApplicationTabChoiceModel
     public int SortOrder { get; set; }
 }
 
+/// <summary>Строка прав в карточке сотрудника; SelectedIndex — уровень в порядке TabAccessLevel.</summary>
+public class TabAccessSelectionModel
+{
+    private static readonly string[] LevelTexts = ["Скрыта", "Просмотр", "Редактирование"];
+
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Group { get; set; } = string.Empty;
+    public int SelectedIndex { get; set; }
+    public IList<string> Levels => LevelTexts;
+}
+
 /// <summary>
 /// Success and Message should be checked before Id or EmployeeNumber; those are nullable and may be
 /// unset when the operation fails.

@@ -163,6 +163,11 @@ public class WorkServiceTaskDetailsModel : WorkServiceTaskListModel
     /// </summary>
     public long? PayableTransactionId { get; set; }
     /// <summary>
+    /// Set once a signed PDF of the task or of the act has been uploaded.
+    /// </summary>
+    public bool HasSignedTask { get; set; }
+    public bool HasSignedAct { get; set; }
+    /// <summary>
     /// Concurrency version: send it back unchanged with save and status requests so stale edits can
     /// be detected.
     /// </summary>
