@@ -7,7 +7,6 @@ using Microsoft.Maui.Layouts;
 namespace BrireLor;
 
 [QueryProperty(nameof(OrderIdParameter), "id")]
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePath("Pages\\SupplyOrderDocumentsPage.xaml")]
 public partial class SupplyOrderDocumentsPage : global::Microsoft.Maui.Controls.ContentPage
 {
     public string OrderIdParameter

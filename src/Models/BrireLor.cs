@@ -91,3 +91,14 @@ public sealed class GenerateSupplyOrderDocumentModel
     public string VatMode { get; set; } = string.Empty;
     public string TaxDescription { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// One VAT choice of the supply-document form; the picker shows its name, the request carries its code.
+/// </summary>
+public sealed class SupplyVatChoiceModel
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+
+    public override string ToString() => Name;
+}
