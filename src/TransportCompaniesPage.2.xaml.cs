@@ -1,6 +1,5 @@
 using BrireLor.Models;
 using BrireLor.Services;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Dispatching;
 
 namespace BrireLor;

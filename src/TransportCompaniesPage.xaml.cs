@@ -69,7 +69,7 @@ public partial class TransportCompaniesPage : ContentPage
             // paid shipment is also counted in the booked total, since payment follows accrual.
             var accrued = loaded.Where(x => x.AccountingAccrualId.HasValue).Sum(x => x.AccountingActualCost ?? x.CarrierCost);
             var paid = loaded.Where(x => x.AccountingPaymentId.HasValue).Sum(x => x.AccountingActualCost ?? x.CarrierCost);
-            SummaryLabel.Text = $"Отправлений: {loaded.Count} · тарифы перевозчика (прогноз): {loaded.Sum(x => x.CarrierCost):N0} ₽ · с покупателей: {loaded.Sum(x => x.CashOnDeliveryAmount):N0} ₽ · начислено по документам: {accrued:N2} ₽ · оплачено: {paid:N2} ₽.";
+            SummaryLabel.Text = $"Отправлений: {loaded.Count} · тарифы перевозчика (прогноз): {loaded.Sum(x => x.CarrierCost):N0} ₽ · с покупателей: {loaded.Sum(x => x.CustomerCharge):N0} ₽ · начислено по документам: {accrued:N2} ₽ · оплачено: {paid:N2} ₽.";
             // A failure to load accounting metadata only switches off the finance actions. It does
             // not replace the shipment list or show the error label.
             if (AppAccess.CanView("AC"))

@@ -2,13 +2,23 @@ using BrireLor.Models;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
-using System.Diagnostics;
 using System.Linq;
 
 namespace BrireLor;
 
 public partial class ZakaziPage : ContentPage
 {
+    // Named controls, assigned in InitializeComponent.
+    private Entry SearchEntry, AmountFromEntry, AmountToEntry;
+    private Border SearchBorder, AmountFromBorder, AmountToBorder, FiltersCard, BusyCard;
+    private Button SearchButton, FiltersButton, ResetFiltersButton, ApplyFiltersButton;
+    private Grid SearchGrid, FilterPickerGrid, FilterDetailsGrid, AmountFilterGrid, PageLayout;
+    private Picker OrderTypeFilterPicker, SourceFilterPicker, StatusFilterPicker, PaymentFilterPicker, WarehouseFilterPicker;
+    private Switch DateFromSwitch, DateToSwitch;
+    private DatePicker DateFromPicker, DateToPicker;
+    private CollectionView OrdersCollection;
+    private RefreshView OrdersRefreshView;
+
     /// <summary>
     /// Builds the page in code; later children in rootLayout draw on top, so BusyCard overlays the
     /// list.
@@ -247,7 +257,7 @@ public partial class ZakaziPage : ContentPage
             Content = emptyLayout
         };
 
-        var orderItemTemplate = new OrderItemTemplate { root = this };
+        var orderItemTemplate = new OrderCardTemplate { root = this };
 
         OrdersCollection = new CollectionView
         {

@@ -24,6 +24,11 @@ public partial class ZakaziPage
         private static readonly Color DeliveryPaymentTextColor = Color.FromArgb("#7F5830");
 
         /// <summary>
+        /// The page whose resources style the card and whose handler opens the order.
+        /// </summary>
+        internal ZakaziPage root;
+
+        /// <summary>
         /// Builds one card per call; every value comes from bindings against the item's
         /// BindingContext, so a single template serves every OrderListItemModel in the list and a
         /// recycled card refreshes when the context changes.
