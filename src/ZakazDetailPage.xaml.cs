@@ -25,7 +25,7 @@ public partial class ZakazDetailPage : ContentPage, INotifyPropertyChanged
         public string? Delivery { get; set; }
     }
 
-    readonly ApiServices _apiServices = new ApiServices();
+    readonly Zakazi _apiServices = new Zakazi();
     public ObservableCollection<DataItem> DataItems { get; set; } = new ObservableCollection<DataItem>();
    
     public class DataItem
