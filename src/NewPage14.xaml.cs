@@ -803,7 +803,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
             var Client1 = Client.Text;
             var Contact1 = Contact.Text;
             // The date is sent as day.month.year text, for example 05.03.2024.
-            var dateZak1 = dateZak.Date.ToString("dd.MM.yyyy");
+            var dateZak1 = dateZak.Date?.ToString("dd.MM.yyyy");
             var Delivery1 = Delivery.SelectedItem as string;
             var SumZak1 = SumZak.Text;
             #pragma warning disable CS8620 // Аргумент нельзя использовать для параметра из-за различий в допустимости значений NULL для ссылочных типов.
