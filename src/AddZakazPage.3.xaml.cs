@@ -228,7 +228,7 @@ public partial class AddZakazPage : ContentPage
             if (OrderItems.Count == 0) throw new InvalidOperationException("Добавьте товары.");
             // Asking for int.MaxValue points lets the server reply with the largest amount it will
             // accept for the current lines and discount.
-            var quote = await _apiServices.QuoteSiteBonusAsync(BuildOrderBonusQuote(int.MaxValue));
+            var quote = await _apiServices.QuoteSiteBonusAsync(BuildOrderBonusQuote(int.MaxValue), false);
             OrderBonusPointsEntry.Text = quote.Maximum.ToString();
             _orderBonusQuote = quote;
             RefreshSummary();
@@ -244,7 +244,7 @@ public partial class AddZakazPage : ContentPage
             OrderTypePicker.SelectedItem?.ToString() != "Частный" ||
             PrivateCustomerPicker.SelectedItem is not SitePrivateCustomerModel)
             throw new InvalidOperationException("Списание возможно только в новом частном заказе с покупателем Club.");
-        var quote = await _apiServices.QuoteSiteBonusAsync(BuildOrderBonusQuote(requested));
+        var quote = await _apiServices.QuoteSiteBonusAsync(BuildOrderBonusQuote(requested), false);
         // The server may grant fewer points than requested. Saving is allowed only when the
         // granted amount matches the request exactly.
         if (quote.Redeemed != requested)

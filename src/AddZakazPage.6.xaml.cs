@@ -23,6 +23,11 @@ namespace BrireLor
     {
         private sealed partial class PrivateCustomerTemplate
         {
+            /// <summary>
+            /// The page whose handler takes the chosen customer.
+            /// </summary>
+            internal AddZakazPage root;
+
             internal object LoadDataTemplate()
             {
                 var nameLabel = new Microsoft.Maui.Controls.Label

@@ -178,11 +178,11 @@ public partial class AddZakazPage : ContentPage
                        // moved. With fewer than two children they keep their current cells.
                        if (BottomGrid.Children.Count >= 2)
                    {
-                        Grid.SetColumn(BottomGrid.Children[0], 0);
-                     Grid.SetRow(BottomGrid.Children[0], 0);
+                        BottomGrid.SetColumn(BottomGrid.Children[0], 0);
+                     BottomGrid.SetRow(BottomGrid.Children[0], 0);
 
-                     Grid.SetColumn(BottomGrid.Children[1], 1);
-                     Grid.SetRow(BottomGrid.Children[1], 0);
+                     BottomGrid.SetColumn(BottomGrid.Children[1], 1);
+                     BottomGrid.SetRow(BottomGrid.Children[1], 0);
                    }
 
             // Returns here so that the mobile definitions below are not added on top of the
@@ -296,11 +296,11 @@ public partial class AddZakazPage : ContentPage
 
               if (BottomGrid.Children.Count >= 2)
          {
-              Grid.SetColumn(BottomGrid.Children[0], 0);
-              Grid.SetRow(BottomGrid.Children[0], 0);
+              BottomGrid.SetColumn(BottomGrid.Children[0], 0);
+              BottomGrid.SetRow(BottomGrid.Children[0], 0);
          
-              Grid.SetColumn(BottomGrid.Children[1], 0);
-              Grid.SetRow(BottomGrid.Children[1], 1);
+              BottomGrid.SetColumn(BottomGrid.Children[1], 0);
+              BottomGrid.SetRow(BottomGrid.Children[1], 1);
          }
     }
 
