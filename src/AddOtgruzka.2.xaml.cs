@@ -7,10 +7,12 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using System.Threading;
 using System.Threading.Tasks;
+#if FOREIGN_SHIPMENT_EDITOR
 using BrireLor.ViewModels;
 using CandeleAPI.Modules;
 using CandeleAPI.Services;
 using CandeleAPI.Models;
+#endif
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
@@ -22,6 +24,7 @@ namespace BrireLor;
 
 public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
 {
+#if FOREIGN_SHIPMENT_EDITOR // another app's shipment-document editor, not built (README, "Out of the build")
     private CancellationTokenSource _scanCts;
     private bool _isCancelling = false;
     private bool _isProcessingBarcode = false;
@@ -845,6 +848,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
         OnPropertyChanged(propertyName);
         return true;
     }
+#endif
 
     // ---- Расширения (оставляем, чтобы кнопка показа итоговой операции/дата:) ----
     private bool _showDate;
@@ -1122,7 +1126,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
 
         var searchResultsLayout = new VerticalStackLayout { Spacing = 6 };
         searchResultsLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("ProductSearchResults", source: PageRoot));
-        BindableLayout.SetItemTemplate(searchResultsLayout, new DataTemplate(LoadProductSearchResultTemplate));
+        BindableLayout.SetItemTemplate(searchResultsLayout, CreateProductSuggestionTemplate());
 
         ProductSearchResultsBorder = new Border
         {
@@ -1137,7 +1141,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
         headerGrid.Add(ProductSearchResultsBorder, 0, 2);
 
         ReceiptList.Header = headerGrid;
-        ReceiptList.ItemTemplate = new DataTemplate(LoadReceiptTemplate);
+        ReceiptList.ItemTemplate = CreateItemTemplate();
 
         // Подвал: итог, отгрузка, удаление
         var footerGrid = new Grid

@@ -1,18 +1,10 @@
 using Microsoft.Maui.Controls.Shapes;
 using BrireLor.Services;
-using BrireLor.ViewModels;
 
 namespace BrireLor;
 
 public partial class AddOtgruzka : ContentPage
 {
-	public AddOtgruzka()
-	{
-		InitializeComponent();
-
-		
-	}
-
 	/// <summary>
 	/// Builds the card for one item. The factory runs once per displayed item, so every card gets
 	/// its own controls and handler subscriptions.

@@ -1,7 +1,5 @@
 using BrireLor.DopPages;
-using BrireLor.FunctionForApi.apimethods;
 using BrireLor.Models;
-using BrireLor.Pages;
 using BrireLor.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;

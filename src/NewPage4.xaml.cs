@@ -51,7 +51,7 @@ public partial class NewPage4 : ContentPage
     Goods goods;
     HttpClient httpClient = new HttpClient();
     DateTime data_prod = DateTime.Now;
-    string pathJson2 = @"http://203.0.113.7:5281/";
+    string pathJson2 = BrireLor.Services.ApiConfiguration.BaseAddress.ToString();
 
     private Grid dataProd;
     private Picker SkladProd;
