@@ -84,7 +84,7 @@ public static class AuthTokenStore
     }
 
     /// <summary>
-    /// Reads the stored session once (at the first start after a restart) and restores the rights.
+    /// Reads the stored session once and restores the rights.
     /// </summary>
     private static async Task LoadAsync()
     {
@@ -102,7 +102,14 @@ public static class AuthTokenStore
             : JsonSerializer.Deserialize<List<TabAccessAssignmentModel>>(rights));
     }
 
-    public static Task RestoreAsync() => LoadAsync();
+    /// <summary>
+    /// Reads the stored session again, as at the app's start.
+    /// </summary>
+    public static Task RestoreAsync()
+    {
+        _loaded = false;
+        return LoadAsync();
+    }
 
     private static async Task StoreTokensAsync()
     {
