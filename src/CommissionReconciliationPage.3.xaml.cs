@@ -300,7 +300,7 @@ public partial class CommissionReconciliationPage : ContentPage
         };
 
         ItemsCollection = new VerticalStackLayout { Spacing = 0 };
-        BindableLayout.SetItemTemplate(ItemsCollection, new DataTemplate(LoadDataTemplate));
+        BindableLayout.SetItemTemplate(ItemsCollection, new DataTemplate(CreateReconciliationItemView));
 
         SaveButton = new Button { Text = "Сохранить черновик", Style = secondaryButtonStyle };
         SaveButton.Clicked += SaveButton_Clicked;

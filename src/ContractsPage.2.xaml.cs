@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BrireLor.Data;
 using BrireLor.Services;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -11,7 +10,6 @@ using Microsoft.Maui.Storage;
 
 namespace BrireLor;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class ContractsPage : ContentPage
 {
     private Grid PageContainer;
@@ -430,7 +428,7 @@ public partial class ContractsPage : ContentPage
             Content = emptyStack
         };
 
-        ContractsCollection.ItemTemplate = new DataTemplate(LoadContractTemplate);
+        ContractsCollection.ItemTemplate = new DataTemplate(CreateContractCard);
 
         bodyGrid.Children.Add(ContractsCollection);
         PageContainer.Children.Add(bodyGrid);

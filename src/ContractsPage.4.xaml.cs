@@ -1,10 +1,8 @@
-using BrireLor.Data;
 using BrireLor.Models;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace BrireLor;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class ContractsPage : ContentPage
 {
     /// <summary>

@@ -3,8 +3,6 @@ using Microsoft.Maui.Controls;
 
 namespace BrireLor;
 
-[QueryProperty("OrderId", "id")]
-[QueryProperty("B2BDraftParameter", "b2bdraft")]
 public partial class ManufacturingOrderPage : ContentPage
 {
     /// <summary>Builds the plan fields of one order line, bound to its <see cref="ManufacturingOrderItemModel"/>.</summary>

@@ -1,6 +1,5 @@
 using BrireLor.Models;
 using BrireLor.Services;
-using BrireLor.ViewModels;
 using Microsoft.Maui.Graphics;
 
 namespace BrireLor;
