@@ -1,3 +1,4 @@
+using Xunit;
 using BrireLor.Backend;
 using BrireLor.Host;
 
