@@ -66,15 +66,15 @@ public static class DesktopNotificationPollingService
                 try
                 {
                     bool first = !lastIds.TryGetValue(section, out long afterId);
-                    var batch = section == ApplicationNotificationSections.Orders
-                        ? await api.GetOrderNotificationsAsync(mode, afterId, ct)
-                        : await api.GetPurchaseNotificationsAsync(mode, afterId, ct);
+                    var batch = await (section == ApplicationNotificationSections.Orders
+                        ? api.GetOrderNotificationsAsync(mode, afterId, ct)
+                        : api.GetPurchaseNotificationsAsync(mode, afterId, ct)).ConfigureAwait(false);
                     lastIds[section] = Math.Max(afterId, batch.LastId);
                     if (first) continue;
                     foreach (var item in batch.Items.OrderBy(x => x.Id))
                     {
                         lastIds[section] = Math.Max(lastIds[section], item.Id);
-                        await notifications.ShowAsync(item.Title, item.Message, section, ct);
+                        await notifications.ShowAsync(item.Title, item.Message, section, ct).ConfigureAwait(false);
                     }
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -89,7 +89,8 @@ public static class DesktopNotificationPollingService
             }
             try
             {
-                await Task.Delay(Interval, ct);
+                // Off the UI thread: polling runs in the background of whatever the user does.
+                await Task.Delay(Interval, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

@@ -49,6 +49,7 @@ namespace BrireLor.Backend
             using var seed = typeof(Store).Assembly.GetManifestResourceStream("seed.json")!;
             var store = new Store(new StreamReader(seed).ReadToEnd());
             store.MapAuth(app);
+            store.MapAccount(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
             return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));

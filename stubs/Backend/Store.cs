@@ -26,6 +26,9 @@ public sealed partial class Store
     public List<User> Users { get; private set; } = [];
     public List<Session> Sessions { get; } = [];
 
+    /// <summary>Data both modes share (employee cards ...), filled from the seed's "shared" section.</summary>
+    public SharedData Shared { get; private set; } = new();
+
     public Store(string seed)
     {
         _seed = seed;
@@ -40,6 +43,7 @@ public sealed partial class Store
             var root = JsonNode.Parse(_seed)!;
             Users = root["users"].Deserialize<List<User>>(Json) ?? [];
             Sessions.Clear();
+            Shared = root["shared"]?.Deserialize<SharedData>(Json) ?? new SharedData();
             _modes = Modes.ToDictionary(m => m, m => root["data"].Deserialize<Data>(Json) ?? new Data());
             foreach (var (mode, data) in _modes) data.Mode = mode;
         }
@@ -69,6 +73,9 @@ public sealed partial class Store
     public static IResult Fail(int status, string message) => Results.Json(new { message }, Json, statusCode: status);
 
     public static long NextId<T>(IEnumerable<T> items, Func<T, long> id) => items.Select(id).DefaultIfEmpty().Max() + 1;
+
+    /// <summary>Data of both modes. Areas add their shared state here, as in Data.</summary>
+    public sealed partial class SharedData { }
 
     /// <summary>One mode's data. Areas add their state here (settable properties, so the seed fills them).</summary>
     public sealed partial class Data

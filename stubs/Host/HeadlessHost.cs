@@ -134,6 +134,9 @@ public sealed class HeadlessHost
     /// <summary>Prints as the platform would show it (a notification, an opened file).</summary>
     public void Print(string line) => Printed.Enqueue(line);
 
+    /// <summary>The section ("orders", "purchases") of the last desktop notification shown.</summary>
+    public string? LastNotificationRoute { get; internal set; }
+
     /// <summary>
     /// Waits until the UI queue is empty, no HTTP request is in flight and no UI timer is due within
     /// DelayHorizon, for a short settle time (40 ms); or until a dialog is pending.
@@ -280,6 +283,7 @@ public sealed class HeadlessHost
         public Task ShowAsync(string title, string message, string route, CancellationToken cancellationToken = default)
         {
             Current?.Print($"notification: {title} — {message} ({route})");
+            if (Current is { } host) host.LastNotificationRoute = route;
             return Task.CompletedTask;
         }
     }

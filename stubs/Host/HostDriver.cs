@@ -170,6 +170,14 @@ public sealed class HostDriver(HeadlessHost host)
         Settle();
     }
 
+    /// <summary>Clicks the last desktop notification: it opens its section, as the desktop's own click does.</summary>
+    public void OpenNotification() => Open(host.LastNotificationRoute switch
+    {
+        "orders" => "ZakaziPage",
+        "purchases" => "PurchasesPage",
+        _ => throw new InvalidOperationException("Уведомлений не было")
+    });
+
     /// <summary>Answers the pending dialog: a button's text, yes/no for an alert, the typed text for a prompt.</summary>
     public void Answer(string text)
     {
@@ -200,6 +208,7 @@ public sealed class HostDriver(HeadlessHost host)
                 case "scan": Scan(rest); break;
                 case "file": host.FilesToPick.Enqueue(Path.GetFullPath(rest)); break;
                 case "back": Back(); break;
+                case "notification": OpenNotification(); break;
                 case "quit": Stopped = true; break;
                 default: output.Append($"Неизвестная команда: {verb} (help)\n"); break;
             }
@@ -229,6 +238,7 @@ public sealed class HostDriver(HeadlessHost host)
         scan <code>                  a barcode to the visible camera view and the COM scanner
         file <path>                  the file the next file/photo picker returns
         back                         the back button
+        notification                 clicks the last desktop notification (opens its section)
         quit
         A target is an x:Name, else a visible text; <list>#<i>/<target> is a control inside item i.
         A shown alert, action sheet or prompt takes the next line as its answer (yes/no, a button, the text).
