@@ -37,6 +37,7 @@ public partial class AddZakazPage : ContentPage
 			}
 			WarehousePicker.SelectedItem = warehouse;
 			_selectedWarehouseId = order.WarehouseId;
+			ProductSearchEntry.IsEnabled = true;
 
 			ClientNameEntry.Text = order.ClientName;
 			PhoneEntry.Text = order.Phone;

@@ -200,6 +200,7 @@ public partial class AddZakazPage : ContentPage
         PrivateCustomerResults.Clear();
         PrivateCustomerResultsBorder.IsVisible = false;
         _isSelectingPrivateCustomer = false;
+        RefreshSummary();
     }
 
     private void PrivateCustomerClear_Clicked(object? sender, EventArgs e)
@@ -208,6 +209,7 @@ public partial class AddZakazPage : ContentPage
         _customerSearchCancellation?.Cancel(); _isSelectingPrivateCustomer = true;
         PrivateCustomerPicker.SelectedItem = null; PrivateCustomerSearchEntry.Text = string.Empty;
         PrivateCustomerResults.Clear(); PrivateCustomerResultsBorder.IsVisible = false; _isSelectingPrivateCustomer = false;
+        RefreshSummary();
     }
 
     private void OrderBonusPointsEntry_TextChanged(object? sender, TextChangedEventArgs e)

@@ -1,0 +1,348 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using BrireLor.Backend;
+using Xunit;
+
+namespace BrireLor.Tests;
+
+/// <summary>Orders (list, editor, supply documents), CDEK shipments and boxes, transport companies.</summary>
+public class OrdersTests : AppTest
+{
+    private static Store.Data Work => Store.For("work")!;
+
+    /// <summary>A counterparty with a working supply contract (the contracts area makes them).</summary>
+    private static void AddSupplyCustomer()
+    {
+        lock (Store.Gate)
+        {
+            Work.Counterparties.Add(new Counterparty { Id = 1, Name = "ООО «Уют»", Inn = "7801234567", Phone = "+7 812 300-00-00" });
+            Work.Contracts.Add(new Contract { Id = 1, CounterpartyId = 1, Number = "П-7", Type = "Поставка", Status = "Действует" });
+        }
+    }
+
+    /// <summary>A saved private order of two lavender candles (990 ₽ each), their stock reserved.</summary>
+    private static Order AddOrder(int paid = 0)
+    {
+        var order = new Order
+        {
+            Id = 1, OrderNumber = "З-00001", ClientName = "Мария Петрова", Phone = "+7 900 111-22-33", WarehouseId = 1, StockState = Store.Reserved,
+            PaidAmount = paid, Lines = [new OrderLine { Id = 1, ProductId = 1, ProductName = "Свеча «Лаванда» 200 мл", Quantity = 2, UnitPrice = 990, CatalogPrice = 990 }]
+        };
+        lock (Store.Gate) Work.Orders.Add(order);
+        return order;
+    }
+
+    /// <summary>Opens the editor for a new order and adds a product found by the text (with Enter: by its exact barcode).</summary>
+    private void NewOrder(string type, string product, bool enter = false)
+    {
+        Open("Создание заказа");
+        Ui.Pick("OrderTypePicker", type);
+        Ui.Pick("WarehousePicker", "Основной склад");
+        Ui.Set("ProductSearchEntry", product);
+        Ui.Tap(enter ? "ProductSearchEntry" : "ProductResultsLayout#0/Добавить");
+    }
+
+    private void Save(string expected)
+    {
+        Ui.Tap("SaveButton");
+        Assert.Contains(expected, Ui.Dialog?.ToString());
+        Ui.Answer("ОК");
+    }
+
+    private static async Task<HttpClient> ClientAsync()
+    {
+        var client = new HttpClient { BaseAddress = ServerAddress };
+        var reply = await client.PostAsJsonAsync("auth/login", new { login = "admin", password = AdminPassword });
+        var token = (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    /// <summary>The text of a stand-in PDF (Cyrillic at its Windows-1251 codes).</summary>
+    private static string PdfText(byte[] pdf) =>
+        string.Concat(pdf.Select(b => b >= 192 ? (char)('А' + b - 192) : b == 184 ? 'ё' : (char)b));
+
+    [Fact]
+    public void ANewOrderIsSavedListedAndOpensAgain()
+    {
+        NewOrder("Частный", "лаванд");
+        Ui.Set("OrderItemsLayout#0/1", "2");
+        Ui.Set("ClientNameEntry", "Мария Петрова");
+        Ui.Set("DiscountEntry", "5");
+        Ui.Set("PaidAmountEntry", "500");
+        Save("Заказ З-00001 создан");
+
+        var order = Work.Orders.Single();
+        Assert.Equal((2, 990, 1881, "Частично оплачено", Store.Reserved), (order.Lines.Single().Quantity, order.Lines[0].UnitPrice, order.TotalAmount, order.PaymentStatus, order.StockState));
+        Assert.Equal(38, Store.FreeStock(Work, 1, 1));
+        Assert.Contains(Work.Notifications, n => n.Section == "orders" && n.Title == "Новый заказ");
+        Assert.Contains("PageTitleLabel: Новый заказ", Ui.Show());
+
+        Ui.Open("Заказы");
+        Assert.Contains("Label: Мария Петрова", Ui.Show());
+        Ui.Tap("OrdersCollection#0/Открыть");
+        var shown = Ui.Show();
+        Assert.Contains("PageTitleLabel: З-00001", shown);
+        Assert.Contains("Entry DiscountEntry: \"5\"", shown);
+        Assert.Contains("доступно: 40", shown);
+    }
+
+    [Fact]
+    public void ChangingTheWarehouseOrTypeAsksBeforeClearingTheLines()
+    {
+        NewOrder("Частный", "лаванд");
+        Ui.Pick("WarehousePicker", "Магазин на Невском");
+        Assert.Contains("Сменить склад?", Ui.Dialog?.ToString());
+        Ui.Answer("Оставить");
+        var shown = Ui.Show();
+        Assert.Contains("WarehousePicker: Основной склад", shown);
+        Assert.Contains("OrderItemsLayout: 1 шт.", shown);
+        Ui.Pick("OrderTypePicker", "Поставка");
+        Ui.Answer("Сменить");
+        Assert.Contains("OrderItemsLayout: 0 шт.", Ui.Show());
+    }
+
+    [Fact]
+    public void TheListFindsOrdersBySearchAndStatus()
+    {
+        AddOrder();
+        lock (Store.Gate) Work.Orders.Add(new Order { Id = 2, OrderNumber = "З-00002", ClientName = "Иван Орлов", WarehouseId = 2, Status = "Выполнен" });
+        Open("Заказы");
+        Assert.Contains("OrdersCollection: 2 шт.", Ui.Show());
+        Ui.Set("SearchEntry", "орлов");
+        Ui.Tap("SearchButton");
+        Assert.Contains("OrdersCollection: 1 шт.", Ui.Show());
+        Ui.Tap("FiltersButton");
+        Ui.Tap("ResetFiltersButton");
+        Ui.Pick("StatusFilterPicker", "Создан");
+        Ui.Tap("ApplyFiltersButton");
+        var shown = Ui.Show();
+        Assert.Contains("OrdersCollection: 1 шт.", shown);
+        Assert.Contains("Label: Мария Петрова", shown);
+    }
+
+    [Fact]
+    public void ShippingAnOrderWritesItsGoodsOff()
+    {
+        AddOrder();
+        SignIn();
+        Ui.Open("order-editor?id=1");
+        Ui.Pick("StatusPicker", "В доставке");
+        Save("Заказ З-00001 сохранён");
+        Assert.Equal(("В доставке", "Списан", 38, 38), (Work.Orders[0].Status, Work.Orders[0].StockState, Work.Stock[0].Quantity, Store.FreeStock(Work, 1, 1)));
+        Assert.Contains("StatusPicker: В доставке {В доставке | Выполнен | Отменён}", Ui.Show());
+    }
+
+    [Fact]
+    public void CancellingNeedsAReasonAndReleasesTheReservation()
+    {
+        AddOrder();
+        SignIn();
+        Ui.Open("order-editor?id=1");
+        Ui.Pick("StatusPicker", "Отменён");
+        Ui.Tap("SaveButton");
+        Assert.Contains("Укажите причину отмены.", Ui.Dialog?.ToString());
+        Ui.Answer("ОК");
+        Assert.Equal("Создан", Work.Orders[0].Status);
+
+        Ui.Set("CancellationReasonEditor", "Клиент передумал");
+        Save("сохранён");
+        Assert.Equal(("Отменён", "Резерв снят", 40), (Work.Orders[0].Status, Work.Orders[0].StockState, Store.FreeStock(Work, 1, 1)));
+        Assert.DoesNotContain("SaveButton", Ui.Show());
+    }
+
+    [Fact]
+    public void ASupplyOrderTakesTheContractAndMakesItsDocuments()
+    {
+        AddSupplyCustomer();
+        NewOrder("Поставка", "DF-CED");
+        Ui.Pick("CounterpartyPicker", "ООО «Уют» · № П-7");
+        Assert.Contains("ClientNameEntry: \"ООО «Уют»\"", Ui.Show());
+        Save("Заказ З-00001 создан");
+        Assert.Equal((1L, 800), (Work.Orders[0].CounterpartyId!.Value, Work.Orders[0].TotalAmount));
+
+        Ui.Tap("Открыть");
+        var shown = Ui.Show();
+        Assert.Contains("OrderInfoLabel: Заказ З-00001 · ООО «Уют»", shown);
+        Assert.Contains("[УПД] (disabled)", shown);
+        Ui.Pick("VatModePicker", "НДС 22 %");
+        Ui.Set("TaxDescriptionEntry", "ОСН");
+        Ui.Tap("InvoiceButton");
+        var opened = Ui.Host.Printed.Last();
+        Assert.EndsWith("SupplyDocuments/1/Счёт на оплату СЧ-1.pdf", opened);
+        var text = PdfText(File.ReadAllBytes(opened["opened file: ".Length..]));
+        Assert.StartsWith("%PDF", text);
+        Assert.Contains("Итого: 800 руб.", text);
+        Assert.Contains("НДС 22 %: 144,26 руб.", text.Replace('.', ',').Replace("руб,", "руб."));
+    }
+
+    [Fact]
+    public void CdekDeliveryIsQuotedPreparedAndThenLocked()
+    {
+        NewOrder("Частный", "4601234567893", enter: true);
+        Ui.Set("ClientNameEntry", "Иван Орлов");
+        Ui.Set("PhoneEntry", "+7 900 222-33-44");
+        Ui.Pick("DeliveryTypePicker", "Транспортная компания");
+        Ui.Pick("TransportCompanyPicker", "СДЭК");
+        Ui.Set("CdekCitySearchEntry", "каз");
+        Ui.Pick("CdekCityPicker", "Казань, Республика Татарстан");
+        Ui.Pick("CdekPointPicker", "0");
+        Assert.Contains("CdekQuoteStatus: СДЭК: 400 ₽", Ui.Show());
+        Save("создан");
+
+        var shipment = Work.CdekShipments.Single();
+        Assert.Equal(("KZN7", 400, 400, "created"), (shipment.PointCode, shipment.CarrierCost, shipment.CustomerCharge, shipment.State));
+        Assert.Equal(("Казань, ул. Баумана, 44", 1390), (Work.Orders[0].DeliveryAddress, Work.Orders[0].TotalAmount));
+        Ui.Open("order-editor?id=1");
+        var shown = Ui.Show();
+        Assert.Contains("Отправление уже закреплено: KZN7", shown);
+        Assert.Contains("TransportCompanyPicker: СДЭК {Без интеграции | СДЭК} (disabled)", shown);
+    }
+
+    [Theory]
+    [InlineData(1, 0, 400)]      // 350 g: Kazan 340 ₽ + one started kilogram
+    [InlineData(3, 0, 460)]      // 1050 g: two kilograms
+    [InlineData(2, 400, 460)]    // 700 g + a 400 g box
+    public async Task TheQuoteGrowsWithTheWeight(int candles, int boxGrams, int cost)
+    {
+        if (boxGrams > 0) lock (Store.Gate) Work.CdekBoxes.Add(new CdekBox { Id = 1, WidthCm = 30, HeightCm = 20, LengthCm = 20, WeightGrams = boxGrams, Active = true });
+        using var client = await ClientAsync();
+        var reply = await client.PostAsJsonAsync("transport/cdek/preview", new { items = new[] { new { productId = 1, quantity = candles, unitPrice = 990 } }, cityCode = 424, pointCode = "KZN7" });
+        var quote = await reply.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((cost, "KZN7", 424), (quote.GetProperty("deliveryCost").GetInt32(), quote.GetProperty("pickupCode").GetString(), quote.GetProperty("cityCode").GetInt32()));
+    }
+
+    [Fact]
+    public void ShipmentsAreListedRegisteredOnFullPaymentAndGiveTheirPackingScheme()
+    {
+        AddOrder();
+        lock (Store.Gate)
+            Work.CdekShipments.Add(new CdekShipment { OrderId = 1, CityCode = 44, PointCode = "MSK105", PointAddress = "Москва, ул. Тверская, 12", CarrierCost = 350 });
+        Open("Транспортные компании");
+        Assert.Contains("З-00001 · Приложение · created", Ui.Show());
+        Ui.Tap("Схема упаковки PDF");
+        Assert.EndsWith("packing-З-00001.pdf", Ui.Host.Printed.Last());
+
+        Ui.Open("order-editor?id=1");
+        Ui.Set("PaidAmountEntry", "1980");
+        Save("сохранён");
+        Ui.Back();
+        Ui.Tap("Обновить отправления");
+        var shown = Ui.Show();
+        Assert.Contains("Накладная СДЭК: 1000000001", shown);
+        Assert.Contains("З-00001 · Приложение · registered", shown);
+    }
+
+    [Fact]
+    public async Task TheCarrierIsAccruedAfterRegistrationAndPaidOnce()
+    {
+        AddOrder();
+        lock (Store.Gate) Work.CdekShipments.Add(new CdekShipment { OrderId = 1, CityCode = 44, PointCode = "MSK105", CarrierCost = 350 });
+        using var client = await ClientAsync();
+        var invoice = new { documentNumber = "А-15", amount = 362.5m, documentDate = "2026-03-02", counterpartyId = 5 };
+        var payment = new { paymentDate = "2026-03-05", accountId = 1 };
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-invoice", invoice)).StatusCode);
+        lock (Store.Gate) Work.CdekShipments[0].State = "registered";
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", payment)).StatusCode);
+        Assert.True((await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-invoice", invoice)).IsSuccessStatusCode);
+        Assert.True((await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", payment)).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", payment)).StatusCode);
+        var shipment = Work.CdekShipments[0];
+        Assert.Equal((362.5m, "А-15", 1L, 2L), (shipment.AccountingActualCost, shipment.AccountingDocumentNumber, shipment.AccountingAccrualId, shipment.AccountingPaymentId));
+    }
+
+    [Fact]
+    public void BoxesAreAddedAndSwitchedOff()
+    {
+        SignIn();
+        Ui.Open("Сайт");
+        Ui.Open("Транспортные коробки");
+        Ui.Set("WidthEntry", "0");
+        Ui.Tap("SaveButton");
+        Assert.Contains("Укажите размеры от 1 до 200 см", Ui.Dialog?.ToString());
+        Ui.Answer("ОК");
+
+        Ui.Set("WidthEntry", "30");
+        Ui.Set("HeightEntry", "20");
+        Ui.Set("LengthEntry", "15,5");
+        Ui.Set("WeightEntry", "250");
+        Ui.Tap("SaveButton");
+        Assert.Contains("StatusLabel: Коробка сохранена.", Ui.Show());
+        Assert.Equal((15.5m, 250, true), (Work.CdekBoxes[0].LengthCm, Work.CdekBoxes[0].WeightGrams, Work.CdekBoxes[0].Active));
+        Ui.Tap("Вкл./выкл.");
+        Assert.False(Work.CdekBoxes[0].Active);
+        Assert.Contains("Отключена", Ui.Show());
+    }
+
+    [Fact]
+    public void ClubPointsAreTakenOffANewOrder()
+    {
+        NewOrder("Частный", "лаванд");
+        Ui.Set("ClientNameEntry", "Анна Кузнецова");
+        Ui.Set("PrivateCustomerSearchEntry", "кузн");
+        Ui.Tap("PrivateCustomerResultsLayout#0/Выбрать");
+        Ui.Tap("Максимум");
+        Assert.Contains("OrderBonusPointsEntry: \"247\"", Ui.Show());
+        Save("создан");
+        Assert.Equal((247, 743, 353), (Work.Orders[0].BonusDiscount, Work.Orders[0].TotalAmount, Work.SiteCustomers[0].Balance));
+    }
+
+    [Fact]
+    public void ATransportCompanyIsStoredWithoutAContractTemplate()
+    {
+        Open("Создание договора");
+        Ui.Pick("TypePicker", "ООО");
+        Ui.Set("NameEntry", "ООО «СДЭК-Глобал»");
+        Ui.Check("IsTransportCompanySwitch", true);
+        Ui.Set("ExternalContractNumberEntry", "ИМ-4411");
+        Ui.Tap("Сохранить");
+        Assert.Contains("Транспортная компания добавлена в справочник (ID 1)", Ui.Dialog?.ToString());
+        Ui.Answer("ОК");
+        var carrier = Work.Counterparties.Single();
+        Assert.True(carrier.IsTransportCompany);
+        Assert.Equal(("ИМ-4411", "Услуги/подряд"), (Work.Contracts[0].Number, Work.Contracts[0].Type));
+    }
+
+    [Theory]
+    [InlineData("discount", "Скидка должна быть от 0 до 20%.")]
+    [InlineData("overpaid", "Оплачено больше итоговой суммы заказа.")]
+    [InlineData("stock", "Недостаточно остатка «Свеча «Лаванда» 200 мл»: доступно 38.")]
+    [InlineData("back", "Статус «В сборке» нельзя сменить на «Создан».")]
+    [InlineData("unpaid", "Для выполнения заказ должен быть полностью оплачен.")]
+    [InlineData("contract", "Выберите действующий договор.")]
+    public async Task TheServerRefusesWhatTheEditorWouldRefuse(string slip, string message)
+    {
+        AddOrder().Status = "В сборке";
+        using var client = await ClientAsync();
+        var body = new Dictionary<string, object?>
+        {
+            ["id"] = slip is "back" or "unpaid" ? 1 : null, ["mode"] = "work", ["orderType"] = slip == "contract" ? "Поставка" : "Частный",
+            ["warehouseId"] = 1, ["clientName"] = "Мария Петрова", ["discountPercent"] = slip == "discount" ? 25 : 0,
+            ["paidAmount"] = slip == "overpaid" ? 5000 : 0, ["status"] = slip == "back" ? "Создан" : "Выполнен",
+            ["items"] = new[] { new { productId = 1, quantity = slip == "stock" ? 39 : 2, unitPrice = 990 } }
+        };
+        var reply = await client.PostAsJsonAsync("orders/save", body);
+        var result = await reply.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((false, message), (result.GetProperty("success").GetBoolean(), result.GetProperty("message").GetString()));
+        Assert.Single(Work.Orders);
+    }
+
+    [Fact]
+    public void AReadOnlyUserSeesTheOrderButCannotSaveIt()
+    {
+        AddOrder();
+        lock (Store.Gate)
+        {
+            Store.Users.Single(u => u.Login == "manager").Rights["OR"] = TabLevel.Read;
+            Store.For("test")!.Orders.AddRange(Work.Orders);
+        }
+        Open("Заказы", "manager", ManagerPassword);
+        Ui.Tap("OrdersCollection#0/Просмотреть");
+        var shown = Ui.Show();
+        Assert.Contains("Заказ доступен только для просмотра.", shown);
+        Assert.DoesNotContain("SaveButton", shown);
+    }
+}
