@@ -295,7 +295,7 @@ public sealed partial class Store
             return Fail(400, "УПД формируется после перевода заказа в статус «В доставке» или «Выполнен».");
         var buyer = data.Counterparties.Find(c => c.Id == order.CounterpartyId);
         var vat = body.VatMode == "no-vat" ? "Без НДС"
-            : $"В т. ч. НДС {body.VatMode} %: {order.TotalAmount * decimal.Parse(body.VatMode) / (100 + decimal.Parse(body.VatMode)):0.00} ₽";
+            : $"В т. ч. НДС {body.VatMode} %: {(order.TotalAmount * int.Parse(body.VatMode) / (100m + int.Parse(body.VatMode))).ToString("0.00", CultureInfo.GetCultureInfo("ru-RU"))} ₽";
         string? Row(string label, object? value) => value is null || value is string text && string.IsNullOrWhiteSpace(text) ? null : $"{label}: {value}";
         var rows = new List<string?>
         {

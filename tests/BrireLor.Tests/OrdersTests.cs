@@ -176,7 +176,7 @@ public class OrdersTests : AppTest
         var text = PdfText(File.ReadAllBytes(opened["opened file: ".Length..]));
         Assert.StartsWith("%PDF", text);
         Assert.Contains("Итого: 800 руб.", text);
-        Assert.Contains("НДС 22 %: 144,26 руб.", text.Replace('.', ',').Replace("руб,", "руб."));
+        Assert.Contains("НДС 22 %: 144,26 руб.", text);
     }
 
     [Fact]
