@@ -51,6 +51,7 @@ namespace BrireLor.Backend
             store.MapAuth(app);
             store.MapAccount(app);
             store.MapAccounting(app);
+            store.MapOrders(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
             return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));
