@@ -330,6 +330,13 @@ public partial class SiteContentEditorPage : ContentPage
         ContentDeleteWorldButton.IsEnabled = option.Key.StartsWith("world-", StringComparison.Ordinal)
             ? !new[] { "world-forest", "world-garden", "world-home", "world-fireside" }.Contains(option.Key)
             : false;
+        // Inside an operation the buttons stay off; FinishOperation then restores these states.
+        if (_operationBusy)
+            foreach (var button in new[] { ContentRestoreButton, ContentDeleteWorldButton })
+            {
+                _disabledButtonStates[button] = button.IsEnabled;
+                button.IsEnabled = false;
+            }
         ContentIsPublished.IsToggled = section.IsPublished;
         ContentFeaturedProductsPanel.IsVisible = option.Key == "home-featured";
         _selectedFeaturedIds.Clear();

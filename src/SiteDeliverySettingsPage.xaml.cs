@@ -288,7 +288,7 @@ public partial class SiteDeliverySettingsPage : ContentPage
                 ? "Условия из приложения действуют вместо настроек .env. Экстренное отключение в .env имеет приоритет."
                 : "Действуют настройки .env сайта. Отображаются примеры порогов; сохраните, чтобы задать свои.";
         }
-        catch (Exception ex) { CdekPolicyStatus.Text = "Не удалось загрузить настройки: " + ex.Message; }
+        catch (Exception ex) { CdekPolicyStatus.Text = "Не удалось загрузить настройки: " + ex.Message; throw; }
     }
 
     private async void CdekSave_Clicked(object? s, EventArgs e)

@@ -194,7 +194,7 @@ public partial class SiteGiftSetsEditorPage : ContentPage
 	{
 		// The sort order is copied from the loaded set so an edit keeps its position; a new set is
 		// sent with 0.
-		await _api.GrowthWriteAsync("site-growth-admin/sets", new { id = _setId, title = SetTitle.Text, description = SetDescription.Text, productIds = Ids(SetProductIds.Text), active = SetEnabled.IsToggled, sortOrder = _sets.FirstOrDefault(x => x.Id == _setId)?.SortOrder ?? 0 });
+		_setId = (await _api.GrowthWriteAsync("site-growth-admin/sets", new { id = _setId, title = SetTitle.Text, description = SetDescription.Text, productIds = Ids(SetProductIds.Text), active = SetEnabled.IsToggled, sortOrder = _sets.FirstOrDefault(x => x.Id == _setId)?.SortOrder ?? 0 })).GetProperty("id").GetInt64();
 		await LoadSets();
 	});
 	private sealed record ProductChoice(long Id, string Name);

@@ -203,7 +203,7 @@ public partial class SitePromotionsEditorPage : ContentPage
         await Run(async () => {
             // An _promoId of 0 asks for a new promotion, and any other value edits that one. A
             // failed write skips the reload, and Run shows the error text instead.
-            await _api.GrowthWriteAsync("site-growth-admin/promotions", new { id = _promoId, title = PromoTitleEntry.Text, code = PromoCodeEntry.Text, percent = percent, discountKind = kind, fixedRub = fixedRub, minimumRub = minimum, maxUses = max, active = PromoEnabled.IsToggled, productId = productId, startsAt = start, endsAt = end });
+            _promoId = (await _api.GrowthWriteAsync("site-growth-admin/promotions", new { id = _promoId, title = PromoTitleEntry.Text, code = PromoCodeEntry.Text, percent = percent, discountKind = kind, fixedRub = fixedRub, minimumRub = minimum, maxUses = max, active = PromoEnabled.IsToggled, productId = productId, startsAt = start, endsAt = end })).GetProperty("id").GetInt64();
             await LoadPromo();
         });
     }
