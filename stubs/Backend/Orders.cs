@@ -605,6 +605,7 @@ public sealed class SiteCustomer
     public string Email { get; set; } = string.Empty;
     public bool EmailVerified { get; set; }
     public int Balance { get; set; }
+    public bool MarketingConsent { get; set; }
 }
 
 /// <summary>A city of the carrier's directory: tariff base price (₽), delivery days and pickup points.</summary>
