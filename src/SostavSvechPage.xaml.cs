@@ -61,9 +61,9 @@ namespace BrireLor
 
             _tabNames.AddRange(_groups.Select(g => g.Category));
             _tabNames.Add("Завершить");
-            // The list is cleared and refilled in place, so the ItemsSource is reassigned to make
-            // the tab strip show the new contents.
-            TabsCollection.ItemsSource = _tabNames;
+            // The list is cleared and refilled in place; a copy is assigned, because assigning the
+            // same list again is ignored and the tab strip would keep the old contents.
+            TabsCollection.ItemsSource = _tabNames.ToList();
 
             SelectTab("Данные свечи");
         }

@@ -797,20 +797,27 @@ public partial class ProductCorrectionPage : ContentPage
         try
         {
             // Decoding and encoding run off the UI thread.
-            return await Task.Run(async () =>
+            return await Task.Run(() =>
             {
-                using var sourceStream = new MemoryStream(originalBytes, writable: false);
-
-                using var sourceImage = Microsoft.Maui.Graphics.Platform.PlatformImage.FromStream(sourceStream);
-                // Shrinks the image to fit within MaxPhotoSide. disposeOriginal is false because
-                // sourceImage is disposed by its own using.
-                using var resizedImage = sourceImage.Downsize(MaxPhotoSide, disposeOriginal: false);
+                // SkiaSharp decodes and scales on every platform (PlatformImage cannot decode on
+                // plain .NET). A file it cannot decode gives null.
+                using var sourceImage = SkiaSharp.SKBitmap.Decode(originalBytes)
+                    ?? throw new InvalidOperationException(
+                        "Не удалось обработать фотографию. Попробуйте выбрать файл JPG или PNG.");
+                // Shrinks the image so that its longer side fits within MaxPhotoSide; a smaller
+                // image keeps its size.
+                var scale = Math.Min(1f, MaxPhotoSide / Math.Max(sourceImage.Width, sourceImage.Height));
+                using var resizedImage = sourceImage.Resize(
+                    new SkiaSharp.SKImageInfo(
+                        Math.Max(1, (int)Math.Round(sourceImage.Width * scale)),
+                        Math.Max(1, (int)Math.Round(sourceImage.Height * scale))),
+                    new SkiaSharp.SKSamplingOptions(SkiaSharp.SKCubicResampler.Mitchell));
 
                 using var resultStream = new MemoryStream();
-                await resizedImage.SaveAsync(
+                resizedImage.Encode(
                     resultStream,
-                    Microsoft.Maui.Graphics.ImageFormat.Jpeg,
-                    quality: PhotoJpegQuality);
+                    SkiaSharp.SKEncodedImageFormat.Jpeg,
+                    (int)(PhotoJpegQuality * 100));
 
                 if (resultStream.Length == 0)
                 {

@@ -125,7 +125,7 @@ public partial class SkladyPage : ContentPage
                 string name = model.name ?? "";
                 // Any answer other than the exact destructive label, including dismissing the
                 // sheet, cancels the delete.
-                if (await DisplayActionSheetAsync("Действительно удалить склад " + name, "Удалить", "Отменить", Array.Empty<string>()) == "Удалить")
+                if (await DisplayActionSheetAsync("Действительно удалить склад " + name, "Отменить", "Удалить", Array.Empty<string>()) == "Удалить")
                 {
                     if (await _apiServices.DeleteSkladAsync(model.id, Preferences.Get("UserMode", "")))
                     {
