@@ -357,6 +357,9 @@ public sealed partial class Store
 
     private sealed record CdekQuoteResult(CdekCity City, CdekPoint Point, CdekBox? Box, int WeightGrams, int Cost);
 
+    /// <summary>Shipping weight of one unit: the card's weight, else a stand-in figure of 350 g.</summary>
+    private static int UnitWeight(Data data, long productId) => data.Products.Find(p => p.Id == productId)?.WeightGrams ?? 350;
+
     /// <summary>
     /// The carrier's quote for goods to a pickup point: goods weight plus the first active box; the city's base
     /// price plus CdekRubPerKg per started kilogram. Null for an unknown city or point.
@@ -366,7 +369,7 @@ public sealed partial class Store
         var city = data.CdekCities.Find(c => c.Code == cityCode);
         if (city?.Points.Find(p => p.Code == pointCode) is not { } point) return null;
         var box = data.CdekBoxes.Where(b => b.Active).MinBy(b => b.Id);
-        var weight = goods.Sum(g => g.Quantity * (data.Products.Find(p => p.Id == g.ProductId)?.WeightGrams ?? 0)) + (box?.WeightGrams ?? 0);
+        var weight = goods.Sum(g => g.Quantity * UnitWeight(data, g.ProductId)) + (box?.WeightGrams ?? 0);
         return new(city, point, box, weight, city.BaseCost + CdekRubPerKg * (int)Math.Ceiling(weight / 1000d));
     }
 
@@ -445,7 +448,7 @@ public sealed partial class Store
                 $"Схема упаковки заказа {order.OrderNumber}", $"СДЭК: ПВЗ {s.PointCode}, {s.PointAddress}",
                 box is null ? "Коробка: не выбрана" : $"Коробка: {box.WidthCm:0.##} x {box.HeightCm:0.##} x {box.LengthCm:0.##} см, {box.WeightGrams} г", ""
             };
-            rows.AddRange(order.Lines.Select((l, i) => $"{i + 1}. {l.ProductName} — {l.Quantity} шт. по {data.Products.Find(p => p.Id == l.ProductId)?.WeightGrams} г"));
+            rows.AddRange(order.Lines.Select((l, i) => $"{i + 1}. {l.ProductName} — {l.Quantity} шт. по {UnitWeight(data, l.ProductId)} г"));
             rows.Add($"Вес места: {s.PackageWeightGrams} г");
             return Results.File(OrdersPdf(rows), "application/pdf", $"packing-{order.OrderNumber}.pdf");
         }));
@@ -588,12 +591,6 @@ public sealed partial class OrderLine
     public string? Specification { get; set; }
     /// <summary>The catalog price when the line was saved (retail for private orders, wholesale else).</summary>
     public int CatalogPrice { get; set; }
-}
-
-/// <summary>Shipping weight of one unit, for the carrier's quotes (the catalog keeps no weight, so a stand-in figure).</summary>
-public sealed partial class Product
-{
-    public int WeightGrams { get; set; } = 350;
 }
 
 /// <summary>A Club customer of the website with the bonus balance (points = rubles).</summary>

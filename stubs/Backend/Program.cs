@@ -53,6 +53,7 @@ namespace BrireLor.Backend
             store.MapAccounting(app);
             store.MapOrders(app);
             store.MapSite(app);
+            store.MapWarehouse(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
             return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));
