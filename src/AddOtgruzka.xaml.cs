@@ -553,9 +553,10 @@ public partial class AddOtgruzka : ContentPage
 
         if (!ok) return;
 
-        // A fresh receipt also resets both warehouse ids. The pickers still show their old
-        // selection, but their handlers do not fire again for that same choice.
-        _receiptForShipment.ReceiptForShipment = new ReceiptForShipment();
+        // The fresh receipt keeps both warehouse ids: the pickers still show their selection, and
+        // their handlers do not fire again for that same choice.
+        var cleared = _receiptForShipment.ReceiptForShipment;
+        _receiptForShipment.ReceiptForShipment = new ReceiptForShipment { IdSkladaFrom = cleared.IdSkladaFrom, IdSkladaTo = cleared.IdSkladaTo };
         Refresh();
     }
 

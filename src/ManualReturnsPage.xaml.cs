@@ -70,8 +70,8 @@ public partial class ManualReturnsPage : ContentPage
     /// </summary>
     private async void LoadOrder_Clicked(object sender, EventArgs e) => await Run(async () =>
     {
-        _orderId = long.Parse(OrderIdEntry.Text ?? "");
-        var data = await _api.GrowthReadAsync($"manual-returns/{_orderId}");
+        var orderId = long.Parse(OrderIdEntry.Text ?? "");
+        var data = await _api.GrowthReadAsync($"manual-returns/{orderId}");
         var order = data.GetProperty("order");
         var source = order.GetProperty("ordersource").GetString();
         // Only these two source values open the create panel; any other source, including null,
@@ -88,6 +88,7 @@ public partial class ManualReturnsPage : ContentPage
         OrderSummary.Text = $"№{order.GetProperty("nomber").GetString()} · {source} · оплачено {order.GetProperty("paidamount").GetInt32():N0} ₽";
         // The order is fully loaded and checked before the previous order's lines and selection
         // are dropped, so a failed load leaves the earlier state on screen.
+        _orderId = orderId;
         _lines.Clear();
         _selected.Clear();
         SelectedLinesLabel.Text = "";

@@ -47,6 +47,7 @@ namespace BrireLor.DopPages;
 
             // Сохраняем выбранный порт
             Preferences.Set("ScannerPort", port);
+            (Handler?.MauiContext?.Services.GetService(typeof(Services.ScannerInitializerService)) as Services.ScannerInitializerService)?.Init();
 
             await DisplayAlertAsync("OK", $"Сохранено: {port}", "OK");
             // The page closes only after the confirmation alert has been dismissed.

@@ -42,9 +42,9 @@ namespace BrireLor.Services
                 var p = _port;
                 if (p == null || !p.IsOpen) return;
 
-                // ReadExisting returns only the bytes received so far, not a whole
-                // NewLine-terminated line.
-                string data = p.ReadExisting();
+                // ReadLine waits for the whole NewLine-terminated code, so a code that arrives in
+                // several chunks is not split into partial codes.
+                string data = p.ReadLine();
 
                 if (!string.IsNullOrWhiteSpace(data))
                 {
