@@ -62,14 +62,13 @@ public class SalesTests : AppTest
             Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "timed out");
     }
 
-    private static Sale AddSale(string nomber, long warehouse, int summa, string payment)
+    private static void AddSale(string nomber, long warehouse, int summa, string payment)
     {
-        var sale = new Sale { Nomber = nomber, Date = Today, Summa = summa, PaymentType = payment, WarehouseId = warehouse, Lines = [new SaleLine(1, summa, 1)] };
-        lock (Store.Gate) Work.Sales.Add(sale);
-        return sale;
+        lock (Store.Gate)
+            Work.Sales.Add(new Sale { Nomber = nomber, Date = Today, Summa = summa, PaymentType = payment, WarehouseId = warehouse, Lines = [new SaleLine(1, summa, 1)] });
     }
 
-    private static Order AddOrder(string source = "Сайт")
+    private static void AddOrder(string source = "Сайт")
     {
         var order = new Order
         {
@@ -78,7 +77,6 @@ public class SalesTests : AppTest
                 new OrderLine { Id = 72, ProductId = 2, ProductName = "Диффузор «Кедр» 100 мл", Quantity = 1, UnitPrice = 1290 }]
         };
         lock (Store.Gate) Work.Orders.Add(order);
-        return order;
     }
 
     // ---- register a sale ----
