@@ -521,42 +521,6 @@ public sealed partial class Store
         }
     }
 
-    /// <summary>A one-page PDF of text lines (a plain stand-in for the report renderer). Cyrillic goes as Windows-1251 codes named by glyph.</summary>
-    private static byte[] Pdf(IEnumerable<string> lines)
-    {
-        static string Code(char c) => c switch
-        {
-            >= 'А' and <= 'я' => "\\" + Convert.ToString(0xC0 + c - 'А', 8),
-            'Ё' => "\\250", 'ё' => "\\270", '№' => "\\271", '–' => "\\226", '«' => "\\253", '»' => "\\273",
-            '(' or ')' or '\\' => "\\" + c,
-            _ when char.IsWhiteSpace(c) => " ",
-            _ => c < 128 ? c.ToString() : "?"
-        };
-        var glyphs = string.Join(" ", Enumerable.Range(0, 64).Select(i => "/afii" + (i < 32 ? 10017 + i + (i >= 6 ? 1 : 0) : 10065 + i - 32 + (i >= 38 ? 1 : 0))));
-        var text = new StringBuilder("BT /F1 10 Tf 40 800 Td 14 TL\n");
-        foreach (var line in lines) text.Append('(').Append(string.Concat(line.Replace("₽", "руб.").Select(Code))).Append(") '\n");
-        var stream = text.Append("ET").ToString();
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /FirstChar 32 /LastChar 255 /Widths [278 {string.Join(" ", Enumerable.Repeat(556, 223))}] /Encoding << /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [168 /afii10023 184 /afii10071 /afii61352 192 {glyphs}] >> >>",
-            $"<< /Length {stream.Length} >>\nstream\n{stream}\nendstream"
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
-    }
 
     /// <summary>A one-sheet workbook of text cells (the smallest SpreadsheetML package).</summary>
     private static byte[] Xlsx(IEnumerable<string[]> rows)

@@ -319,41 +319,9 @@ public sealed partial class Store
                     : $"{body.SellerResponsiblePosition} {body.SellerResponsibleName}".Trim()),
                 Row("Транспортная накладная", body.TransportReference), Row("Платёжный документ", body.PaymentDocumentReference)]
         });
-        return Results.File(OrdersPdf(rows.OfType<string>()), "application/pdf", $"{title} {number}.pdf");
+        return Results.File(Pdf(rows.OfType<string>()), "application/pdf", $"{title} {number}.pdf");
     }
 
-    /// <summary>
-    /// A one-page PDF of text rows: the plain stand-in for the document renderer. Helvetica with the Cyrillic
-    /// letters placed at their Windows-1251 codes (the /Differences of the font's encoding), all one width.
-    /// </summary>
-    private static byte[] OrdersPdf(IEnumerable<string> rows)
-    {
-        static string Encode(string row) => string.Concat(row.Replace("₽", "руб.").Select(c => c switch
-        {
-            >= 'А' and <= 'я' => ((char)(c - 'А' + 192)).ToString(), 'Ё' => "\u00A8", 'ё' => "\u00B8", '№' => "N", '«' or '»' => "\"",
-            '—' or '–' => "-", '×' => "x", '(' or ')' or '\\' => "\\" + c, < '\u0100' => c.ToString(), _ => "?"
-        }));
-        var content = "BT /F1 10 Tf 40 800 Td 14 TL\n" + string.Concat(rows.Select(r => $"({Encode(r)}) '\n")) + "ET";
-        var letters = string.Join(" ", Enumerable.Range(10017, 33).Concat(Enumerable.Range(10065, 33)).Where(n => n is not (10023 or 10071)).Select(n => "/afii" + n));
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding << /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [168 /afii10023 184 /afii10071 192 {letters}] >>\n/FirstChar 32 /LastChar 255 /Widths [{string.Join(" ", Enumerable.Repeat(556, 224))}] >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream"
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        foreach (var (body, i) in objects.Select((o, i) => (o, i + 1)))
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i} 0 obj\n{body}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n").AppendJoin("", offsets.Select(o => $"{o:D10} 00000 n \n"));
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
-    }
 
     private sealed record CdekQuoteResult(CdekCity City, CdekPoint Point, CdekBox? Box, int WeightGrams, int Cost);
 
@@ -450,7 +418,7 @@ public sealed partial class Store
             };
             rows.AddRange(order.Lines.Select((l, i) => $"{i + 1}. {l.ProductName} — {l.Quantity} шт. по {UnitWeight(data, l.ProductId)} г"));
             rows.Add($"Вес места: {s.PackageWeightGrams} г");
-            return Results.File(OrdersPdf(rows), "application/pdf", $"packing-{order.OrderNumber}.pdf");
+            return Results.File(Pdf(rows), "application/pdf", $"packing-{order.OrderNumber}.pdf");
         }));
         // The carrier's documents and payments; the ids are of the accrual and payment posted for the shipment.
         app.MapPost("transport/cdek/shipments/{orderId:long}/confirm-invoice", (HttpContext http, long orderId, CdekInvoiceBody body) =>

@@ -54,6 +54,7 @@ namespace BrireLor.Backend
             store.MapOrders(app);
             store.MapSite(app);
             store.MapWarehouse(app);
+            store.MapSales(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
             return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));

@@ -436,12 +436,16 @@ public sealed partial class Store
 
     private static readonly Encoding Cp1251 = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
 
+    /// <summary>An A4 page of text lines: the renderer's stand-in for acts, reports and other documents.</summary>
+    public static byte[] Pdf(IEnumerable<string> lines) => Pdf(595, 842, 10, lines);
+
     /// <summary>
     /// The renderer's stand-in: a one-page PDF (width x height pt) with these lines in Helvetica; Russian text is
     /// written in Windows-1251 with the Cyrillic glyph names.
     /// </summary>
     public static byte[] Pdf(double width, double height, double fontSize, IEnumerable<string> lines)
     {
+        lines = lines.Select(line => line.Replace("₽", "руб."));
         var text = new StringBuilder(FormattableString.Invariant($"BT /F1 {fontSize} Tf {fontSize * 1.25} TL 4 {height - fontSize - 4} Td"));
         foreach (var line in lines) text.Append(" (").Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*");
         var content = Cp1251.GetBytes(text.Append(" ET").ToString());

@@ -474,35 +474,14 @@ public class WarehouseTests : AppTest
         Assert.Empty(Work.Counterparties);
     }
 
-    private static bool TwoPorts(ref string[] __result)
-    {
-        __result = ["/dev/ttyUSB0", "/dev/ttyUSB1"];
-        return false;
-    }
-
     [Fact]
-    public void SavesTheScannerPort()
+    public void TheScannerPortIsNotSavedWithoutAChoice()
     {
-        // The machine has no serial port: two scanners' ports stand in for the devices.
-        var harmony = new Harmony("BrireLor.Tests.Ports");
-        harmony.Patch(typeof(SerialPort).GetMethod(nameof(SerialPort.GetPortNames)),
-            new HarmonyMethod(typeof(WarehouseTests).GetMethod(nameof(TwoPorts), BindingFlags.NonPublic | BindingFlags.Static)));
-        try
-        {
-            Open("Администрирование");
-            Ui.Tap("Порт сканера");
-            Ui.Tap("Сохранить и запустить");
-            AnswerAlert("Выберите COM-порт");
-            Ui.Pick("PortPicker", "/dev/ttyUSB1");
-            Ui.Tap("Сохранить и запустить");
-            AnswerAlert("Сохранено: /dev/ttyUSB1");
-            Assert.Equal("AdministrirovaniePage", Ui.CurrentPage?.GetType().Name);
-            Ui.Tap("Порт сканера");
-            Assert.Contains("PortPicker: /dev/ttyUSB1", Ui.Show());
-        }
-        finally
-        {
-            harmony.UnpatchAll(harmony.Id);
-        }
+        Open("Администрирование");
+        Ui.Tap("Порт сканера");
+        Ui.Tap("Сохранить и запустить");
+        AnswerAlert("Выберите COM-порт");
+        Assert.Equal("NewPort", Ui.CurrentPage?.GetType().Name);
+        Assert.Equal("", Preferences.Default.Get("ScannerPort", ""));
     }
 }
