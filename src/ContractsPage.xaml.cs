@@ -329,7 +329,7 @@ public partial class ContractsPage : ContentPage
         try
         {
             string userMode = Preferences.Get("UserMode", "");
-            await _apiServices.SetTransportCounterpartyAsync(userMode, contract.Id, newValue);
+            await _apiServices.SetTransportCounterpartyAsync(userMode, contract.CounterpartyId, newValue);
             // Reloading picks up the new flag from the server instead of changing the item
             // locally.
             await LoadContractsAsync();

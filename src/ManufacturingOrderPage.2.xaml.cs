@@ -140,7 +140,8 @@ public partial class ManufacturingOrderPage : ContentPage
 
     private void MaterialPicker_SelectedIndexChanged(object sender, EventArgs e)
     {
-        if (sender is not Picker picker || picker.BindingContext is not ManufacturingOrderMaterialModel material) return;
+        // Loading and rebinding set the picker from the saved line; only a user's choice copies the stock item.
+        if (!_loaded || _updatingDependentFields || sender is not Picker picker || picker.BindingContext is not ManufacturingOrderMaterialModel material) return;
         // A customer-supplied material has no stock item and no cost, whatever the picker shows.
         if (material.Source == "Заказчик")
         {
@@ -156,6 +157,7 @@ public partial class ManufacturingOrderPage : ContentPage
             material.Category = stock.Category;
             material.UnitName = stock.UnitName;
             material.UnitCost = stock.UnitCost;
+            RefreshTemplateCard(picker, material);
             return;
         }
         // Keeps the typed name and cost when no stock item is selected, so a new material can be
@@ -204,7 +206,11 @@ public partial class ManufacturingOrderPage : ContentPage
         finally { _updatingDependentFields = false; }
     }
 
-    private static void RefreshTemplateCard(Element source, object bindingContext)
+    /// <summary>
+    /// Runs after the event that asked for it: rebinding a picker inside its own change event never
+    /// ends. The flag keeps the pickers' handlers from treating the rebinding as user edits.
+    /// </summary>
+    private void RefreshTemplateCard(Element source, object bindingContext) => Dispatcher.Dispatch(() =>
     {
         Border? card = null;
         // Walks up only while the element still shares this line's binding context, so the
@@ -215,9 +221,10 @@ public partial class ManufacturingOrderPage : ContentPage
         if (card is null) return;
         // Clearing and reassigning the context forces every binding in the card to re-evaluate, so
         // visibility and read-only states driven by the changed properties update at once.
-        card.BindingContext = null;
-        card.BindingContext = bindingContext;
-    }
+        _updatingDependentFields = true;
+        try { card.BindingContext = null; card.BindingContext = bindingContext; }
+        finally { _updatingDependentFields = false; }
+    });
 
     private void AddProductButton_Clicked(object sender, EventArgs e) { _order.Items.Add(NewProductLine()); RebindLists(); RefreshLineCounters(); }
 
