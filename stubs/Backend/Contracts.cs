@@ -48,8 +48,11 @@ public sealed partial class Store
     private sealed record SaveReconciliationBody(string? Mode, long? Id, long? Version, long ContractId, string? UserName, List<ReconciliationLineBody>? Items);
     private sealed record CompleteReconciliationBody(string? Mode, long Id, long Version, string? UserName);
 
-    private static IResult Done(string message, object? extra = null) =>
-        Results.Json(new Dictionary<string, object?> { ["success"] = true, ["message"] = message, ["id"] = extra }, Json);
+    private static IResult Done(string message, long? id = null) => Results.Json(new { success = true, message, id }, Json);
+
+    /// <summary>No search, or one of the texts contains it (ignoring case).</summary>
+    private static bool Matches(string? search, params string?[] texts) =>
+        string.IsNullOrWhiteSpace(search) || texts.Any(t => t?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true);
 
     private static Counterparty PartyOf(Data data, long counterpartyId) => data.Counterparties.Find(p => p.Id == counterpartyId) ?? new Counterparty();
 
@@ -69,8 +72,7 @@ public sealed partial class Store
             Run(http, "CT", TabLevel.Read, mode, (data, _) => Results.Json(data.Contracts
                 .Where(c => (contractType is null || c.Type == contractType) && (contractStatus is null || c.Status == contractStatus))
                 .Select(c => (Contract: c, Party: PartyOf(data, c.CounterpartyId)))
-                .Where(x => string.IsNullOrWhiteSpace(search) || new[] { x.Party.Name, x.Party.Inn, x.Contract.Number }
-                    .Any(t => t?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true))
+                .Where(x => Matches(search, x.Party.Name, x.Party.Inn, x.Contract.Number))
                 .OrderByDescending(x => x.Contract.Id)
                 .Select(x => new
                 {
@@ -191,8 +193,7 @@ public sealed partial class Store
                 .Select(x => (x.R, x.Contract, Party: PartyOf(data, x.Contract.CounterpartyId)))
                 .Where(x => (string.IsNullOrWhiteSpace(status) || x.R.Status == status) && (contractId is null || x.R.ContractId == contractId)
                     && (dateFrom is null || x.R.ReconciliationDate >= dateFrom) && (dateTo is null || x.R.ReconciliationDate <= dateTo)
-                    && (string.IsNullOrWhiteSpace(search) || new[] { x.R.Number, x.Party.Name, x.Contract.Number }
-                        .Any(t => t?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true)))
+                    && Matches(search, x.R.Number, x.Party.Name, x.Contract.Number))
                 .OrderByDescending(x => x.R.Id)
                 .Select(x => new
                 {
@@ -331,8 +332,7 @@ public sealed partial class Store
                 .Where(x => (string.IsNullOrWhiteSpace(status) || x.Order.Status == status) && (counterpartyId is null || x.Order.CounterpartyId == counterpartyId)
                     && (dateFrom is null || DateOnly.FromDateTime(x.Order.CreatedAt.LocalDateTime) >= dateFrom)
                     && (dateTo is null || DateOnly.FromDateTime(x.Order.CreatedAt.LocalDateTime) <= dateTo)
-                    && (string.IsNullOrWhiteSpace(search) || new[] { x.Order.Number, x.Party.Name, x.Contract }
-                        .Any(t => t?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true)))
+                    && Matches(search, x.Order.Number, x.Party.Name, x.Contract))
                 .OrderByDescending(x => x.Order.Id)
                 .Select(x => new
                 {
@@ -419,7 +419,7 @@ public sealed partial class Store
             if (input.Materials.Count == 0 || input.Materials.Any(m => string.IsNullOrWhiteSpace(m.Name)))
                 return Fail(400, "Укажите наименование каждого материала.");
         }
-        var lines = (order?.Materials ?? []).ToDictionary(m => m.Id);
+        var saved = (order?.Materials ?? []).ToDictionary(m => m.Id);
         var materials = plan ? input.Materials : order!.Materials;
         if (action == "approve" && input.Materials.FirstOrDefault(m => Reservable(m) && (data.Materials.Find(s => s.Id == m.SkladItemId)?.Stock ?? 0) < m.PlannedQuantity) is { } shortage)
             return Fail(409, $"Недостаточно материала «{shortage.Name}» на складе для резерва.");
@@ -446,7 +446,7 @@ public sealed partial class Store
             foreach (var line in order.Materials)
             {
                 // What the server did to a line (reserve, purchases) stays as it is.
-                if (line.Id > 0 && lines.TryGetValue(line.Id, out var old))
+                if (line.Id > 0 && saved.TryGetValue(line.Id, out var old))
                     (line.ReservedQuantity, line.PurchasedQuantity, line.PurchaseCost, line.ExpenseId) = (old.ReservedQuantity, old.PurchasedQuantity, old.PurchaseCost, old.ExpenseId);
                 else (line.Id, line.ReservedQuantity, line.PurchasedQuantity, line.PurchaseCost) = (NextId(data.ManufacturingOrders.SelectMany(o => o.Materials), m => m.Id), 0, 0, 0);
             }
@@ -477,7 +477,7 @@ public sealed partial class Store
                 break;
             case "start": order.Status = "В производстве"; break;
             case "post-production":
-                foreach (var line in order.Materials.Where(m => m.SkladItemId is not null && m.Source != "Заказчик"))
+                foreach (var line in order.Materials.Where(Reservable))
                     if (data.Materials.Find(s => s.Id == line.SkladItemId) is { } stock) (stock.Stock, line.ReservedQuantity) = (stock.Stock + line.ReservedQuantity - line.ActualQuantity, 0);
                 foreach (var item in order.Items.Where(i => i.ActualQuantity > 0))
                 {

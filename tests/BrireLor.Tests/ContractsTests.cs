@@ -269,7 +269,7 @@ public class ContractsTests : AppTest
     }
 
     [Fact]
-    public void CompletionNeedsEveryActualQuantity()
+    public void CompletionNeedsEveryActualQuantityAndBookStockFillsThem()
     {
         Open("Сверка остатков");
         Ui.Tap("NewButton");
@@ -277,6 +277,10 @@ public class ContractsTests : AppTest
         Ui.Tap("CompleteButton");
         Expect("Укажите количество для товара «Диффузор «Кедр» 100 мл».");
         Assert.Empty(Work.CommissionReconciliations);
+        Ui.Tap("AcceptBookButton");
+        var shown = Ui.Show();
+        Assert.Contains("StateLabel: Учётные остатки перенесены в фактические.", shown);
+        Assert.Equal(2, shown.Split("Продаж нет").Length - 1);
     }
 
     [Fact]
