@@ -52,7 +52,6 @@ public sealed partial class Store
     private sealed record CdekBoxBody(decimal WidthCm, decimal HeightCm, decimal LengthCm, int WeightGrams, bool Active);
     private sealed record CdekInvoiceBody(string? DocumentNumber, decimal Amount, DateOnly DocumentDate, long CounterpartyId);
     private sealed record CdekPaymentBody(DateOnly PaymentDate, long AccountId);
-    private sealed record TransportFlagBody(bool IsTransportCompany);
     private sealed record SupplyDocumentBody(string? DocumentKind, DateOnly DocumentDate, DateOnly SpecificationDate, DateOnly? ShipmentDate,
         string? PaymentTerms, string? DeliveryTerms, string? TransferMethod, string? Carrier, string? TransferAddress,
         string? RecipientContact, string? ProductionTerms, string? SpecialTerms, DateOnly? PaymentDueDate, string? PaymentPurpose,
@@ -497,13 +496,6 @@ public sealed partial class Store
                 return Results.Json(new { id = carrier.Id }, Json);
             }).ExecuteAsync(http);
         });
-        app.MapPut("administrirovanie/counterparties/{id:long}/transport-company", (HttpContext http, long id, string? mode, TransportFlagBody body) =>
-            Run(http, "CT", TabLevel.Edit, mode, (data, _) =>
-            {
-                if (data.Counterparties.Find(c => c.Id == id) is not { } counterparty) return Fail(404, "Контрагент не найден.");
-                counterparty.IsTransportCompany = body.IsTransportCompany;
-                return Results.NoContent();
-            }));
     }
 }
 
