@@ -50,6 +50,7 @@ namespace BrireLor.Backend
             var store = new Store(new StreamReader(seed).ReadToEnd());
             store.MapAuth(app);
             store.MapAccount(app);
+            store.MapStaff(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
             return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));
