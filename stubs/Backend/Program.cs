@@ -56,6 +56,7 @@ namespace BrireLor.Backend
             store.MapWarehouse(app);
             store.MapSales(app);
             store.MapContracts(app);
+            store.MapStaff(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
             return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));
