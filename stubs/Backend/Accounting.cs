@@ -59,7 +59,8 @@ public sealed partial class Store
     /// <summary>
     /// Posts an operation (Type and Source codes as AccountingPage names them): checks the closed periods,
     /// gives it its number and (unless it has them) its postings and stores it. Returns the refusal message, or null when posted.
-    /// Areas that post to the ledger (sales, CDEK invoices and payments, reconciliations) call this too.
+    /// Areas that post to the ledger (sales, reconciliations, purchases for manufacturing, CDEK invoices and payments,
+    /// completed work tasks) call this too.
     /// </summary>
     public static string? PostOperation(Data data, AccountingOperation operation)
     {
@@ -89,6 +90,22 @@ public sealed partial class Store
         operation.Postings = [new AccountingPosting(debit, credit, operation.Amount)];
         return null;
     }
+
+    /// <summary>A money account of the business (not a system or archived one), one of the subtype first.</summary>
+    public static AccountingAccount? OwnAccount(Data data, string subtype) => data.AccountingAccounts
+        .Where(a => a.IsMoney && !a.IsSystem && !a.IsArchive).OrderBy(a => a.Subtype != subtype).ThenBy(a => a.Id).FirstOrDefault();
+
+    /// <summary>
+    /// Posts a sale's money (less the bonus points it redeemed) to the cash desk for «Наличные», else to the bank, as
+    /// income of «Продажи»; nothing while the business keeps no money account. Returns the refusal message, or null.
+    /// </summary>
+    public static string? PostSale(Data data, Sale sale) => OwnAccount(data, sale.PaymentType == "Наличные" ? "cash" : "bank") is { } account
+        ? PostOperation(data, new AccountingOperation
+        {
+            Type = "sale", Source = "sale", Amount = sale.Summa - sale.RedeemedPoints, Date = sale.Date, AccountId = account.Id,
+            CategoryId = data.AccountingCategories.Find(c => c.Name == "Продажи")?.Id, Description = $"Продажа № {sale.Nomber}"
+        })
+        : null;
 
     private static decimal Balance(Data data, AccountingAccount account, DateOnly? until = null) => account.OpeningBalance +
         data.AccountingOperations.Where(o => until is null || o.Date <= until).SelectMany(o => o.Postings)
@@ -549,6 +566,8 @@ public sealed partial class Store
     private sealed record PurchaseChangeBody(string? Mode, string? Action, int? Quantity, int? Cost, int Version);
     private sealed record PurchaseSettingsBody(string? Mode, decimal MinimumStock, bool PurchaseEnabled);
 
+    private const string NoPurchaseAccount = "Добавьте банковский счёт или кассу в настройках бухгалтерии: с него оплачивается закупка.";
+
     private static MaterialPurchase? OpenPurchase(Data data, long materialId) =>
         data.Purchases.Find(p => p.MaterialId == materialId && p.Status is "needed" or "ordered");
 
@@ -619,9 +638,7 @@ public sealed partial class Store
                     break;
                 case "receive" when purchase.Status == "ordered":
                     // Paid from the first bank account, else the first other money account of the business.
-                    var account = data.AccountingAccounts.Where(a => a.IsMoney && !a.IsSystem && !a.IsArchive)
-                        .OrderBy(a => a.Subtype != "bank").ThenBy(a => a.Id).FirstOrDefault();
-                    if (account is null) return Fail(400, "Добавьте банковский счёт или кассу в настройках бухгалтерии: с него оплачивается закупка.");
+                    if (OwnAccount(data, "bank") is not { } account) return Fail(400, NoPurchaseAccount);
                     var payment = new AccountingOperation
                     {
                         Type = "expense", Source = "purchase", Amount = purchase.OrderedCost ?? 0, Date = DateOnly.FromDateTime(DateTime.Today),

@@ -164,6 +164,10 @@ public sealed partial class Store
     private static object ReconciliationDetail(Data data, CommissionReconciliation r)
     {
         var contract = data.Contracts.Find(c => c.Id == r.ContractId) ?? new Contract();
+        // Shipments of the period to (transferred) or from (returned) the commission warehouse.
+        int Moved(long productId, bool to) => data.Shipments
+            .Where(s => (to ? s.ToWarehouseId : s.FromWarehouseId) == contract.WarehouseId && InRange(s.Date, r.PeriodFrom, r.PeriodTo))
+            .SelectMany(s => s.Lines).Where(l => l.ProductId == productId).Sum(l => l.Quantity);
         return new
         {
             id = r.Id, version = r.Version, number = r.Number, status = r.Status, contractId = contract.Id,
@@ -174,7 +178,8 @@ public sealed partial class Store
             items = r.Lines.Select(l => new
             {
                 productId = l.ProductId, productName = ProductName(data, l.ProductId), article = data.Products.Find(p => p.Id == l.ProductId)?.Articul,
-                bookQuantity = l.BookQuantity, actualQuantity = l.ActualQuantity, principalUnitPrice = l.PrincipalUnitPrice, actualUnitPrice = l.ActualUnitPrice
+                bookQuantity = l.BookQuantity, transferredQuantity = Moved(l.ProductId, true), returnedQuantity = Moved(l.ProductId, false),
+                actualQuantity = l.ActualQuantity, principalUnitPrice = l.PrincipalUnitPrice, actualUnitPrice = l.ActualUnitPrice
             })
         };
     }
@@ -260,10 +265,24 @@ public sealed partial class Store
             foreach (var line in r.Lines) line.BookQuantity = BookOf(data, contract, line.ProductId);
             if (r.Lines.FirstOrDefault(l => l.ActualQuantity > l.BookQuantity) is { } tooHigh)
                 return Fail(409, $"Учётный остаток товара «{ProductName(data, tooHigh.ProductId)}» изменился ({tooHigh.BookQuantity} шт.). Сохраните сверку заново.");
-            // Sold = book − actual: the warehouse keeps the actual stock, the sold goods become the sale and the debt.
+            // Sold = book − actual: the warehouse keeps the actual stock, the sold goods become the sale and the agent's debt.
+            var sold = r.Lines.Where(l => l.Sold > 0).ToList();
+            if (sold.Count > 0 && PostOperation(data, new AccountingOperation
+                {
+                    Type = "receivable", Source = "sale", Amount = r.PrincipalAmount, Date = Today, DueDate = r.PaymentDueDate,
+                    CategoryId = data.AccountingCategories.Find(c => c.Name == "Продажи")?.Id, CounterpartyId = contract.CounterpartyId,
+                    ContractNumber = contract.Number, Description = $"Сверка {r.Number}: продажа № {r.Number}-П"
+                }) is { } refused)
+                return Fail(400, refused);
             foreach (var line in r.Lines) StockOf(data, line.ProductId, contract.WarehouseId!.Value).Quantity = line.ActualQuantity!.Value;
             r.Status = "completed";
-            r.SaleNumber = r.Lines.Any(l => l.Sold > 0) ? $"{r.Number}-П" : null;
+            r.SaleNumber = sold.Count > 0 ? $"{r.Number}-П" : null;
+            if (r.SaleNumber is not null)
+                data.Sales.Add(new Sale
+                {
+                    Nomber = r.SaleNumber, Date = Today, Summa = (int)r.RetailAmount, PaymentType = "Безнал", WarehouseId = contract.WarehouseId!.Value,
+                    Lines = [.. sold.Select(l => new SaleLine(l.ProductId, (int)l.ActualUnitPrice, l.Sold))]
+                });
             r.Version++;
             return Succeeded(r.SaleNumber is null
                 ? "Сверка завершена. Продаж за период нет."
@@ -398,8 +417,8 @@ public sealed partial class Store
     /// <summary>
     /// Saves the form (the plan only while the order is a draft or awaiting approval, afterwards the facts, payment
     /// and the rest of the form), then takes the workflow step: approve reserves stock materials, post-production
-    /// writes off the actual materials and receives the products, complete ships them, cancel returns the reserve,
-    /// purchase adds a bought material to the stock.
+    /// writes off the actual materials and receives the products, complete ships them as a sale, cancel returns the reserve,
+    /// purchase adds a bought material to the stock and posts its cost.
     /// </summary>
     private static IResult SaveManufacturing(Data data, long? id, string action, ManufacturingOrder input, long? purchaseLine, decimal purchaseQuantity, decimal purchaseCost)
     {
@@ -428,6 +447,19 @@ public sealed partial class Store
         var bought = action == "purchase" ? materials.Find(m => m.Id == purchaseLine && m.Id > 0) : null;
         if (action == "purchase" && (bought is null || bought.Source != "Закупка под заказ" || purchaseQuantity <= 0 || purchaseCost <= 0))
             return Fail(400, "Закупка регистрируется для сохранённой строки «Закупка под заказ» с количеством и стоимостью больше нуля.");
+        // A purchase is paid from the bank (else another money account): an expense of «Закупки» in accounting.
+        AccountingOperation? expense = null;
+        if (bought is not null)
+        {
+            if (OwnAccount(data, "bank") is not { } account) return Fail(400, NoPurchaseAccount);
+            expense = new AccountingOperation
+            {
+                Type = "expense", Source = "purchase", Amount = purchaseCost, Date = Today, AccountId = account.Id,
+                CategoryId = data.AccountingCategories.Find(c => c.Inventory)?.Id,
+                Description = $"Закупка под заказ {order?.Number}: {bought.Name}, {purchaseQuantity:0.###} {bought.UnitName}"
+            };
+            if (PostOperation(data, expense) is { } refused) return Fail(400, refused);
+        }
 
         if (order is null)
         {
@@ -473,6 +505,7 @@ public sealed partial class Store
                     data.Materials.Find(s => s.Id == line.SkladItemId)!.Stock -= line.PlannedQuantity;
                     line.ReservedQuantity = line.PlannedQuantity;
                 }
+                CheckPurchases(data);
                 order.Status = "Согласован";
                 break;
             case "start": order.Status = "В производстве"; break;
@@ -489,10 +522,18 @@ public sealed partial class Store
                     }
                     StockOf(data, item.ProductId.Value, warehouse).Quantity += item.ActualQuantity;
                 }
+                CheckPurchases(data);
                 (order.ProductionPosted, order.Status) = (true, "Готов к передаче");
                 break;
             case "complete":
-                foreach (var item in order.Items.Where(i => i.ProductId is not null && i.ActualQuantity > 0)) StockOf(data, item.ProductId!.Value, warehouse).Quantity -= item.ActualQuantity;
+                var shipped = order.Items.Where(i => i.ProductId is not null && i.ActualQuantity > 0).ToList();
+                foreach (var item in shipped) StockOf(data, item.ProductId!.Value, warehouse).Quantity -= item.ActualQuantity;
+                data.Sales.Add(new Sale
+                {
+                    Nomber = $"{order.Number}-П", Date = Today, Summa = (int)Math.Round(order.OrderAmount), WarehouseId = warehouse,
+                    PaymentType = order.Form.GetValueOrDefault("paymentType").ToString() == "Наличные" ? "Наличные" : "Безнал",
+                    Lines = [.. shipped.Select(i => new SaleLine(i.ProductId!.Value, (int)Math.Round(i.UnitPrice), i.ActualQuantity))]
+                });
                 (order.SaleCreated, order.ActualCompletionDate, order.Status) = (true, Today, "Выполнен");
                 break;
             case "cancel":
@@ -508,7 +549,7 @@ public sealed partial class Store
                     data.Materials.Add(material);
                     (bought.SkladItemId, bought.UnitCost) = (material.Id, material.UnitCost);
                 }
-                (bought.PurchasedQuantity, bought.PurchaseCost) = (bought.PurchasedQuantity + purchaseQuantity, bought.PurchaseCost + purchaseCost);
+                (bought.PurchasedQuantity, bought.PurchaseCost, bought.ExpenseId) = (bought.PurchasedQuantity + purchaseQuantity, bought.PurchaseCost + purchaseCost, expense!.Id);
                 break;
         }
         var message = action switch
@@ -517,7 +558,7 @@ public sealed partial class Store
             "approve" => "Заказ согласован, материалы зарезервированы.", "start" => "Производство запущено.",
             "post-production" => "Выпуск зарегистрирован: материалы списаны, продукция принята на склад.",
             "complete" => $"Заказ выполнен, продажа на {Rub(order.OrderAmount)} зарегистрирована.", "cancel" => "Заказ отменён, резерв возвращён на склад.",
-            _ => "Закупка внесена: материал добавлен на склад."
+            _ => $"Закупка внесена: материал добавлен на склад, в бухгалтерии списано {Rub(purchaseCost)} ({expense!.Number})."
         };
         return Results.Json(new { success = true, message, orderId = order.Id, orderNumber = order.Number }, Json);
     }

@@ -368,7 +368,9 @@ public sealed partial class Store
                 : Results.Json(new
                 {
                     cityCode = quote.City.Code, pickupCode = quote.Point.Code, pickupAddress = $"{quote.City.Name}, {quote.Point.Address}",
-                    tariffCode = 136, tariffName = "Посылка склад-склад", deliveryCost = quote.Cost, packageWeightGrams = quote.WeightGrams,
+                    tariffCode = 136, tariffName = "Посылка склад-склад", packageWeightGrams = quote.WeightGrams,
+                    // The site's free delivery (site/admin/cdek/policy): the store pays, the customer is charged nothing.
+                    deliveryCost = data.SiteCdekPolicy.Free((body.Items ?? []).Sum(i => i.Quantity * i.UnitPrice), quote.WeightGrams) ? 0 : quote.Cost,
                     periodMin = quote.City.PeriodMin, periodMax = quote.City.PeriodMax
                 }, Json)));
         app.MapPost("transport/cdek/prepare", (HttpContext http, CdekPrepareBody body) => Run(http, "OR", TabLevel.Edit, null, (data, _) =>
@@ -419,7 +421,8 @@ public sealed partial class Store
             rows.Add($"Вес места: {s.PackageWeightGrams} г");
             return Results.File(Pdf(rows), "application/pdf", $"packing-{order.OrderNumber}.pdf");
         }));
-        // The carrier's documents and payments; the ids are of the accrual and payment posted for the shipment.
+        // The carrier's documents and payments: the accrual (a payable of «Доставка» under the carrier's service contract)
+        // and its payment are posted to accounting, and the shipment keeps their ids.
         app.MapPost("transport/cdek/shipments/{orderId:long}/confirm-invoice", (HttpContext http, long orderId, CdekInvoiceBody body) =>
             Run(http, "AC", TabLevel.Edit, null, (data, _) =>
             {
@@ -427,9 +430,17 @@ public sealed partial class Store
                 if (s.State is not ("registered" or "delivered") || s.AccountingAccrualId is not null)
                     return Fail(409, "Начисление возможно для зарегистрированного отправления без начисления.");
                 if (body.Amount <= 0 || string.IsNullOrWhiteSpace(body.DocumentNumber)) return Fail(400, "Укажите сумму и номер документа.");
+                var accrual = new AccountingOperation
+                {
+                    Type = "payable", Source = "cdek", Amount = body.Amount, Date = body.DocumentDate, CounterpartyId = body.CounterpartyId,
+                    ContractNumber = OrderContract(data, body.CounterpartyId, "Услуги/подряд")?.Number,
+                    CategoryId = data.AccountingCategories.Find(c => c.Name == "Доставка")?.Id,
+                    Description = $"СДЭК, заказ {data.Orders.Find(o => o.Id == orderId)?.OrderNumber}: документ {body.DocumentNumber.Trim()}"
+                };
+                if (PostOperation(data, accrual) is { } refused) return Fail(400, refused);
                 (s.AccountingActualCost, s.AccountingDocumentNumber, s.AccountingDocumentDate) = (body.Amount, body.DocumentNumber.Trim(), body.DocumentDate);
                 (s.AccountingCounterpartyId, s.AccountingConfirmedAt) = (body.CounterpartyId, DateTimeOffset.UtcNow);
-                s.AccountingAccrualId = NextCdekPosting(data);
+                s.AccountingAccrualId = accrual.Id;
                 return Results.NoContent();
             }));
         app.MapPost("transport/cdek/shipments/{orderId:long}/confirm-payment", (HttpContext http, long orderId, CdekPaymentBody body) =>
@@ -437,7 +448,15 @@ public sealed partial class Store
             {
                 if (data.CdekShipments.Find(s => s.OrderId == orderId) is not { } s) return Fail(404, "Отправление не найдено.");
                 if (s.AccountingAccrualId is null || s.AccountingPaymentId is not null) return Fail(409, "Оплата возможна после начисления и только один раз.");
-                (s.AccountingPaymentId, s.AccountingPaidDate, s.AccountingPaymentAccountId) = (NextCdekPosting(data), body.PaymentDate, body.AccountId);
+                if (MoneyAccount(data, body.AccountId) is null) return Fail(400, "Выберите счёт или кассу.");
+                var accrual = data.AccountingOperations.First(o => o.Id == s.AccountingAccrualId);
+                var payment = new AccountingOperation
+                {
+                    Type = "payment_made", Source = "cdek", Amount = accrual.Amount, Date = body.PaymentDate, AccountId = body.AccountId,
+                    CounterpartyId = accrual.CounterpartyId, ContractNumber = accrual.ContractNumber, Description = "Оплата: " + accrual.Description
+                };
+                if (PostOperation(data, payment) is { } refused) return Fail(400, refused);
+                (s.AccountingPaymentId, s.AccountingPaidDate, s.AccountingPaymentAccountId) = (payment.Id, body.PaymentDate, body.AccountId);
                 return Results.NoContent();
             }));
 
@@ -447,9 +466,6 @@ public sealed partial class Store
         app.MapPut("site/admin/cdek-boxes/{id:long}", (HttpContext http, long id, CdekBoxBody body) => Run(http, "SI", TabLevel.Edit, null, (data, _) =>
             data.CdekBoxes.Find(b => b.Id == id) is { } box ? SaveCdekBox(data, box, body, added: false) : Fail(404, "Коробка не найдена.")));
     }
-
-    private static long NextCdekPosting(Data data) =>
-        data.CdekShipments.SelectMany(s => new[] { s.AccountingAccrualId, s.AccountingPaymentId }).Max() is { } last ? last + 1 : 1;
 
     private static IResult SaveCdekBox(Data data, CdekBox box, CdekBoxBody body, bool added)
     {

@@ -1,7 +1,7 @@
 // Part of the backend stand-in: sales (prodazi/*), shipments between warehouses with their transfer acts
 // (otgruzki/*), the site customers' bonus points a retail sale redeems (site-clients/sales, bonus/quote) and
-// manual returns of site and app orders (manual-returns/*). Sales and shipments change the stock rows;
-// a received return puts its restocked lines back.
+// manual returns of site and app orders (manual-returns/*). Sales and shipments change the stock rows (a sale
+// also posts its money to accounting); a received return puts its restocked lines back.
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -111,12 +111,15 @@ public sealed partial class Store
             var redeem = customer is null ? 0 : body.RedeemPoints;
             if (redeem > 0 && redeem > MaxPoints(customer!, body.ReceiptItems!.Sum(l => l.Price * l.Quantity)))
                 return Fail(400, "Столько бонусов списать нельзя.");
-            if (customer is not null) customer.Balance -= redeem;
-            data.Sales.Add(new Sale
+            var added = new Sale
             {
                 Nomber = sale.Nomber, Date = sale.Date, Summa = sale.Summa, PaymentType = sale.Paymenttype ?? "", WarehouseId = sale.Idsklada,
-                PriceMode = body.PriceMode ?? "Retail", SiteCustomerId = customer?.Id, RedeemedPoints = redeem, Lines = TakeLines(data, body.ReceiptItems!)
-            });
+                PriceMode = body.PriceMode ?? "Retail", SiteCustomerId = customer?.Id, RedeemedPoints = redeem
+            };
+            if (PostSale(data, added) is { } closed) return Fail(400, closed);
+            if (customer is not null) customer.Balance -= redeem;
+            added.Lines = TakeLines(data, body.ReceiptItems!);
+            data.Sales.Add(added);
             return Results.Json(new { success = true, nomber = sale.Nomber }, Json);
         }));
         app.MapPost("prodazi/readingprod", (HttpContext http, ListFilter filter) => Run(http, "SA", TabLevel.Read, filter.Mode, (data, _) =>

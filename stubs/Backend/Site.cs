@@ -465,6 +465,9 @@ public sealed class SiteCdekPolicy
     public bool? AutoShipmentEnabled { get; set; }
     public int? OverrideMinOrderRub { get; set; }
     public int? OverrideMaxWeightGrams { get; set; }
+
+    public bool Free(int goodsRub, int weightGrams) =>
+        OverrideEnabled == true && goodsRub >= (OverrideMinOrderRub ?? 0) && weightGrams <= (OverrideMaxWeightGrams ?? int.MaxValue);
 }
 
 /// <summary>A promotion: automatic (Code null) or by promo code; percent or fixed rubles; one product or all (ProductId null).</summary>

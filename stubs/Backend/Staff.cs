@@ -110,6 +110,19 @@ public sealed partial class Store
                 : TaskActions.GetValueOrDefault(body.Action ?? "");
             if (to is null || from != task.Status) return Fail(400, $"Действие недоступно для задания в статусе «{task.Status}».");
             if (body.Action == "acceptance") task.CompletionSummary = body.Comment;
+            if (body.Action == "complete" && task.TotalAmount > 0)
+            {
+                // The accepted work is owed to the contractor: a payable under the task's contract.
+                var contract = data.Contracts.Find(c => c.Id == task.ContractId);
+                var payable = new AccountingOperation
+                {
+                    Type = "payable", Amount = task.TotalAmount, Date = DateOnly.FromDateTime(DateTime.Today), DueDate = task.PaymentDueDate,
+                    CounterpartyId = contract?.CounterpartyId, ContractNumber = contract?.Number, Description = $"Задание {task.Number}: {task.Title}",
+                    CategoryId = data.AccountingCategories.Find(c => c.Name == "Прочие расходы")?.Id
+                };
+                if (PostOperation(data, payable) is { } refused) return Fail(400, refused);
+                task.PayableTransactionId = payable.Id;
+            }
             if (body.Action == "complete") task.ActualCompletedDate = DateOnly.FromDateTime(DateTime.Today);
             if (body.Action == "cancel") task.CancelReason = body.Comment;
             task.Status = to;

@@ -125,6 +125,8 @@ public sealed partial class Store
             Results.Json(data.Materials
                 .Where(m => (string.IsNullOrEmpty(category) || m.Category == category)
                             && (string.IsNullOrEmpty(name) || m.Name.Contains(name.Trim(), StringComparison.CurrentCultureIgnoreCase)))
+                // A material no longer bought (purchases' «Больше не закупать») leaves the warehouse once used up.
+                .Where(m => m.PurchaseEnabled || m.Stock > 0)
                 .OrderBy(m => m.Id)
                 .Select(m => new { id = m.Id, name = m.Name, category = m.Category, metrica = m.Metrica, stock = decimal.ToInt32(Math.Round(m.Stock)) }), Json)));
         app.MapPost("sklad/replenish", (HttpContext http, string? mode, ReplenishBody body) => Run(http, "MR", TabLevel.Edit, mode, (data, _) =>
@@ -150,6 +152,7 @@ public sealed partial class Store
                 return Fail(400, "Количество должно быть числом.");
             if (material.Stock - used < 0) return Fail(400, "Остаток не может быть меньше нуля.");
             material.Stock -= used;
+            CheckPurchases(data);
             return Results.NoContent();
         }));
 
@@ -332,6 +335,7 @@ public sealed partial class Store
             product.Wholesale = (int)Math.Round(product.Prime.Value * 2.2m * 1.04m);
         }
         foreach (var (material, amount) in composition) material.Stock -= amount * kolvo;
+        CheckPurchases(data);
         if (kolvo > 0) StockOf(data, product.Id, warehouse!.Id).Quantity += kolvo;
         return Results.Json(new { id = product.Id }, Json);
     }

@@ -386,6 +386,11 @@ public class AccountingTests : AppTest
         Alert("больше не закупается");
         Assert.Equal(("not_required", false), Locked(data => (data.Purchases[0].Status, data.Materials.Single(m => m.Id == 3).PurchaseEnabled)));
         Assert.Contains("CountLabel: 0 позиций", Ui.Show());
+
+        // Used up, it leaves the materials warehouse.
+        lock (Store.Gate) Work.Materials.Single(m => m.Id == 3).Stock = 0;
+        Ui.Open("Склад расходников");
+        Assert.DoesNotContain("Стеклянный стакан", Ui.Show());
     }
 
     [Fact]

@@ -178,6 +178,34 @@ public class ContractsTests : AppTest
     }
 
     [Fact]
+    public void SavesTheContractFormAndListsTheContract()
+    {
+        Open("Создание договора");
+        Ui.Pick("TypePicker", "ИП");
+        Ui.Set("NameEntry", "ИП Орлова Вера");
+        Ui.Set("INNEntry", "780400000004");
+        Ui.Check("IsNpdSwitch", true);
+        Ui.Set("BankNameEntry", "АО «Банк»");
+        Ui.Set("BikEntry", "044525000");
+        Ui.Pick("ContractTypePicker", "Комиссия");
+        Ui.Set("ContractCityEntry", "Казань");
+        Ui.Tap("Сохранить");
+        Assert.Equal("contract-4.pdf", Path.GetFileName(Opened().Single()));
+        Assert.Contains("Вид договора: Комиссия", PdfText(Opened().Single()));
+        Assert.Contains("NameEntry: \"\"", Ui.Show());
+        var contract = ContractOf(4);
+        var party = Work.Counterparties.Single(p => p.Id == contract.CounterpartyId);
+        Assert.Equal(("ИП", "780400000004", true, "044525000"), (party.Type, party.Inn, party.IsNpd, party.Bik));
+        var number = $"4/{DateTime.Today:yyyy}";
+        Assert.Equal(("Комиссия", "На подписании", number, DateTime.Today.ToString("dd.MM.yyyy"), "Казань"), (contract.Type, contract.Status, contract.Number, contract.Date, contract.City));
+        Assert.Equal("ИП Орлова Вера", Work.Warehouses.Single(w => w.Id == contract.WarehouseId).Name);
+
+        Ui.Open("Договоры");
+        Assert.Contains("ContractsCountLabel: 4 договора", Ui.Show());
+        Assert.Contains("Договор № " + number, Ui.Show());
+    }
+
+    [Fact]
     public void ClearsTheContractForm()
     {
         Open("Создание договора");
@@ -230,12 +258,17 @@ public class ContractsTests : AppTest
     [Fact]
     public void PreviewsAndSavesADraftFromTheCommissionWarehouse()
     {
+        lock (Store.Gate)
+            Work.Shipments.AddRange([
+                new Shipment { Nomber = "О-1", Date = DateOnly.FromDateTime(DateTime.Today), FromWarehouseId = 1, ToWarehouseId = 3, Lines = [new SaleLine(1, 990, 10)] },
+                new Shipment { Nomber = "О-2", Date = DateOnly.FromDateTime(DateTime.Today), FromWarehouseId = 3, ToWarehouseId = 1, Lines = [new SaleLine(1, 990, 2)] }]);
         Open("Сверка остатков");
         Ui.Tap("NewButton");
         var shown = Ui.Show();
         Assert.Contains("ContractPicker: ИП Петрова Анна · договор № К-1", shown);
         Assert.Contains("По учёту: 10 шт.", shown);
         Assert.Contains("По учёту: 4 шт.", shown);
+        Assert.Contains("За период: передано 10 шт., возвращено 2 шт.", shown);
         Ui.Set("ItemsCollection#0/Введите количество", "7");
         Ui.Set("ItemsCollection#1/Введите количество", "5");
         Ui.Tap("SaveButton");
@@ -263,6 +296,10 @@ public class ContractsTests : AppTest
         Expect("Продажа № СК-0001-П на 2\u00A0970,00 ₽; задолженность 1\u00A0860,00 ₽");
         Assert.Equal(7, Work.Stock.Single(s => s.WarehouseId == 3 && s.ProductId == 1).Quantity);
         Assert.Equal(("completed", "СК-0001-П", 2970m, 1860m), (draft.Status, draft.SaleNumber, draft.RetailAmount, draft.PrincipalAmount));
+        var sale = Work.Sales.Single();
+        Assert.Equal(("СК-0001-П", 2970, 3L, new SaleLine(1, 990, 3)), (sale.Nomber, sale.Summa, sale.WarehouseId, sale.Lines.Single()));
+        var debt = Work.AccountingOperations.Single();
+        Assert.Equal(("receivable", 1860m, 11L, "К-1", draft.PaymentDueDate), (debt.Type, debt.Amount, debt.CounterpartyId!.Value, debt.ContractNumber, debt.DueDate!.Value));
         var shown = Ui.Show();
         Assert.Contains("Итоговые документы сверки", shown);
         Assert.DoesNotContain("CompleteButton", shown);
@@ -468,6 +505,8 @@ public class ContractsTests : AppTest
         Ui.Answer("Продолжить");
         Expect("продажа на 2\u00A0160,00 ₽ зарегистрирована");
         Assert.Equal(("Выполнен", true, 40), (order.Status, order.SaleCreated, Work.Stock.Single(s => s.ProductId == 1 && s.WarehouseId == 1).Quantity));
+        var sale = Work.Sales.Single();
+        Assert.Equal(("КП-0001-П", 2160, 1L, new SaleLine(1, 108, 19)), (sale.Nomber, sale.Summa, sale.WarehouseId, sale.Lines.Single()));
         Assert.Contains("StatusLabel: Выполнен", Ui.Show());
     }
 
@@ -501,6 +540,7 @@ public class ContractsTests : AppTest
     public void RegistersAMaterialBoughtForTheOrder()
     {
         var order = AddOrder("Согласован");
+        lock (Store.Gate) Work.AccountingAccounts.Add(new AccountingAccount { Id = 10, Name = "Расчётный счёт", Subtype = "bank", IsMoney = true });
         Open("Контрактное производство");
         Ui.Tap("Открыть");
         Ui.Tap("MaterialsSectionButton");
@@ -509,7 +549,9 @@ public class ContractsTests : AppTest
         SetField("MaterialsSectionCard", 1, "Полная стоимость закупки, ₽", "1500");
         Ui.Tap("VerticalStackLayout#1/Зарегистрировать закупку");
         Expect("Материал будет добавлен на склад", "Внести");
-        Expect("Закупка внесена");
+        Expect("в бухгалтерии списано 1\u00A0500,00 ₽ (ОП-00001)");
+        var expense = Work.AccountingOperations.Single();
+        Assert.Equal(("purchase", 1500m, 10L, expense.Id), (expense.Source, expense.Amount, expense.AccountId!.Value, order.Materials[1].ExpenseId!.Value));
         var bought = Work.Materials.Single(m => m.Name == "Коробка подарочная");
         Assert.Equal((20m, 75m), (bought.Stock, bought.UnitCost));
         Assert.Equal((bought.Id, 20m, 1500m), (order.Materials[1].SkladItemId!.Value, order.Materials[1].PurchasedQuantity, order.Materials[1].PurchaseCost));

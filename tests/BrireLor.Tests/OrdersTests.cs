@@ -203,12 +203,16 @@ public class OrdersTests : AppTest
     }
 
     [Theory]
-    [InlineData(1, 0, 400)]      // 350 g: Kazan 340 ₽ + one started kilogram
-    [InlineData(3, 0, 460)]      // 1050 g: two kilograms
-    [InlineData(2, 400, 460)]    // 700 g + a 400 g box
-    public async Task TheQuoteGrowsWithTheWeight(int candles, int boxGrams, int cost)
+    [InlineData(1, 0, 400, false)]      // 350 g: Kazan 340 ₽ + one started kilogram
+    [InlineData(3, 0, 460, false)]      // 1050 g: two kilograms
+    [InlineData(2, 400, 460, false)]    // 700 g + a 400 g box
+    [InlineData(2, 0, 0, true)]         // the site's free delivery: 1980 ₽ of goods, 700 g
+    [InlineData(1, 0, 400, true)]       // goods under its 1500 ₽ minimum
+    [InlineData(3, 0, 460, true)]       // a package over its 1000 g maximum
+    public async Task TheQuoteFollowsTheWeightAndTheSiteFreeDelivery(int candles, int boxGrams, int cost, bool freeDelivery)
     {
         if (boxGrams > 0) lock (Store.Gate) Work.CdekBoxes.Add(new CdekBox { Id = 1, WidthCm = 30, HeightCm = 20, LengthCm = 20, WeightGrams = boxGrams, Active = true });
+        if (freeDelivery) lock (Store.Gate) Work.SiteCdekPolicy = new SiteCdekPolicy { OverrideEnabled = true, OverrideMinOrderRub = 1500, OverrideMaxWeightGrams = 1000 };
         using var client = await ClientAsync();
         var reply = await client.PostAsJsonAsync("transport/cdek/preview", new { items = new[] { new { productId = 1, quantity = candles, unitPrice = 990 } }, cityCode = 424, pointCode = "KZN7" });
         var quote = await reply.Content.ReadFromJsonAsync<JsonElement>();
@@ -240,18 +244,37 @@ public class OrdersTests : AppTest
     public async Task TheCarrierIsAccruedAfterRegistrationAndPaidOnce()
     {
         AddOrder();
-        lock (Store.Gate) Work.CdekShipments.Add(new CdekShipment { OrderId = 1, CityCode = 44, PointCode = "MSK105", CarrierCost = 350 });
-        using var client = await ClientAsync();
-        var invoice = new { documentNumber = "А-15", amount = 362.5m, documentDate = "2026-03-02", counterpartyId = 5 };
-        var payment = new { paymentDate = "2026-03-05", accountId = 1 };
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-invoice", invoice)).StatusCode);
-        lock (Store.Gate) Work.CdekShipments[0].State = "registered";
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", payment)).StatusCode);
-        Assert.True((await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-invoice", invoice)).IsSuccessStatusCode);
-        Assert.True((await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", payment)).IsSuccessStatusCode);
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", payment)).StatusCode);
+        lock (Store.Gate)
+        {
+            Work.CdekShipments.Add(new CdekShipment { OrderId = 1, CityCode = 44, PointCode = "MSK105", CarrierCost = 350, State = "registered" });
+            Work.Counterparties.Add(new Counterparty { Id = 5, Name = "ООО «СДЭК-Глобал»", IsTransportCompany = true });
+            Work.Contracts.Add(new Contract { Id = 5, CounterpartyId = 5, Number = "ТК-3", Type = "Услуги/подряд", Status = "Действует" });
+            Work.AccountingAccounts.Add(new AccountingAccount { Id = 10, Name = "Расчётный счёт", Subtype = "bank", IsMoney = true });
+        }
+        Open("Транспортные компании");
+        Ui.Pick("ShipmentPicker", "З-00001 · Приложение · registered");
+        Ui.Set("ActualCostEntry", "362,50");
+        Ui.Set("DocumentNumberEntry", "А-15");
+        Ui.Pick("CounterpartyPicker", "ООО «СДЭК-Глобал» · договор № ТК-3");
+        Ui.Tap("ConfirmInvoiceButton");
+        Ui.Answer("Подтвердить");
+        Assert.Contains("Расход начислен в бухгалтерии", Ui.Dialog?.ToString());
+        Ui.Answer("ОК");
+        Ui.Pick("MoneyAccountPicker", "Расчётный счёт");
+        Ui.Tap("ConfirmPaymentButton");
+        Ui.Answer("Подтвердить");
+        Assert.Contains("Оплата проведена в бухгалтерии", Ui.Dialog?.ToString());
+        Ui.Answer("ОК");
+        Assert.Contains("FinanceStatus: Расход учтён и оплачен.", Ui.Show());
+
+        Assert.Equal([("payable", 362.5m, (long?)null), ("payment_made", 362.5m, 10L)],
+            Work.AccountingOperations.Select(o => (o.Type, o.Amount, o.AccountId)));
+        Assert.All(Work.AccountingOperations, o => Assert.Equal(("cdek", 5L, "ТК-3"), (o.Source, o.CounterpartyId!.Value, o.ContractNumber)));
         var shipment = Work.CdekShipments[0];
-        Assert.Equal((362.5m, "А-15", 1L, 2L), (shipment.AccountingActualCost, shipment.AccountingDocumentNumber, shipment.AccountingAccrualId, shipment.AccountingPaymentId));
+        Assert.Equal(("А-15", 1L, 2L), (shipment.AccountingDocumentNumber, shipment.AccountingAccrualId, shipment.AccountingPaymentId));
+        using var client = await ClientAsync();
+        var again = await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", new { paymentDate = "2026-03-05", accountId = 10 });
+        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
     }
 
     [Fact]

@@ -84,6 +84,9 @@ public class SalesTests : AppTest
     [Fact]
     public void SellsTheReceiptAndLowersTheStock()
     {
+        lock (Store.Gate)
+            Work.AccountingAccounts.AddRange([new AccountingAccount { Id = 10, Name = "Банк", Subtype = "bank", IsMoney = true },
+                new AccountingAccount { Id = 11, Name = "Касса", Subtype = "cash", IsMoney = true }]);
         OpenPage("Регистрация продажи");
         Ui.Pick("SkladProd", "Основной склад");
         Ui.Set("BarcodeEntry", Candle);
@@ -102,6 +105,8 @@ public class SalesTests : AppTest
         Assert.StartsWith("1-", sale.Nomber);
         Assert.Equal([new SaleLine(1, 990, 1), new SaleLine(2, 1290, 3)], sale.Lines);
         Assert.Equal((39, 22), (StockOf(1, 1), StockOf(2, 1)));
+        var income = Assert.Single(Work.AccountingOperations);
+        Assert.Equal(("sale", 4860m, 11L, $"Продажа № {sale.Nomber}"), (income.Source, income.Amount, income.AccountId!.Value, income.Description));
     }
 
     [Fact]

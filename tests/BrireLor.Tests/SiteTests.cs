@@ -629,25 +629,48 @@ public class SiteTests : AppTest
         Assert.Contains("200 свечей «Лаванда»", served.GetProperty("requirements").GetString());
     }
 
-    [Fact]
-    public async Task ALinkedDraftMarksItsLeadProcessed()
+    [Theory]
+    [InlineData("supply", "Поставка", "поставка")]
+    [InlineData("manufacturing", "Контрактное производство", "контрактное производство")]
+    public void SavingTheDraftsOrderLinksItAndTheLeadIsProcessed(string kind, string contractType, string shownKind)
     {
-        Seed(d => d.B2BDrafts.Add(new B2BDraft { Id = 4, LeadId = 1, Kind = "supply" }));
+        Seed(d =>
+        {
+            d.B2BDrafts.Add(new B2BDraft { Id = 4, LeadId = 1, Kind = kind });
+            d.Counterparties.Add(new Counterparty { Id = 1, Name = "ООО «Тёплый дом»" });
+            d.Contracts.Add(new Contract { Id = 1, CounterpartyId = 1, Number = "Д-9", Type = contractType, Status = "Действует" });
+        });
         SignIn();
         Ui.Open("B2B-заявки");
         Ui.Pick("LeadPicker", "#1 · ООО «Тёплый дом» · Новая");
-        Assert.Contains("DraftInfo: Черновик ожидает сохранения в редакторе #4 (поставка).", Ui.Show());
+        Assert.Contains($"DraftInfo: Черновик ожидает сохранения в редакторе #4 ({shownKind}).", Ui.Show());
         Ui.Tap("OpenDraftButton");
         while (Ui.Dialog is not null) Ui.Answer("ОК");
-        Assert.Equal(4L, PageField<long?>("_b2bDraftId"));
+        if (kind == "supply") Assert.Contains("B2B-заявка (черновик #4).", Ui.Show());
+        Ui.Pick("CounterpartyPicker", "0");
+        if (kind == "supply")
+        {
+            Ui.Pick("WarehousePicker", "Основной склад");
+            Ui.Set("ProductSearchEntry", "DF-CED");
+            Ui.Tap("ProductResultsLayout#0/Добавить");
+        }
+        else
+        {
+            Ui.Tap("ProductsSectionButton");
+            Ui.Pick("VerticalStackLayout#0/Выберите товар", "0");
+            Ui.Tap("MaterialsSectionButton");
+            Ui.Pick("VerticalStackLayout#0/Выберите материал", "0");
+        }
+        Ui.Tap("SaveButton");
+        while (Ui.Dialog is not null) Ui.Answer("ОК");
 
-        using var api = await SignedInClientAsync();
-        (await api.PostAsJsonAsync("site-growth-admin/b2b/drafts/4/link", new { orderId = 15 })).EnsureSuccessStatusCode();
-        Assert.Equal(("processed", 15L), Held(d => (d.B2BLeads.Single(l => l.Id == 1).Status, d.B2BDrafts.Single().LinkedOrderId)));
+        var draft = Held(d => d.B2BDrafts.Single());
+        Assert.Equal(1L, kind == "supply" ? draft.LinkedOrderId : draft.LinkedManufacturingId);
+        Assert.Equal("processed", Held(d => d.B2BLeads.Single(l => l.Id == 1).Status));
         Ui.Back();
         Assert.IsType<SiteB2BLeadsPage>(Ui.CurrentPage);
         Ui.Pick("LeadPicker", "#1 · ООО «Тёплый дом» · Обработана");
-        Assert.Contains("DraftInfo: Черновик передан в раздел заказов #4 (поставка).", Ui.Show());
+        Assert.Contains($"DraftInfo: Черновик передан в раздел заказов #4 ({shownKind}).", Ui.Show());
         Assert.DoesNotContain("OpenDraftButton", Ui.Show());
     }
 }

@@ -274,6 +274,9 @@ public class StaffTests : AppTest
         Assert.DoesNotContain("CancelTaskButton", shown);
         Assert.Equal(("completed", "Сняты 40 свечей", 5L), (StoredTask.Status, StoredTask.CompletionSummary, StoredTask.Version));
         Assert.NotNull(StoredTask.ActualCompletedDate);
+        var payable = Store.For("work")!.AccountingOperations.Single();
+        Assert.Equal(("payable", 24000m, 1L, "У-7"), (payable.Type, payable.Amount, payable.CounterpartyId!.Value, payable.ContractNumber));
+        Assert.Contains($"PaymentStateLabel: Оплата начислена в бухгалтерии: операция № {payable.Id}", shown);
     }
 
     [Fact]

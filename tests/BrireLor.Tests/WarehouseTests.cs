@@ -79,6 +79,7 @@ public class WarehouseTests : AppTest
     [Fact]
     public void CorrectsAMaterialsStock()
     {
+        lock (Store.Gate) Work.Materials.Single(m => m.Id == 1).MinimumStock = 19500;
         Open("Склад расходников");
         Ui.Pick("Categor", "Воск");
         Ui.Tap("SkladTable#0/Изменить остаток");
@@ -86,6 +87,7 @@ public class WarehouseTests : AppTest
         Ui.Tap("SkladTable#0/Сохранить");
         AnswerAlert("Остаток изменён");
         Assert.Equal(19500, Work.Materials.Single(m => m.Id == 1).Stock);
+        Assert.Contains("«Соевый воск»: остаток 19500 граммы", Work.Notifications.Single(n => n.Section == "purchases").Message);
         Assert.Contains("[Изменить остаток]", Ui.Show());
     }
 
