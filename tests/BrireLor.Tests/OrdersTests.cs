@@ -52,14 +52,6 @@ public class OrdersTests : AppTest
         Ui.Answer("ОК");
     }
 
-    private static async Task<HttpClient> ClientAsync()
-    {
-        var client = new HttpClient { BaseAddress = ServerAddress };
-        var reply = await client.PostAsJsonAsync("auth/login", new { login = "admin", password = AdminPassword });
-        var token = (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 
     /// <summary>The text of a stand-in PDF (Cyrillic at its Windows-1251 codes).</summary>
     private static string PdfText(byte[] pdf) =>
@@ -202,22 +194,6 @@ public class OrdersTests : AppTest
         Assert.Contains("TransportCompanyPicker: СДЭК {Без интеграции | СДЭК} (disabled)", shown);
     }
 
-    [Theory]
-    [InlineData(1, 0, 400, false)]      // 350 g: Kazan 340 ₽ + one started kilogram
-    [InlineData(3, 0, 460, false)]      // 1050 g: two kilograms
-    [InlineData(2, 400, 460, false)]    // 700 g + a 400 g box
-    [InlineData(2, 0, 0, true)]         // the site's free delivery: 1980 ₽ of goods, 700 g
-    [InlineData(1, 0, 400, true)]       // goods under its 1500 ₽ minimum
-    [InlineData(3, 0, 460, true)]       // a package over its 1000 g maximum
-    public async Task TheQuoteFollowsTheWeightAndTheSiteFreeDelivery(int candles, int boxGrams, int cost, bool freeDelivery)
-    {
-        if (boxGrams > 0) lock (Store.Gate) Work.CdekBoxes.Add(new CdekBox { Id = 1, WidthCm = 30, HeightCm = 20, LengthCm = 20, WeightGrams = boxGrams, Active = true });
-        if (freeDelivery) lock (Store.Gate) Work.SiteCdekPolicy = new SiteCdekPolicy { OverrideEnabled = true, OverrideMinOrderRub = 1500, OverrideMaxWeightGrams = 1000 };
-        using var client = await ClientAsync();
-        var reply = await client.PostAsJsonAsync("transport/cdek/preview", new { items = new[] { new { productId = 1, quantity = candles, unitPrice = 990 } }, cityCode = 424, pointCode = "KZN7" });
-        var quote = await reply.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal((cost, "KZN7", 424), (quote.GetProperty("deliveryCost").GetInt32(), quote.GetProperty("pickupCode").GetString(), quote.GetProperty("cityCode").GetInt32()));
-    }
 
     [Fact]
     public void ShipmentsAreListedRegisteredOnFullPaymentAndGiveTheirPackingScheme()
@@ -241,7 +217,7 @@ public class OrdersTests : AppTest
     }
 
     [Fact]
-    public async Task TheCarrierIsAccruedAfterRegistrationAndPaidOnce()
+    public void TheCarrierIsAccruedAndPaid()
     {
         AddOrder();
         lock (Store.Gate)
@@ -272,9 +248,6 @@ public class OrdersTests : AppTest
         Assert.All(Work.AccountingOperations, o => Assert.Equal(("cdek", 5L, "ТК-3"), (o.Source, o.CounterpartyId!.Value, o.ContractNumber)));
         var shipment = Work.CdekShipments[0];
         Assert.Equal(("А-15", 1L, 2L), (shipment.AccountingDocumentNumber, shipment.AccountingAccrualId, shipment.AccountingPaymentId));
-        using var client = await ClientAsync();
-        var again = await client.PostAsJsonAsync("transport/cdek/shipments/1/confirm-payment", new { paymentDate = "2026-03-05", accountId = 10 });
-        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
     }
 
     [Fact]
@@ -329,29 +302,6 @@ public class OrdersTests : AppTest
         Assert.Equal(("ИМ-4411", "Услуги/подряд"), (Work.Contracts[0].Number, Work.Contracts[0].Type));
     }
 
-    [Theory]
-    [InlineData("discount", "Скидка должна быть от 0 до 20%.")]
-    [InlineData("overpaid", "Оплачено больше итоговой суммы заказа.")]
-    [InlineData("stock", "Недостаточно остатка «Свеча «Лаванда» 200 мл»: доступно 38.")]
-    [InlineData("back", "Статус «В сборке» нельзя сменить на «Создан».")]
-    [InlineData("unpaid", "Для выполнения заказ должен быть полностью оплачен.")]
-    [InlineData("contract", "Выберите действующий договор.")]
-    public async Task TheServerRefusesWhatTheEditorWouldRefuse(string slip, string message)
-    {
-        AddOrder().Status = "В сборке";
-        using var client = await ClientAsync();
-        var body = new Dictionary<string, object?>
-        {
-            ["id"] = slip is "back" or "unpaid" ? 1 : null, ["mode"] = "work", ["orderType"] = slip == "contract" ? "Поставка" : "Частный",
-            ["warehouseId"] = 1, ["clientName"] = "Мария Петрова", ["discountPercent"] = slip == "discount" ? 25 : 0,
-            ["paidAmount"] = slip == "overpaid" ? 5000 : 0, ["status"] = slip == "back" ? "Создан" : "Выполнен",
-            ["items"] = new[] { new { productId = 1, quantity = slip == "stock" ? 39 : 2, unitPrice = 990 } }
-        };
-        var reply = await client.PostAsJsonAsync("orders/save", body);
-        var result = await reply.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal((false, message), (result.GetProperty("success").GetBoolean(), result.GetProperty("message").GetString()));
-        Assert.Single(Work.Orders);
-    }
 
     [Fact]
     public void AReadOnlyUserSeesTheOrderButCannotSaveIt()

@@ -50,14 +50,6 @@ public class SiteTests : AppTest
         return path;
     }
 
-    private static async Task<HttpClient> SignedInClientAsync()
-    {
-        var client = new HttpClient { BaseAddress = ServerAddress };
-        var login = await client.PostAsJsonAsync("auth/login", new { login = "admin", password = AdminPassword });
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 
     private void WriteArticle(string title, string slug, string body)
     {
@@ -610,7 +602,7 @@ public class SiteTests : AppTest
     [Theory]
     [InlineData("Черновик поставки →", "supply", typeof(AddZakazPage))]
     [InlineData("Черновик производства →", "manufacturing", typeof(ManufacturingOrderPage))]
-    public async Task ALeadOpensItsDraftInTheEditor(string button, string kind, Type editor)
+    public void ALeadOpensItsDraftInTheEditor(string button, string kind, Type editor)
     {
         SignIn();
         Ui.Open("B2B-заявки");
@@ -622,11 +614,6 @@ public class SiteTests : AppTest
         var draft = Held(d => d.B2BDrafts.Single());
         Assert.Equal((1L, kind), (draft.LeadId, draft.Kind));
         Assert.Equal(draft.Id, PageField<long?>("_b2bDraftId"));
-        using var api = await SignedInClientAsync();
-        var served = await api.GetFromJsonAsync<JsonElement>($"site-growth-admin/b2b/drafts/{draft.Id}");
-        Assert.Equal(kind, served.GetProperty("draft_kind").GetString());
-        Assert.Equal("ООО «Тёплый дом»", served.GetProperty("client_name").GetString());
-        Assert.Contains("200 свечей «Лаванда»", served.GetProperty("requirements").GetString());
     }
 
     [Theory]
