@@ -50,13 +50,6 @@ public class AccountingTests : AppTest
     private static decimal Balance(long account) => Locked(data => data.AccountingAccounts.Single(a => a.Id == account).OpeningBalance
         + data.AccountingOperations.SelectMany(o => o.Postings).Sum(p => (p.Debit == account ? p.Amount : 0) - (p.Credit == account ? p.Amount : 0)));
 
-    /// <summary>The shown alert has this text; it is closed with its button.</summary>
-    private void Alert(string text, string button = "ОК")
-    {
-        Assert.Contains(text, Ui.Dialog?.ToString());
-        Ui.Answer(button);
-    }
-
     [Fact]
     public void TheOverviewShowsMoneyResultDebtsAndPayback()
     {
@@ -163,12 +156,12 @@ public class AccountingTests : AppTest
         Ui.Pick("AccountPicker", "Расчётный счёт");
         Ui.Pick("CategoryPicker", "Реклама");
         Ui.Tap("Сохранить");
-        Alert("Укажите сумму больше нуля.");
+        Expect("Укажите сумму больше нуля.");
 
         Ui.Set("AmountEntry", "1 200,50");
         Ui.Set("DescriptionEditor", "Реклама в соцсетях");
         Ui.Tap("Сохранить");
-        Alert("Операция ОП-00001 проведена. Поля очищены.");
+        Expect("Операция ОП-00001 проведена. Поля очищены.");
         Assert.Contains("AmountEntry: \"\"", Ui.Show());
         var saved = Locked(data => data.AccountingOperations.Single());
         Assert.Equal(("expense", 1200.50m, 5L, "Реклама в соцсетях"), (saved.Type, saved.Amount, saved.CategoryId!.Value, saved.Description));
@@ -197,7 +190,7 @@ public class AccountingTests : AppTest
         Ui.Check("DueDateSwitch", true);
         Ui.Set("DueDatePicker", Today.AddDays(14).ToString("yyyy-MM-dd"));
         Ui.Tap("Сохранить");
-        Alert("проведена");
+        Expect("проведена");
         var saved = Locked(data => data.AccountingOperations.Single());
         Assert.Equal(((long?)null, (long?)null, client, "К-1", Today.AddDays(14)),
             (saved.AccountId, saved.DestinationAccountId, saved.CounterpartyId!.Value, saved.ContractNumber, saved.DueDate!.Value));
@@ -240,7 +233,7 @@ public class AccountingTests : AppTest
         Ui.Host.FilesToPick.Enqueue(photo);
         Ui.Tap("＋ Добавить");
         Ui.Answer("Подписанный документ");
-        Alert("Подписанный документ загружается только в PDF.");
+        Expect("Подписанный документ загружается только в PDF.");
         Ui.Host.FilesToPick.Enqueue(act);
         Ui.Tap("＋ Добавить");
         Ui.Answer("Подписанный документ");
@@ -275,14 +268,14 @@ public class AccountingTests : AppTest
         Ui.Set("AmountEntry", "1500");
         Ui.Pick("AccountPicker", "Расчётный счёт");
         Ui.Tap("Сохранить оплату");
-        Alert($"погашено долгов на {Rub(1500)}.");
+        Expect($"погашено долгов на {Rub(1500)}.");
         shown = Ui.Show();
         Assert.Contains($"ReceivableLabel: {Rub(1500)}", shown);
         Assert.Contains($"OverdueReceivableLabel: Просрочено: {Rub(0)}", shown);
 
         Ui.Set("AmountEntry", "2000");
         Ui.Tap("Сохранить оплату");
-        Alert($"аванс {Rub(500)}");
+        Expect($"аванс {Rub(500)}");
         shown = Ui.Show();
         Assert.Contains($"ReceivableLabel: {Rub(0)}", shown);
         Assert.Contains($"PayableLabel: {Rub(500)}", shown);
@@ -295,19 +288,19 @@ public class AccountingTests : AppTest
         Open("Бухгалтерия");
         Ui.Tap("AccountingSettingsButton");
         Ui.Tap("AccountsCollection#0");
-        Alert("Системные счета используются проводками и не редактируются.");
+        Expect("Системные счета используются проводками и не редактируются.");
 
         Ui.Set("AccountNameEntry", "Касса магазина");
         Ui.Pick("AccountSubtypePicker", "Касса / наличные");
         Ui.Set("OpeningBalanceEntry", "1 500,75");
         Ui.Tap("SaveAccountButton");
-        Alert("Денежный счёт сохранён.");
+        Expect("Денежный счёт сохранён.");
         var id = Locked(data => data.AccountingAccounts.Single(a => a.Name == "Касса магазина" && a.Subtype == "cash" && a.OpeningBalance == 1500.75m).Id);
         Ui.Tap("AccountsCollection#1");
         Assert.Contains("OpeningBalanceEntry: \"1500,75\"", Ui.Show());
         Ui.Set("AccountNameEntry", "Касса на Невском");
         Ui.Tap("SaveAccountButton");
-        Alert("Денежный счёт сохранён.");
+        Expect("Денежный счёт сохранён.");
         Assert.Contains("Label: Касса на Невском", Ui.Show());
         Assert.Equal("Касса на Невском", Locked(data => data.AccountingAccounts.Single(a => a.Id == id).Name));
     }
@@ -320,8 +313,8 @@ public class AccountingTests : AppTest
         Open("Бухгалтерия");
         Ui.Tap("AccountingSettingsButton");
         Ui.Tap("Закрыть выбранный период");
-        Alert($"с {lastMonth:dd.MM.yyyy}", "Закрыть");
-        Alert("Период закрыт.");
+        Expect($"с {lastMonth:dd.MM.yyyy}", "Закрыть");
+        Expect("Период закрыт.");
         Assert.Equal(lastMonth.AddMonths(1).AddDays(-1), Locked(data => data.ClosedPeriods.Single(p => p.DateFrom == lastMonth).DateTo));
 
         Ui.Back();
@@ -331,7 +324,7 @@ public class AccountingTests : AppTest
         Ui.Pick("AccountPicker", "Расчётный счёт");
         Ui.Pick("CategoryPicker", "Продажи");
         Ui.Tap("Сохранить");
-        Alert($"операции за {lastMonth.AddDays(3):dd.MM.yyyy} не принимаются");
+        Expect($"операции за {lastMonth.AddDays(3):dd.MM.yyyy} не принимаются");
         Assert.Empty(Locked(data => data.AccountingOperations));
     }
 
@@ -350,15 +343,15 @@ public class AccountingTests : AppTest
         Ui.Set("OrderQuantityEntry", "2,5");
         Ui.Set("OrderCostEntry", "6000");
         Ui.Tap("SaveOrderButton");
-        Alert("Введите заказанное количество больше нуля.");
+        Expect("Введите заказанное количество больше нуля.");
         Ui.Set("OrderQuantityEntry", "1000");
         Ui.Tap("SaveOrderButton");
         Ui.Tap("OrderedButton");
         Assert.Contains($"Label: {6000.ToString("N0", Ru)} ₽", Ui.Show());
 
         Ui.Tap("PurchasesCollection#0/Получено");
-        Alert("На склад будет добавлено 1000 штуки", "Получено");
-        Alert($"в бухгалтерии списано {Rub(6000)}");
+        Expect("На склад будет добавлено 1000 штуки", "Получено");
+        Expect($"в бухгалтерии списано {Rub(6000)}");
         Assert.Contains("CountLabel: 0 позиций", Ui.Show());
         Assert.Equal(1000m, Locked(data => data.Materials.Single(m => m.Id == 4).Stock));
         var payment = Locked(data => data.AccountingOperations.Single());
@@ -377,13 +370,13 @@ public class AccountingTests : AppTest
         }
         Open("Закупки");
         Ui.Tap("PurchasesCollection#0/Отменить заказ");
-        Alert("вернётся в список «Нужно купить»", "Отменить заказ");
-        Alert("снова в списке «Нужно купить»");
+        Expect("вернётся в список «Нужно купить»", "Отменить заказ");
+        Expect("снова в списке «Нужно купить»");
         Assert.Equal(("needed", (int?)null), Locked(data => (data.Purchases[0].Status, data.Purchases[0].OrderedCost)));
 
         Ui.Tap("PurchasesCollection#0/Не закупать");
-        Alert("исчезнет из закупок", "Не закупать");
-        Alert("больше не закупается");
+        Expect("исчезнет из закупок", "Не закупать");
+        Expect("больше не закупается");
         Assert.Equal(("not_required", false), Locked(data => (data.Purchases[0].Status, data.Materials.Single(m => m.Id == 3).PurchaseEnabled)));
         Assert.Contains("CountLabel: 0 позиций", Ui.Show());
 
@@ -404,8 +397,8 @@ public class AccountingTests : AppTest
         Open("Закупки");
         lock (Store.Gate) Work.Purchases[0].Version++;
         Ui.Tap("PurchasesCollection#0/Не закупать");
-        Alert("исчезнет из закупок", "Не закупать");
-        Alert("Закупку уже изменили. Обновите список.");
+        Expect("исчезнет из закупок", "Не закупать");
+        Expect("Закупку уже изменили. Обновите список.");
         Assert.Equal("needed", Locked(data => data.Purchases[0].Status));
     }
 
@@ -416,17 +409,17 @@ public class AccountingTests : AppTest
         Ui.Tap("⚙");
         Ui.Set("MaterialsCollection#3/0", "-1");
         Ui.Tap("MaterialsCollection#3/Сохранить");
-        Alert("Минимальный остаток должен быть числом не меньше нуля.");
+        Expect("Минимальный остаток должен быть числом не меньше нуля.");
         Ui.Set("MaterialsCollection#3/-1", "600,5");
         Ui.Tap("MaterialsCollection#3/Сохранить");
-        Alert("Расходник добавлен в закупки.");
+        Expect("Расходник добавлен в закупки.");
         Assert.Contains("Label: Есть в закупках", Ui.Show());
         Assert.Equal((600.5m, "needed"), Locked(data => (data.Materials.Single(m => m.Id == 4).MinimumStock, data.Purchases.Single().Status)));
 
         Ui.Check("MaterialsCollection#3/on", false);
         Ui.Tap("MaterialsCollection#3/Сохранить");
-        Alert("Открытая потребность будет закрыта.", "Отключить");
-        Alert("Настройки сохранены.");
+        Expect("Открытая потребность будет закрыта.", "Отключить");
+        Expect("Настройки сохранены.");
         Assert.Equal((false, "cancelled"), Locked(data => (data.Materials.Single(m => m.Id == 4).PurchaseEnabled, data.Purchases.Single().Status)));
     }
 }

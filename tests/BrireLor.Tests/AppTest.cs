@@ -63,4 +63,18 @@ public abstract class AppTest
         Ui.Open(menuTitle);
         return Ui;
     }
+
+    /// <summary>The shown dialog says this; it is answered (a button's text, yes/no, or a prompt's text).</summary>
+    protected void Expect(string text, string answer = "yes")
+    {
+        Assert.Contains(text, Ui.Dialog?.ToString());
+        Ui.Answer(answer);
+    }
+
+    /// <summary>Waits until the condition holds (things the app does on its own, e.g. a poll), 15 s at most.</summary>
+    protected static void WaitFor(Func<bool> condition)
+    {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), "timed out");
+    }
 }

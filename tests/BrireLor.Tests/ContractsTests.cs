@@ -46,13 +46,6 @@ public class ContractsTests : AppTest
         return path;
     }
 
-    /// <summary>Answers the dialog after checking it says what is expected.</summary>
-    private void Expect(string text, string answer = "ОК")
-    {
-        Assert.Contains(text, Ui.Dialog?.ToString());
-        Ui.Answer(answer);
-    }
-
     // ---- contract register ----
 
     [Fact]

@@ -56,12 +56,6 @@ public class SalesTests : AppTest
     private string Status() => Ui.Host.Ui.Invoke(() =>
         ((Label)Ui.CurrentPage!.GetType().GetField("StatusLabel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Ui.CurrentPage)!).Text);
 
-    private static void WaitFor(Func<bool> condition)
-    {
-        for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "timed out");
-    }
-
     private static void AddSale(string nomber, long warehouse, int summa, string payment)
     {
         lock (Store.Gate)

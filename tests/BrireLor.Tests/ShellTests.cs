@@ -44,14 +44,4 @@ public class ShellTests : AppTest
             DesktopNotificationPollingService.Interval = TimeSpan.FromSeconds(30);
         }
     }
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out");
-            Thread.Sleep(20);
-        }
-    }
 }

@@ -44,12 +44,6 @@ public class WarehouseTests : AppTest
         Ui.Host.DelayHorizon = TimeSpan.FromSeconds(1);
     }
 
-    private void AnswerAlert(string expected, string answer = "yes")
-    {
-        Assert.Contains(expected, Ui.Dialog?.ToString());
-        Ui.Answer(answer);
-    }
-
     private string Photo(int width, int height)
     {
         var path = Path.Combine(DataFolder, "photo.png");
@@ -85,7 +79,7 @@ public class WarehouseTests : AppTest
         Ui.Tap("SkladTable#0/Изменить остаток");
         Ui.Set("SkladTable#0/20000", "19500");
         Ui.Tap("SkladTable#0/Сохранить");
-        AnswerAlert("Остаток изменён");
+        Expect("Остаток изменён");
         Assert.Equal(19500, Work.Materials.Single(m => m.Id == 1).Stock);
         Assert.Contains("«Соевый воск»: остаток 19500 граммы", Work.Notifications.Single(n => n.Section == "purchases").Message);
         Assert.Contains("[Изменить остаток]", Ui.Show());
@@ -209,7 +203,7 @@ public class WarehouseTests : AppTest
         Open("Состав свечей");
         Ui.Tap("Завершить");
         Ui.Tap("Сохранить и выйти");
-        AnswerAlert("Пожалуйста, заполните все данные на первой вкладке.");
+        Expect("Пожалуйста, заполните все данные на первой вкладке.");
     }
 
     // ---- Catalog and product editor ----
@@ -261,7 +255,7 @@ public class WarehouseTests : AppTest
         Assert.Contains("PhotoCounterLabel: Фото 1 из 1", shown);
         Assert.Contains("OzonScannerStatusLabel: Штрихкод введён с клавиатуры", shown);
         Ui.Tap("SaveButton");
-        AnswerAlert("Товар успешно сохранён.");
+        Expect("Товар успешно сохранён.");
 
         Assert.Equal("PriceSvechPage", Ui.CurrentPage?.GetType().Name);
         Assert.Contains("1050 ₽", Ui.Show());
@@ -309,9 +303,9 @@ public class WarehouseTests : AppTest
         Ui.Tap("MovePhotoRightButton");
         Assert.Contains("PhotoCounterLabel: Фото 2 из 2", Ui.Show());
         Ui.Tap("DeletePhotoButton");
-        AnswerAlert("Удалить выбранную фотографию из галереи?", "Удалить");
+        Expect("Удалить выбранную фотографию из галереи?", "Удалить");
         Ui.Tap("SaveButton");
-        AnswerAlert("Товар успешно сохранён.");
+        Expect("Товар успешно сохранён.");
         Assert.Equal(new[] { photos[1] }, Work.Products[0].Photos);
     }
 
@@ -327,7 +321,7 @@ public class WarehouseTests : AppTest
         Ui.Tap("PriceTable#0/[]");
         Ui.Set(field, value);
         Ui.Tap("SaveButton");
-        AnswerAlert(message);
+        Expect(message);
         Assert.Equal("ProductCorrectionPage", Ui.CurrentPage?.GetType().Name);
         Assert.Equal((990, 990m), (Work.Products[0].Retail, Work.Products[0].Website));
     }
@@ -341,14 +335,14 @@ public class WarehouseTests : AppTest
         foreach (var (entry, value) in new[] { ("AcquiringEntry", "3"), ("TaxEntry", "6"), ("ProfitEntry", "300"), ("RoundingEntry", "10"), ("SiteMonthlyEntry", "5000") })
             Ui.Set(entry, value);
         Ui.Tap("SiteSettingsSave");
-        AnswerAlert("Пересчитать цены сайта?", "Пересчитать");
-        AnswerAlert("Укажите план товаров в месяц");
+        Expect("Пересчитать цены сайта?", "Пересчитать");
+        Expect("Укажите план товаров в месяц");
         Assert.Equal(990m, Work.Products[0].Website);
 
         Ui.Set("ProjectedUnitsEntry", "100");
         Ui.Tap("SiteSettingsSave");
-        AnswerAlert("Пересчитать цены сайта?", "Пересчитать");
-        AnswerAlert("Пересчитано цен сайта: 2.");
+        Expect("Пересчитать цены сайта?", "Пересчитать");
+        Expect("Пересчитано цен сайта: 2.");
         // (240 + 5000 / 100 + 300) / (1 − 9 %) = 648.35 → 650; the diffuser's 725.27 → 730.
         Assert.Equal(new decimal?[] { 650, 730 }, Work.Products.Select(p => p.Website));
         Assert.Equal(100m, Work.SiteTarget.ProjectedUnitsPerMonth);
@@ -377,9 +371,9 @@ public class WarehouseTests : AppTest
     {
         Open("Остатки");
         Ui.Tap("SkladTable#3/WriteOffButton");
-        AnswerAlert("Доступно: 40 шт.", "5");
-        AnswerAlert("Списать 5 шт.?", "Списать");
-        AnswerAlert("Списано 5 шт. товара «Свеча «Лаванда» 200 мл».");
+        Expect("Доступно: 40 шт.", "5");
+        Expect("Списать 5 шт.?", "Списать");
+        Expect("Списано 5 шт. товара «Свеча «Лаванда» 200 мл».");
         Assert.Equal(35, Store.StockOf(Work, 1, 1).Quantity);
         var writeOff = Assert.Single(Work.WriteOffs);
         Assert.Equal((1L, 1L, 5), (writeOff.ProductId, writeOff.WarehouseId, writeOff.Quantity));
@@ -394,7 +388,7 @@ public class WarehouseTests : AppTest
         Open("Остатки", login, login == "admin" ? AdminPassword : ManagerPassword);
         Ui.Tap("SkladTable#3/WriteOffButton");
         if (login == "admin") Ui.Answer(quantity);
-        AnswerAlert(message);
+        Expect(message);
         Assert.Equal(40, Store.StockOf(Store.For(login == "admin" ? "work" : "test")!, 1, 1).Quantity);
     }
 
@@ -406,7 +400,7 @@ public class WarehouseTests : AppTest
         Ui.Tap("SkladTable#3/WriteOffButton");
         Ui.Answer("5");
         Ui.Answer("Списать");
-        AnswerAlert("Недостаточно товара: на складе 2 шт.");
+        Expect("Недостаточно товара: на складе 2 шт.");
         Assert.Empty(Work.WriteOffs);
     }
 
@@ -424,7 +418,7 @@ public class WarehouseTests : AppTest
         OpenWarehouses();
         Ui.Tap("SkladyView#1/Редактировать");
         Ui.Answer("Магазин на Литейном");
-        AnswerAlert("Имя склада обновлено");
+        Expect("Имя склада обновлено");
         Assert.Contains("Наименование: Магазин на Литейном", Ui.Show());
         Assert.Equal("Магазин на Литейном", Work.Warehouses[1].Name);
     }
@@ -438,7 +432,7 @@ public class WarehouseTests : AppTest
         Assert.True(Work.Warehouses[1].Activ);
         Ui.Tap("SkladyView#1/Удалить");
         Ui.Answer("Удалить");
-        AnswerAlert("Склад удалён");
+        Expect("Склад удалён");
         Assert.False(Work.Warehouses[1].Activ);
         Assert.Contains("SkladyView: 1 шт.", Ui.Show());
         Ui.Check("SwitchAcrive", true);
@@ -471,7 +465,7 @@ public class WarehouseTests : AppTest
         TapIcon(1);
         Ui.Set("INNEntry", "781234567890");
         Ui.Tap("Сохранить");
-        AnswerAlert("Не удалось получить PDF");
+        Expect("Не удалось получить PDF");
         Assert.Equal("AddSklad", Ui.CurrentPage?.GetType().Name);
         Assert.Empty(Work.Counterparties);
     }
@@ -482,7 +476,7 @@ public class WarehouseTests : AppTest
         Open("Администрирование");
         Ui.Tap("Порт сканера");
         Ui.Tap("Сохранить и запустить");
-        AnswerAlert("Выберите COM-порт");
+        Expect("Выберите COM-порт");
         Assert.Equal("NewPort", Ui.CurrentPage?.GetType().Name);
         Assert.Equal("", Preferences.Default.Get("ScannerPort", ""));
     }
