@@ -92,7 +92,7 @@ public class SiteTests : AppTest
     public void PreviewsTheArticleWithItsImage()
     {
         OpenSite("Журнал");
-        WriteArticle("Свет", "svet", "## Вечер\n**Тепло** свечи");
+        WriteArticle("Свет", "svet", "## Вечер\n**Тепло** свечи\n- воск\n- фитиль");
         PickedImage();
         Ui.Tap("InsertArticleImageButton");
         Ui.Tap("Предпросмотр");
@@ -101,6 +101,7 @@ public class SiteTests : AppTest
         var html = Ui.Host.Ui.Invoke(() => ((HtmlWebViewSource)((Grid)((ContentPage)Ui.CurrentPage!).Content).Children.OfType<WebView>().Single().Source).Html);
         Assert.Contains("<h2>Вечер</h2>", html);
         Assert.Contains("<strong>Тепло</strong>", html);
+        Assert.Contains("<ul>\n<li>воск</li>\n<li>фитиль</li>\n</ul>", html);
         Assert.Contains($"<img src=\"https://{ServerAddress.Authority}/site/media/{Store.Shared.SiteMedia.Single().FileName}\" alt=\"Иллюстрация\" />", html);
         Ui.Tap("← Закрыть предпросмотр");
         Assert.IsType<SiteArticlesPage>(Ui.CurrentPage);
