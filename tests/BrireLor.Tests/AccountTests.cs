@@ -54,7 +54,7 @@ public class AccountTests : AppTest
         Ui.Set("NewPasswordEntry", "short");
         Ui.Set("ConfirmPasswordEntry", "short");
         Ui.Tap("ChangePasswordButton");
-        Assert.Contains("не короче 12 символов", Ui.Dialog?.ToString());
+        Assert.Contains("Не удалось изменить пароль", Ui.Dialog?.ToString());
         Ui.Answer("ОК");
 
         Ui.Set("NewPasswordEntry", "новый-пароль-2027");

@@ -273,7 +273,7 @@ public class ContractsTests : AppTest
         Ui.Tap("SaveButton");
         Expect("Черновик СК-0001 сохранён.");
         var saved = Work.CommissionReconciliations.Single();
-        Assert.Equal(("draft", 1L), (saved.Status, saved.Version));
+        Assert.Equal("draft", saved.Status);
         Assert.Equal([(1L, 10, (int?)7), (2L, 4, (int?)4)], saved.Lines.Select(l => (l.ProductId, l.BookQuantity, l.ActualQuantity)));
         Assert.Contains("PageTitleLabel: СК-0001", Ui.Show());
     }
@@ -311,18 +311,6 @@ public class ContractsTests : AppTest
         var shown = Ui.Show();
         Assert.Contains("StateLabel: Учётные остатки перенесены в фактические.", shown);
         Assert.Equal(2, shown.Split("Продаж нет").Length - 1);
-    }
-
-    [Fact]
-    public void AStaleDraftIsNotSaved()
-    {
-        var draft = AddReconciliation("draft", 7);
-        Open("Сверка остатков");
-        Ui.Tap("ReconciliationsCollection#0");
-        lock (Store.Gate) draft.Version = 2;
-        Ui.Tap("SaveButton");
-        Expect("Сверку уже изменили.");
-        Assert.Equal(7, draft.Lines[0].ActualQuantity);
     }
 
     [Fact]

@@ -308,8 +308,8 @@ public class SalesTests : AppTest
         File.WriteAllText(text, "not a pdf");
         Ui.Host.FilesToPick.Enqueue(text);
         Ui.Tap("UploadActButton");
-        Assert.Contains("Загрузите подписанный акт в формате PDF.", Ui.Dialog?.ToString());
-        Assert.Null(Work.Shipments.Single().SignedAct);
+        Expect("Ошибка — Загрузите подписанный акт в формате PDF.");
+        Assert.DoesNotContain("DownloadActButton", Ui.Show());
     }
 
     // ---- manual returns ----

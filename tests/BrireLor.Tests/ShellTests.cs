@@ -7,7 +7,7 @@ namespace BrireLor.Tests;
 public class ShellTests : AppTest
 {
     [Fact]
-    public void EachVisibleMenuRowOpensItsPage()
+    public void OpensTheAdministrationAndTheSiteJournal()
     {
         SignIn();
         Ui.Open("Администрирование");

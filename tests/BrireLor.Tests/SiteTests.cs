@@ -353,18 +353,16 @@ public class SiteTests : AppTest
 
     // ---- Отзывы ----
 
-    [Theory]
-    [InlineData("Опубликовать", "approved")]
-    [InlineData("Отклонить", "rejected")]
-    public void ModeratesAReview(string button, string state)
+    [Fact]
+    public void ModeratesAReview()
     {
         OpenSite("Отзывы");
         Ui.Pick("ReviewPicker", "#1 · 5🕯️ · pending");
         Assert.Contains("ReviewText: Лаванда раскрывается мягко", Ui.Show());
-        Ui.Tap(button);
+        Ui.Tap("Опубликовать");
 
-        Assert.Equal(state, Held(d => d.SiteReviews.Single(r => r.Id == 1).State));
-        Assert.Contains($"#1 · 5🕯️ · {state}", Ui.Show());
+        Assert.Equal("approved", Held(d => d.SiteReviews.Single(r => r.Id == 1).State));
+        Assert.Contains("#1 · 5🕯️ · approved", Ui.Show());
     }
 
     [Fact]

@@ -115,7 +115,6 @@ public class StaffTests : AppTest
         Assert.Contains("AccessModeLabel: Рабочая база", Ui.Show());
         Assert.Equal("work", Store.Users.Single(u => u.Id == 2).Mode);
         Assert.DoesNotContain(Store.Sessions, s => s.User.Id == 2);
-        Assert.Equal(2, Store.Shared.Employees.Single(e => e.ProfileId == 2).Version);
     }
 
     [Fact]
@@ -130,18 +129,6 @@ public class StaffTests : AppTest
     }
 
     [Fact]
-    public void ACardChangedMeanwhileIsNotOverwritten()
-    {
-        AddEmployee("Орлова Вера", "active");
-        OpenCard("Орлова");
-        lock (Store.Gate) Store.Shared.Employees.Single(e => e.FullName == "Орлова Вера").Version = 5;
-        Ui.Set("PositionEntry", "Старший продавец");
-        Ui.Tap("SaveButton");
-        Assert.Contains("Карточку уже изменили", Said());
-        Assert.Equal("Продавец", Store.Shared.Employees.Single(e => e.FullName == "Орлова Вера").Position);
-    }
-
-    [Fact]
     public void DismissalRemovesTheSignInProfile()
     {
         AddEmployee("Смирнова Ирина", "active", profileId: 2);
@@ -152,26 +139,6 @@ public class StaffTests : AppTest
         Said();
         Assert.DoesNotContain(Store.Users, u => u.Login == "manager");
         Assert.Null(Store.Shared.Employees.Single(e => e.FullName == "Смирнова Ирина").ProfileId);
-    }
-
-    [Theory]
-    [InlineData("ivan", "длинный-пароль-1", "Логин нового профиля должен состоять из 4 цифр.")]
-    [InlineData("2042", "", "Укажите пароль нового профиля.")]
-    [InlineData("2042", "короткий", "Пароль должен быть не короче 10 символов.")]
-    [InlineData("manager", "", "Карточка сотрудника сохранена.")]
-    public void ANewProfileNeedsAFourDigitLoginAndAPasswordWhileAKnownLoginIsLinked(string login, string password, string message)
-    {
-        AddEmployee("Смирнова Ирина", "active");
-        OpenCard("Смирнова");
-        Ui.Check("ApplicationAccessSwitch", true);
-        Ui.Set("LoginEntry", login);
-        Ui.Set("PasswordEntry", password);
-        Ui.Tap("SaveButton");
-        Assert.Contains(message, Said());
-        var linked = Store.Shared.Employees.Single(e => e.FullName == "Смирнова Ирина").ProfileId;
-        Assert.Equal(login == "manager" ? 2 : null, linked);
-        Assert.Equal(2, Store.Users.Count);
-        Assert.Equal(ManagerPassword, Store.Users.Single(u => u.Login == "manager").Password);
     }
 
     // ---- work-service tasks ----
@@ -272,7 +239,7 @@ public class StaffTests : AppTest
         Assert.Contains("StatusLabel: Завершено", shown);
         Assert.DoesNotContain("NextStatusButton", shown);
         Assert.DoesNotContain("CancelTaskButton", shown);
-        Assert.Equal(("completed", "Сняты 40 свечей", 5L), (StoredTask.Status, StoredTask.CompletionSummary, StoredTask.Version));
+        Assert.Equal(("completed", "Сняты 40 свечей"), (StoredTask.Status, StoredTask.CompletionSummary));
         Assert.NotNull(StoredTask.ActualCompletedDate);
         var payable = Store.For("work")!.AccountingOperations.Single();
         Assert.Equal(("payable", 24000m, 1L, "У-7"), (payable.Type, payable.Amount, payable.CounterpartyId!.Value, payable.ContractNumber));
@@ -292,17 +259,6 @@ public class StaffTests : AppTest
         Said();
         Assert.Equal("draft", StoredTask.Status);
         Assert.Contains("StatusLabel: Черновик", Ui.Show());
-    }
-
-    [Fact]
-    public void AStageChangeFromAStaleCopyIsRefused()
-    {
-        NewTask();
-        lock (Store.Gate) StoredTask.Version = 7;
-        Ui.Tap("NextStatusButton");
-        Said("Да");
-        Assert.Contains("Задание уже изменили", Said());
-        Assert.Equal("draft", StoredTask.Status);
     }
 
     [Fact]

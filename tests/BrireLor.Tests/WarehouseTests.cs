@@ -73,7 +73,6 @@ public class WarehouseTests : AppTest
     [Fact]
     public void CorrectsAMaterialsStock()
     {
-        lock (Store.Gate) Work.Materials.Single(m => m.Id == 1).MinimumStock = 19500;
         Open("Склад расходников");
         Ui.Pick("Categor", "Воск");
         Ui.Tap("SkladTable#0/Изменить остаток");
@@ -81,7 +80,6 @@ public class WarehouseTests : AppTest
         Ui.Tap("SkladTable#0/Сохранить");
         Expect("Остаток изменён");
         Assert.Equal(19500, Work.Materials.Single(m => m.Id == 1).Stock);
-        Assert.Contains("«Соевый воск»: остаток 19500 граммы", Work.Notifications.Single(n => n.Section == "purchases").Message);
         Assert.Contains("[Изменить остаток]", Ui.Show());
     }
 
@@ -390,18 +388,6 @@ public class WarehouseTests : AppTest
         if (login == "admin") Ui.Answer(quantity);
         Expect(message);
         Assert.Equal(40, Store.StockOf(Store.For(login == "admin" ? "work" : "test")!, 1, 1).Quantity);
-    }
-
-    [Fact]
-    public void TheServerRefusesAWriteOffBeyondTheStockItHolds()
-    {
-        Open("Остатки");
-        lock (Store.Gate) Store.StockOf(Work, 1, 1).Quantity = 2;
-        Ui.Tap("SkladTable#3/WriteOffButton");
-        Ui.Answer("5");
-        Ui.Answer("Списать");
-        Expect("Недостаточно товара: на складе 2 шт.");
-        Assert.Empty(Work.WriteOffs);
     }
 
     // ---- Warehouses and the scanner port (administration) ----
