@@ -66,6 +66,29 @@ public sealed partial class Store
         return bytes.ToArray();
     }
 
+    /// <summary>
+    /// A document of the contract (its code: «contract» or an annex) with the counterparty's requisites; the register's
+    /// «Неподписанный PDF» and the contract form's answer. The city is printed as typed («г. Ефремов»).
+    /// </summary>
+    private static IResult ContractDocument(Data data, Contract contract, string? documentCode)
+    {
+        var title = ContractDocuments.GetValueOrDefault(contract.Type, []).FirstOrDefault(d => d.Code == documentCode).Title;
+        if (title is null) return Fail(404, "Документ договора не найден.");
+        var party = PartyOf(data, contract.CounterpartyId);
+        return Results.File(Pdf(title, [
+            $"№ {contract.Number} от {contract.Date}, {contract.City}",
+            party.Name, $"ИНН {party.Inn} · ОГРН {party.Ogrn} · КПП {party.Kpp}",
+            $"Адрес: {string.Join(", ", new[] { party.PostalCode, party.Region, party.City, party.Street, party.Building, party.Office }.Where(s => !string.IsNullOrWhiteSpace(s)))}",
+            $"Телефон: {party.Phone}  Email: {party.Email}",
+            $"Банк: {party.BankName}, р/с {party.BankAccount}, БИК {party.Bik}, к/с {party.CorrespondentAccount}",
+            $"Подписант: {party.SignatoryPosition} {party.Signatory}, действует на основании {party.Docum}",
+            contract.WarehouseId is { } w ? $"Склад: {data.Warehouses.Find(x => x.Id == w)?.Name}" : ""]),
+            "application/pdf", ContractFileName(title, contract));
+    }
+
+    /// <summary>A file name of a contract's document: a name carries no path separator, so «1/2026» becomes «1-2026».</summary>
+    private static string ContractFileName(string title, Contract contract) => $"{title} {contract.Number?.Replace('/', '-').Replace('\\', '-')}.pdf";
+
     public void MapContracts(WebApplication app)
     {
         app.MapGet("contracts/reading", (HttpContext http, string? mode, string? contractType, string? contractStatus, string? search) =>
@@ -87,19 +110,7 @@ public sealed partial class Store
                         .Select((d, i) => new { code = d.Code, title = d.Title, isMainDocument = i == 0 })
                 }), Json)));
         app.MapGet("contracts/download", (HttpContext http, string? mode, long id, string? documentCode) => Run(http, "CT", TabLevel.Read, mode, (data, _) =>
-        {
-            if (data.Contracts.Find(c => c.Id == id) is not { } contract) return Fail(404, "Договор не найден.");
-            var title = ContractDocuments.GetValueOrDefault(contract.Type, []).FirstOrDefault(d => d.Code == documentCode).Title;
-            if (title is null) return Fail(404, "Документ договора не найден.");
-            var party = PartyOf(data, contract.CounterpartyId);
-            return Results.File(Pdf(title, [
-                $"№ {contract.Number} от {contract.Date}, г. {contract.City}",
-                party.Name, $"ИНН {party.Inn} · ОГРН {party.Ogrn} · КПП {party.Kpp}",
-                $"Адрес: {string.Join(", ", new[] { party.PostalCode, party.Region, party.City, party.Street, party.Building, party.Office }.Where(s => !string.IsNullOrWhiteSpace(s)))}",
-                $"Банк: {party.BankName}, р/с {party.BankAccount}, БИК {party.Bik}, к/с {party.CorrespondentAccount}",
-                $"Подписант: {party.SignatoryPosition} {party.Signatory}, действует на основании {party.Docum}"]),
-                "application/pdf", $"{title} {contract.Number}.pdf");
-        }));
+            data.Contracts.Find(c => c.Id == id) is { } contract ? ContractDocument(data, contract, documentCode) : Fail(404, "Договор не найден.")));
         app.MapPost("contracts/uploadsigned", async (HttpContext http) =>
         {
             var form = await http.Request.ReadFormAsync();
@@ -114,7 +125,7 @@ public sealed partial class Store
         });
         app.MapGet("contracts/downloadsigned", (HttpContext http, string? mode, long id) => Run(http, "CT", TabLevel.Read, mode, (data, _) =>
             data.Contracts.Find(c => c.Id == id) is { SignedCopy: { } copy } contract
-                ? Results.File(copy, "application/pdf", $"Подписанный договор {contract.Number}.pdf")
+                ? Results.File(copy, "application/pdf", ContractFileName("Подписанный договор", contract))
                 : Fail(404, "Подписанный PDF ещё не загружен.")));
         app.MapPost("contracts/updatestatus", (HttpContext http, string? mode, StatusBody body) => Run(http, "CT", TabLevel.Edit, mode, (data, _) =>
         {
@@ -154,9 +165,9 @@ public sealed partial class Store
     private static IEnumerable<Contract> CommissionContracts(Data data) =>
         data.Contracts.Where(c => c.Type == "Комиссия" && c.Status == "Действует" && c.WarehouseId is not null);
 
-    /// <summary>From the last completed reconciliation of the contract (none: from the start) to today.</summary>
+    /// <summary>From the day after the last completed reconciliation of the contract (none: from the start) to today.</summary>
     private static DateOnly? PeriodStart(Data data, long contractId) =>
-        data.CommissionReconciliations.Where(r => r.ContractId == contractId && r.Status == "completed").MaxBy(r => r.Id)?.PeriodTo;
+        data.CommissionReconciliations.Where(r => r.ContractId == contractId && r.Status == "completed").MaxBy(r => r.Id)?.PeriodTo?.AddDays(1);
 
     private static int BookOf(Data data, Contract contract, long productId) =>
         data.Stock.Find(s => s.WarehouseId == contract.WarehouseId && s.ProductId == productId)?.Quantity ?? 0;
@@ -532,7 +543,7 @@ public sealed partial class Store
                 {
                     Nomber = $"{order.Number}-П", Date = Today, Summa = (int)Math.Round(order.OrderAmount), WarehouseId = warehouse,
                     PaymentType = order.Form.GetValueOrDefault("paymentType").ToString() == "Наличные" ? "Наличные" : "Безнал",
-                    Lines = [.. shipped.Select(i => new SaleLine(i.ProductId!.Value, (int)Math.Round(i.UnitPrice), i.ActualQuantity))]
+                    Lines = SaleLines(shipped, (int)Math.Round(order.OrderAmount))
                 });
                 (order.SaleCreated, order.ActualCompletionDate, order.Status) = (true, Today, "Выполнен");
                 break;
@@ -564,6 +575,25 @@ public sealed partial class Store
     }
 
     private static bool Reservable(ManufacturingMaterial line) => line.SkladItemId is not null && line.Source != "Заказчик";
+
+    /// <summary>
+    /// The sale lines of the goods made, at whole rubles a piece, that add up to the total: the total over the pieces,
+    /// the first (total mod pieces) pieces a ruble dearer (a product's line splits in two where the price changes).
+    /// </summary>
+    private static List<SaleLine> SaleLines(List<ManufacturingItem> made, int total)
+    {
+        var pieces = made.Sum(i => i.ActualQuantity);
+        var (price, dearer) = pieces > 0 ? (total / pieces, total % pieces) : (0, 0);
+        var lines = new List<SaleLine>();
+        foreach (var item in made)
+        {
+            var up = Math.Min(dearer, item.ActualQuantity);
+            dearer -= up;
+            if (up > 0) lines.Add(new SaleLine(item.ProductId!.Value, price + 1, up));
+            if (item.ActualQuantity > up) lines.Add(new SaleLine(item.ProductId!.Value, price, item.ActualQuantity - up));
+        }
+        return lines;
+    }
 
 
     /// <summary>A document with its title over the lines.</summary>

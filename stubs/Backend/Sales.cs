@@ -3,7 +3,6 @@
 // manual returns of site and app orders (manual-returns/*). Sales and shipments change the stock rows (a sale
 // also posts its money to accounting); a received return puts its restocked lines back.
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace BrireLor.Backend;
@@ -143,7 +142,7 @@ public sealed partial class Store
         app.MapPost("site-clients/bonus/quote", (HttpContext http, QuoteBody body) => Run(http, "SA", TabLevel.Read, null, (data, _) =>
             data.SiteCustomers.Find(c => c.Id == body.CustomerId) is { } customer
                 ? Results.Json(Quote(customer, (body.Lines ?? []).Sum(l => l.UnitPriceRub * l.Quantity) - body.PromoDiscountRub, body.RequestedPoints), Json)
-                : Refusal(404, "Покупатель сайта не найден.")));
+                : Fail(404, "Покупатель сайта не найден.")));
 
         app.MapPost("otgruzki/addshipment", (HttpContext http, ShipBody body) => Run(http, "SH", TabLevel.Edit, body.Mode, (data, _) =>
         {
@@ -212,26 +211,26 @@ public sealed partial class Store
                     items = order.Lines.Select(l => new { id = l.Id, productname = l.ProductName, quantity = l.Quantity }),
                     returns = data.ManualReturns.Where(r => r.OrderId == order.Id).Select(r => new { id = r.Id, status = r.Status, refundamount = r.RefundAmount })
                 }, Json)
-                : Refusal(404, $"Заказ {orderId} не найден.")));
+                : Fail(404, $"Заказ {orderId} не найден.")));
         app.MapPost("manual-returns", (HttpContext http, ReturnBody body) => Run(http, "OR", TabLevel.Edit, null, (data, _) =>
         {
             if (data.ManualReturns.Find(r => r.RequestId == body.Requestid) is { } same)
                 return Results.Json(new { id = same.Id, refundamount = same.RefundAmount }, Json);
-            if (data.Orders.Find(o => o.Id == body.Orderid) is not { } order) return Refusal(404, $"Заказ {body.Orderid} не найден.");
-            if (order.OrderSource is not ("Сайт" or "Приложение")) return Refusal(400, "Ручной возврат только для заказов сайта и приложения.");
-            if (body.Lines is not { Count: > 0 }) return Refusal(400, "Добавьте возвращаемые товары.");
+            if (data.Orders.Find(o => o.Id == body.Orderid) is not { } order) return Fail(404, $"Заказ {body.Orderid} не найден.");
+            if (order.OrderSource is not ("Сайт" or "Приложение")) return Fail(400, "Ручной возврат только для заказов сайта и приложения.");
+            if (body.Lines is not { Count: > 0 }) return Fail(400, "Добавьте возвращаемые товары.");
             var active = data.ManualReturns.Where(r => r.OrderId == order.Id && !r.Cancelled).ToList();
             int Returned(long lineId) => active.SelectMany(r => r.Lines).Where(l => l.OrderLineId == lineId).Sum(l => l.Quantity);
             var refund = 0;
             foreach (var line in body.Lines)
             {
-                if (order.Lines.Find(l => l.Id == line.Orderlineid) is not { } ordered) return Refusal(400, $"Позиция {line.Orderlineid} не из этого заказа.");
+                if (order.Lines.Find(l => l.Id == line.Orderlineid) is not { } ordered) return Fail(400, $"Позиция {line.Orderlineid} не из этого заказа.");
                 if (line.Quantity < 1 || line.Quantity > ordered.Quantity - Returned(ordered.Id) - body.Lines.Where(l => l != line && l.Orderlineid == ordered.Id).Sum(l => l.Quantity))
-                    return Refusal(400, $"«{ordered.ProductName}»: вернуть можно не больше {ordered.Quantity - Returned(ordered.Id)} шт.");
+                    return Fail(400, $"«{ordered.ProductName}»: вернуть можно не больше {ordered.Quantity - Returned(ordered.Id)} шт.");
                 refund += (int)Math.Round(ordered.UnitPrice * line.Quantity * (100 - order.DiscountPercent) / 100m, MidpointRounding.AwayFromZero);
             }
             var full = order.Lines.All(l => Returned(l.Id) + body.Lines.Where(b => b.Orderlineid == l.Id).Sum(b => b.Quantity) == l.Quantity);
-            if (body.Refunddelivery && !full) return Refusal(400, "Доставка возвращается только при полном возврате заказа.");
+            if (body.Refunddelivery && !full) return Fail(400, "Доставка возвращается только при полном возврате заказа.");
             if (body.Refunddelivery) refund += order.DeliveryCost;
             refund = Math.Min(refund, Math.Max(0, order.PaidAmount - active.Sum(r => r.RefundAmount)));
             var created = new ManualReturn
@@ -244,32 +243,27 @@ public sealed partial class Store
         }));
         app.MapPost("manual-returns/{id:long}/{action}", (HttpContext http, long id, string action, RefundBody body) => Run(http, "OR", TabLevel.Edit, null, (data, _) =>
         {
-            if (data.ManualReturns.Find(r => r.Id == id) is not { } ret) return Refusal(404, $"Возврат {id} не найден.");
-            if (ret.Cancelled) return Refusal(400, $"Возврат {id} отменён.");
+            if (data.ManualReturns.Find(r => r.Id == id) is not { } ret) return Fail(404, $"Возврат {id} не найден.");
+            if (ret.Cancelled) return Fail(400, $"Возврат {id} отменён.");
             switch (action)
             {
-                case "receive" when ret.Received: return Refusal(400, "Товар по этому возврату уже принят.");
+                case "receive" when ret.Received: return Fail(400, "Товар по этому возврату уже принят.");
                 case "receive":
                     var order = data.Orders.Single(o => o.Id == ret.OrderId);
                     foreach (var line in ret.Lines.Where(l => l.Restock))
                         StockOf(data, order.Lines.Single(l => l.Id == line.OrderLineId).ProductId, order.WarehouseId).Quantity += line.Quantity;
                     ret.Received = true;
                     break;
-                case "cancel" when ret.Received || ret.Refunded: return Refusal(400, "Отменить можно только до приёма товара и выплаты.");
+                case "cancel" when ret.Received || ret.Refunded: return Fail(400, "Отменить можно только до приёма товара и выплаты.");
                 case "cancel": ret.Cancelled = true; break;
-                case "refund-confirm" when !body.Confirm: return Refusal(400, "Подтвердите фактическую выплату.");
-                case "refund-confirm" when ret.Refunded: return Refusal(400, "Выплата по этому возврату уже подтверждена.");
+                case "refund-confirm" when !body.Confirm: return Fail(400, "Подтвердите фактическую выплату.");
+                case "refund-confirm" when ret.Refunded: return Fail(400, "Выплата по этому возврату уже подтверждена.");
                 case "refund-confirm": (ret.Refunded, ret.PaymentReference) = (true, body.Paymentreference); break;
-                default: return Refusal(404, "Неизвестная операция.");
+                default: return Fail(404, "Неизвестная операция.");
             }
             return Results.Json(new { id = ret.Id, status = ret.Status }, Json);
         }));
     }
-
-    /// <summary>An error whose body the client shows as it is: {"message"} with the letters unescaped.</summary>
-    private static IResult Refusal(int status, string message) => Results.Json(new { message }, Readable, statusCode: status);
-
-    private static readonly JsonSerializerOptions Readable = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private static IResult DocumentFail(int status, string message) => Results.Json(new { success = false, message }, Json, statusCode: status);
 

@@ -1,4 +1,5 @@
 // Part of the backend stand-in: the in-memory store that every area file extends.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -17,7 +18,8 @@ public enum TabLevel { Hidden, Read, Edit }
 public sealed partial class Store
 {
     public static readonly string[] Modes = ["test", "work"];
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    /// <summary>Web JSON with letters written as they are, so a page that shows an answer's body (a refusal) shows text.</summary>
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly string _seed;
     private Dictionary<string, Data> _modes = [];

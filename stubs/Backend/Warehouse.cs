@@ -428,14 +428,7 @@ public sealed partial class Store
         }
         data.Counterparties.Add(counterparty);
         data.Contracts.Add(contract);
-        var address = string.Join(", ", new[] { body.region, body.city, body.street, body.building }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        return Results.File(Pdf(595, 842, 11,
-        [
-            $"Договор № {contract.Number} от {contract.Date}", $"Вид договора: {contract.Type}", $"Контрагент: {counterparty.Name}",
-            $"ИНН: {body.inn}  ОГРН: {body.ogrn}", $"Адрес: {address}", $"Телефон: {body.phone}  Email: {body.email}",
-            $"Подписант: {body.signatory}, действует на основании: {body.docum}",
-            contract.WarehouseId is { } w ? $"Склад: {data.Warehouses.Find(x => x.Id == w)!.Name}" : ""
-        ]), "application/pdf", $"contract-{contract.Id}.pdf");
+        return ContractDocument(data, contract, "contract");
     }
 
     private static readonly Encoding Cp1251 = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
@@ -445,11 +438,11 @@ public sealed partial class Store
 
     /// <summary>
     /// The renderer's stand-in: a one-page PDF (width x height pt) with these lines in Helvetica; Russian text is
-    /// written in Windows-1251 with the Cyrillic glyph names.
+    /// written in Windows-1251 with the Cyrillic glyph names; «×», which Windows-1251 lacks, takes its unused code 0x98.
     /// </summary>
     public static byte[] Pdf(double width, double height, double fontSize, IEnumerable<string> lines)
     {
-        lines = lines.Select(line => line.Replace("₽", "руб."));
+        lines = lines.Select(line => line.Replace("₽", "руб.").Replace('×', '\u0098'));
         var text = new StringBuilder(FormattableString.Invariant($"BT /F1 {fontSize} Tf {fontSize * 1.25} TL 4 {height - fontSize - 4} Td"));
         foreach (var line in lines) text.Append(" (").Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*");
         var content = Cp1251.GetBytes(text.Append(" ET").ToString());
@@ -458,7 +451,7 @@ public sealed partial class Store
         [
             "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>"),
-            $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding << /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [168 /uni0401 184 /uni0451 185 /uni2116 192 {cyrillic}] >> >>",
+            $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding << /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [152 /multiply 168 /uni0401 184 /uni0451 185 /uni2116 192 {cyrillic}] >> >>",
             $"<< /Length {content.Length} >>\nstream\n"
         ];
         using var pdf = new MemoryStream();

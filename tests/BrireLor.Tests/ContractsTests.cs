@@ -181,21 +181,24 @@ public class ContractsTests : AppTest
         Ui.Set("BankNameEntry", "АО «Банк»");
         Ui.Set("BikEntry", "044525000");
         Ui.Pick("ContractTypePicker", "Комиссия");
-        Ui.Set("ContractCityEntry", "Казань");
+        Ui.Set("ContractCityEntry", "г. Казань");
         Ui.Tap("Сохранить");
-        Assert.Equal("contract-4.pdf", Path.GetFileName(Opened().Single()));
-        Assert.Contains("Вид договора: Комиссия", PdfText(Opened().Single()));
+        Assert.Equal($"Договор комиссии 4-{DateTime.Today:yyyy}.pdf", Path.GetFileName(Opened().Single()));
+        Assert.Contains($"4/{DateTime.Today:yyyy} от {DateTime.Today:dd.MM.yyyy}, г. Казань", PdfText(Opened().Single()));
+        Assert.Contains("Банк: АО «Банк»", PdfText(Opened().Single()));
         Assert.Contains("NameEntry: \"\"", Ui.Show());
         var contract = ContractOf(4);
         var party = Work.Counterparties.Single(p => p.Id == contract.CounterpartyId);
         Assert.Equal(("ИП", "780400000004", true, "044525000"), (party.Type, party.Inn, party.IsNpd, party.Bik));
         var number = $"4/{DateTime.Today:yyyy}";
-        Assert.Equal(("Комиссия", "На подписании", number, DateTime.Today.ToString("dd.MM.yyyy"), "Казань"), (contract.Type, contract.Status, contract.Number, contract.Date, contract.City));
+        Assert.Equal(("Комиссия", "На подписании", number, DateTime.Today.ToString("dd.MM.yyyy"), "г. Казань"), (contract.Type, contract.Status, contract.Number, contract.Date, contract.City));
         Assert.Equal("ИП Орлова Вера", Work.Warehouses.Single(w => w.Id == contract.WarehouseId).Name);
 
         Ui.Open("Договоры");
         Assert.Contains("ContractsCountLabel: 4 договора", Ui.Show());
         Assert.Contains("Договор № " + number, Ui.Show());
+        Ui.Tap("ContractsCollection#0/Неподписанный PDF");
+        Assert.Equal(File.ReadAllBytes(Opened()[0]), File.ReadAllBytes(Opened()[1]));
     }
 
     [Fact]
@@ -296,6 +299,22 @@ public class ContractsTests : AppTest
         var shown = Ui.Show();
         Assert.Contains("Итоговые документы сверки", shown);
         Assert.DoesNotContain("CompleteButton", shown);
+    }
+
+    [Fact]
+    public void TheNextPeriodStartsTheDayAfterTheLastReconciliation()
+    {
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        lock (Store.Gate)
+        {
+            AddReconciliation("completed", 7).PeriodTo = today;
+            Work.Shipments.Add(new Shipment { Nomber = "О-1", Date = today, FromWarehouseId = 1, ToWarehouseId = 3, Lines = [new SaleLine(1, 990, 8)] });
+        }
+        Open("Сверка остатков");
+        Ui.Tap("NewButton");
+        var shown = Ui.Show();
+        Assert.Contains($"PeriodLabel: с {today.AddDays(1):dd.MM.yyyy} по {today:dd.MM.yyyy}", shown);
+        Assert.Contains("За период: передано 0 шт.", shown);
     }
 
     [Fact]
@@ -499,7 +518,8 @@ public class ContractsTests : AppTest
         Expect("продажа на 2\u00A0160,00 ₽ зарегистрирована");
         Assert.Equal(("Выполнен", true, 40), (order.Status, order.SaleCreated, Work.Stock.Single(s => s.ProductId == 1 && s.WarehouseId == 1).Quantity));
         var sale = Work.Sales.Single();
-        Assert.Equal(("КП-0001-П", 2160, 1L, new SaleLine(1, 108, 19)), (sale.Nomber, sale.Summa, sale.WarehouseId, sale.Lines.Single()));
+        Assert.Equal(("КП-0001-П", 2160, 1L), (sale.Nomber, sale.Summa, sale.WarehouseId));
+        Assert.Equal([new SaleLine(1, 114, 13), new SaleLine(1, 113, 6)], sale.Lines);
         Assert.Contains("StatusLabel: Выполнен", Ui.Show());
     }
 

@@ -236,6 +236,10 @@ public class OrdersTests : AppTest
         Ui.Answer("Подтвердить");
         Assert.Contains("Расход начислен в бухгалтерии", Ui.Dialog?.ToString());
         Ui.Answer("ОК");
+        Ui.Pick("MoneyAccountPicker", "Расходы");
+        Ui.Tap("ConfirmPaymentButton");
+        Ui.Answer("Подтвердить");
+        Expect("API 400: {\"message\":\"Выберите счёт или кассу.\"}", "ОК");
         Ui.Pick("MoneyAccountPicker", "Расчётный счёт");
         Ui.Tap("ConfirmPaymentButton");
         Ui.Answer("Подтвердить");
