@@ -107,6 +107,21 @@ public sealed partial class Store
         })
         : null;
 
+    /// <summary>
+    /// Writes a sale's goods off at their cost (the products' prime cost × quantity) from «Запасы» to «Себестоимость»;
+    /// nothing for goods without a cost. Callers check the closed periods for the sale's date first.
+    /// </summary>
+    public static void PostCostOfGoods(Data data, Sale sale)
+    {
+        var cost = sale.Lines.Sum(l => (data.Products.Find(p => p.Id == l.ProductId)?.Prime ?? 0) * l.Quantity);
+        if (cost > 0)
+            PostOperation(data, new AccountingOperation
+            {
+                Type = "expense", Source = "sale", Amount = cost, Date = sale.Date, Description = $"Себестоимость продажи № {sale.Nomber}",
+                Postings = [new AccountingPosting(SystemAccount(data, "cogs"), SystemAccount(data, "inventory"), cost)]
+            });
+    }
+
     private static decimal Balance(Data data, AccountingAccount account, DateOnly? until = null) => account.OpeningBalance +
         data.AccountingOperations.Where(o => until is null || o.Date <= until).SelectMany(o => o.Postings)
             .Sum(p => (p.Debit == account.Id ? p.Amount : 0) - (p.Credit == account.Id ? p.Amount : 0));
@@ -646,6 +661,8 @@ public sealed partial class Store
                         Description = $"Закупка: {material.Name}, {purchase.OrderedQuantity} {material.Metrica}"
                     };
                     if (PostOperation(data, payment) is { } refused) return Fail(400, refused);
+                    // The unit cost becomes the average over what is in stock, as sklad/replenish does.
+                    material.UnitCost = (material.Stock * material.UnitCost + payment.Amount) / (material.Stock + purchase.OrderedQuantity!.Value);
                     material.Stock += purchase.OrderedQuantity ?? 0;
                     (purchase.Status, purchase.ReceivedAt, purchase.OperationId) = ("received", DateTimeOffset.UtcNow, payment.Id);
                     message = $"На склад добавлено {purchase.OrderedQuantity} {material.Metrica}, в бухгалтерии списано {Money(payment.Amount)} ({payment.Number}, {account.Name}).";

@@ -283,6 +283,7 @@ public sealed partial class Store
                     Nomber = r.SaleNumber, Date = Today, Summa = (int)r.RetailAmount, PaymentType = "Безнал", WarehouseId = contract.WarehouseId!.Value,
                     Lines = [.. sold.Select(l => new SaleLine(l.ProductId, (int)l.ActualUnitPrice, l.Sold))]
                 });
+            if (r.SaleNumber is not null) PostCostOfGoods(data, data.Sales[^1]);
             r.Version++;
             return Succeeded(r.SaleNumber is null
                 ? "Сверка завершена. Продаж за период нет."
@@ -444,6 +445,7 @@ public sealed partial class Store
             return Fail(409, $"Недостаточно материала «{shortage.Name}» на складе для резерва.");
         if (action == "post-production" && input.Items.All(i => i.ActualQuantity <= 0)) return Fail(400, "Укажите фактический выпуск продукции.");
         if (action == "cancel" && string.IsNullOrWhiteSpace(input.CancellationReason)) return Fail(400, "Укажите причину отмены.");
+        if (action == "complete" && ClosedFor(data, Today) is { } closed) return Fail(400, closed);
         var bought = action == "purchase" ? materials.Find(m => m.Id == purchaseLine && m.Id > 0) : null;
         if (action == "purchase" && (bought is null || bought.Source != "Закупка под заказ" || purchaseQuantity <= 0 || purchaseCost <= 0))
             return Fail(400, "Закупка регистрируется для сохранённой строки «Закупка под заказ» с количеством и стоимостью больше нуля.");
@@ -535,6 +537,7 @@ public sealed partial class Store
                     Lines = [.. shipped.Select(i => new SaleLine(i.ProductId!.Value, (int)Math.Round(i.UnitPrice), i.ActualQuantity))]
                 });
                 (order.SaleCreated, order.ActualCompletionDate, order.Status) = (true, Today, "Выполнен");
+                PostCostOfGoods(data, data.Sales[^1]);
                 break;
             case "cancel":
                 foreach (var line in order.Materials.Where(m => m.ReservedQuantity > 0))

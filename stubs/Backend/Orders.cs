@@ -341,14 +341,14 @@ public sealed partial class Store
     }
 
     /// <summary>
-    /// The carrier follows its order: registered (a waybill number) once the order is paid in full, delivered
-    /// when the order is «Выполнен», cancelled with it.
+    /// The carrier follows its order: registered (a waybill number) once the order is paid in full while the site's
+    /// auto-shipment setting is on, delivered when the order is «Выполнен», cancelled with it.
     /// </summary>
     private static void CdekFollowOrder(Data data, Order order)
     {
         if (data.CdekShipments.Find(s => s.OrderId == order.Id) is not { State: not ("delivered" or "cancelled") } shipment) return;
         if (order.Status == "Отменён") (shipment.State, shipment.CarrierStatus) = ("cancelled", "Отменён");
-        if (shipment.State == "created" && order.PaymentStatus == "Оплачено")
+        if (shipment.State == "created" && order.PaymentStatus == "Оплачено" && data.SiteCdekPolicy.AutoShipmentEnabled == true)
             (shipment.State, shipment.TrackingNumber, shipment.CarrierStatus) = ("registered", $"{1_000_000_000 + order.Id}", "Принят");
         if (shipment.State == "registered" && order.Status == "Выполнен") (shipment.State, shipment.CarrierStatus) = ("delivered", "Вручён");
         shipment.LastCheckedAt = DateTimeOffset.UtcNow;

@@ -116,10 +116,11 @@ public sealed partial class Store
                 Nomber = sale.Nomber, Date = sale.Date, Summa = sale.Summa, PaymentType = sale.Paymenttype ?? "", WarehouseId = sale.Idsklada,
                 PriceMode = body.PriceMode ?? "Retail", SiteCustomerId = customer?.Id, RedeemedPoints = redeem
             };
-            if (PostSale(data, added) is { } closed) return Fail(400, closed);
+            if ((ClosedFor(data, added.Date) ?? PostSale(data, added)) is { } closed) return Fail(400, closed);
             if (customer is not null) customer.Balance -= redeem;
             added.Lines = TakeLines(data, body.ReceiptItems!);
             data.Sales.Add(added);
+            PostCostOfGoods(data, added);
             return Results.Json(new { success = true, nomber = sale.Nomber }, Json);
         }));
         app.MapPost("prodazi/readingprod", (HttpContext http, ListFilter filter) => Run(http, "SA", TabLevel.Read, filter.Mode, (data, _) =>
@@ -259,7 +260,10 @@ public sealed partial class Store
                 case "cancel": ret.Cancelled = true; break;
                 case "refund-confirm" when !body.Confirm: return Refusal(400, "Подтвердите фактическую выплату.");
                 case "refund-confirm" when ret.Refunded: return Refusal(400, "Выплата по этому возврату уже подтверждена.");
-                case "refund-confirm": (ret.Refunded, ret.PaymentReference) = (true, body.Paymentreference); break;
+                case "refund-confirm":
+                    (ret.Refunded, ret.PaymentReference) = (true, body.Paymentreference);
+                    data.Orders.Single(o => o.Id == ret.OrderId).RefundedAmount += ret.RefundAmount;
+                    break;
                 default: return Refusal(404, "Неизвестная операция.");
             }
             return Results.Json(new { id = ret.Id, status = ret.Status }, Json);

@@ -2,7 +2,8 @@
 // growth sections (site-growth-admin/*): journal articles and their images, scent-quiz profiles and options,
 // editorial blocks and worlds, the CDEK free-delivery policy, reviews, promotions, gift sets, related products,
 // mailings, analytics computed from site orders and visitor sessions, and B2B leads with their order drafts.
-// What the public site itself gathers (reviews, customers with their consents, visits, B2B leads) comes from seed.json.
+// What the public site itself gathers (reviews, customers with their consents, visits, site orders, B2B leads)
+// comes from seed.json.
 using System.Net;
 using Microsoft.AspNetCore.Mvc;
 
@@ -80,8 +81,7 @@ public sealed partial class Store
                 if (extension is null || bytes.Length == 0) return SiteRefuse(400, "Нужно изображение JPG, PNG или WEBP.");
                 var name = Guid.NewGuid().ToString("N") + extension;
                 Shared.SiteMedia.Add(new SiteImage(name, file!.ContentType, bytes.ToArray()));
-                // The site serves its media over https; the address names this server's copy.
-                return SiteOk(new { url = $"https://{http.Request.Host}/site/media/{name}", fileName = name });
+                return SiteOk(new { url = $"{http.Request.Scheme}://{http.Request.Host}/site/media/{name}", fileName = name });
             });
         });
         app.MapGet("site/media/{name}", (string name) =>
@@ -541,6 +541,8 @@ public sealed class SiteVisit
     public bool AddedToCart { get; set; }
     public bool Checkout { get; set; }
     public long? OrderId { get; set; }
+    /// <summary>Seed only: the session started this many days before the backend's start.</summary>
+    public double DaysAgo { set => StartedAt = DateTimeOffset.UtcNow.AddDays(-value); }
 }
 
 /// <summary>A B2B request from the site's form: new → in_progress → processed (its draft saved as an order) or rejected.</summary>
@@ -571,7 +573,10 @@ public sealed class B2BDraft
 public sealed partial class Order
 {
     public DateTimeOffset? PaidAt { get; set; }
+    /// <summary>What manual returns of the order have paid back.</summary>
     public int RefundedAmount { get; set; }
-    /// <summary>Bonus points the customer spent on the order (1 point = 1 ₽).</summary>
-    public int BonusPoints { get; set; }
+    /// <summary>Bonus points the customer spent on the order (1 point = 1 ₽): its Club discount.</summary>
+    public int BonusPoints => BonusDiscount;
+    /// <summary>Seed only: the order was placed and paid this many days before the backend's start.</summary>
+    public double DaysAgo { set => CreatedAt = (PaidAt = DateTimeOffset.UtcNow.AddDays(-value)).Value; }
 }

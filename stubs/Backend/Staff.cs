@@ -225,6 +225,8 @@ public sealed partial class Store
         if (withAccess && user is null && (login.Length != 4 || !login.All(char.IsAsciiDigit))) return Fail(400, "Логин нового профиля должен состоять из 4 цифр.");
         if (withAccess && user is null && access.NewPassword is null) return Fail(400, "Укажите пароль нового профиля.");
         if (withAccess && access.NewPassword?.Length < 10) return Fail(400, "Пароль должен быть не короче 10 символов.");
+        if (user is not null && Shared.Employees.Find(e => e.ProfileId == user.Id && e.Id != card.Id) is { } holder)
+            return Fail(409, $"Логин «{user.Login}» уже привязан к карточке «{holder.FullName}».");
 
         if (old is null)
         {

@@ -74,6 +74,25 @@ public class AccountingTests : AppTest
     }
 
     [Fact]
+    public void ASaleWritesItsGoodsOffFromInventoryAtCost()
+    {
+        Account("Касса");
+        Open("Регистрация продажи");
+        Ui.Host.DelayHorizon = TimeSpan.FromSeconds(3);
+        Ui.Pick("SkladProd", "Основной склад");
+        Ui.Set("BarcodeEntry", "4601234567893");
+        Ui.Tap("BarcodeEntry");
+        Ui.Tap("Продать");
+        Ui.Answer("Наличные");
+
+        Ui.Open("Бухгалтерия");
+        var shown = Ui.Show();
+        Assert.Contains($"ProfitLabel: {Rub(750)}", shown);
+        Assert.Contains($"InventoryConsumedLabel: {Rub(240)}", shown);
+        Assert.Contains($"ExpenseBreakdownLabel: Себестоимость {Rub(240)} · прочие расходы {Rub(0)}", shown);
+    }
+
+    [Fact]
     public void TheOperationsListFiltersBySourceAndSearch()
     {
         var bank = Account("Расчётный счёт", 10000);

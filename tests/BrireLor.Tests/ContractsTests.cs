@@ -291,7 +291,7 @@ public class ContractsTests : AppTest
         Assert.Equal(("completed", "СК-0001-П", 2970m, 1860m), (draft.Status, draft.SaleNumber, draft.RetailAmount, draft.PrincipalAmount));
         var sale = Work.Sales.Single();
         Assert.Equal(("СК-0001-П", 2970, 3L, new SaleLine(1, 990, 3)), (sale.Nomber, sale.Summa, sale.WarehouseId, sale.Lines.Single()));
-        var debt = Work.AccountingOperations.Single();
+        var debt = Work.AccountingOperations.Single(o => o.Type == "receivable");
         Assert.Equal(("receivable", 1860m, 11L, "К-1", draft.PaymentDueDate), (debt.Type, debt.Amount, debt.CounterpartyId!.Value, debt.ContractNumber, debt.DueDate!.Value));
         var shown = Ui.Show();
         Assert.Contains("Итоговые документы сверки", shown);

@@ -13,6 +13,12 @@ public class OrdersTests : AppTest
 {
     private static Store.Data Work => Store.For("work")!;
 
+    // The orders here are each test's own: the seeded site orders (for the site analytics) are left out.
+    public OrdersTests()
+    {
+        lock (Store.Gate) foreach (var mode in Store.Modes) Store.For(mode)!.Orders.Clear();
+    }
+
     /// <summary>A counterparty with a working supply contract (the contracts area makes them).</summary>
     private static void AddSupplyCustomer()
     {
@@ -200,7 +206,10 @@ public class OrdersTests : AppTest
     {
         AddOrder();
         lock (Store.Gate)
+        {
             Work.CdekShipments.Add(new CdekShipment { OrderId = 1, CityCode = 44, PointCode = "MSK105", PointAddress = "Москва, ул. Тверская, 12", CarrierCost = 350 });
+            Work.SiteCdekPolicy.AutoShipmentEnabled = true;
+        }
         Open("Транспортные компании");
         Assert.Contains("З-00001 · Приложение · created", Ui.Show());
         Ui.Tap("Схема упаковки PDF");

@@ -99,7 +99,7 @@ public class SalesTests : AppTest
         Assert.StartsWith("1-", sale.Nomber);
         Assert.Equal([new SaleLine(1, 990, 1), new SaleLine(2, 1290, 3)], sale.Lines);
         Assert.Equal((39, 22), (StockOf(1, 1), StockOf(2, 1)));
-        var income = Assert.Single(Work.AccountingOperations);
+        var income = Work.AccountingOperations.Single(o => o.Type == "sale");
         Assert.Equal(("sale", 4860m, 11L, $"Продажа № {sale.Nomber}"), (income.Source, income.Amount, income.AccountId!.Value, income.Description));
     }
 

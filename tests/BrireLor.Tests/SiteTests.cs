@@ -84,7 +84,7 @@ public class SiteTests : AppTest
         Assert.Equal("О кедре и сандале.", article.Excerpt);
         Assert.True(article.PublishedAt <= DateTime.UtcNow);
         var media = Store.Shared.SiteMedia.Single();
-        Assert.Equal($"https://{ServerAddress.Authority}/site/media/{media.FileName}", article.CoverUrl);
+        Assert.Equal($"http://{ServerAddress.Authority}/site/media/{media.FileName}", article.CoverUrl);
         Assert.Equal(File.ReadAllBytes(image), media.Bytes);
     }
 
@@ -101,7 +101,7 @@ public class SiteTests : AppTest
         var html = Ui.Host.Ui.Invoke(() => ((HtmlWebViewSource)((Grid)((ContentPage)Ui.CurrentPage!).Content).Children.OfType<WebView>().Single().Source).Html);
         Assert.Contains("<h2>Вечер</h2>", html);
         Assert.Contains("<strong>Тепло</strong>", html);
-        Assert.Contains($"<img src=\"https://{ServerAddress.Authority}/site/media/{Store.Shared.SiteMedia.Single().FileName}\" alt=\"Иллюстрация\" />", html);
+        Assert.Contains($"<img src=\"http://{ServerAddress.Authority}/site/media/{Store.Shared.SiteMedia.Single().FileName}\" alt=\"Иллюстрация\" />", html);
         Ui.Tap("← Закрыть предпросмотр");
         Assert.IsType<SiteArticlesPage>(Ui.CurrentPage);
     }
@@ -537,45 +537,24 @@ public class SiteTests : AppTest
     [Fact]
     public void ShowsTheSiteFiguresOfThePeriod()
     {
-        var now = DateTimeOffset.UtcNow;
-        Seed(d =>
-        {
-            d.SiteVisits.Clear();
-            d.Orders.AddRange(
-            [
-                new Order { Id = 101, OrderSource = "Сайт", CreatedAt = now.AddDays(-2), PaidAmount = 1980, Email = "maria@example.ru",
-                    Lines = [new OrderLine { ProductName = "Свеча «Лаванда» 200 мл", Quantity = 2, UnitPrice = 990 }] },
-                new Order { Id = 102, OrderSource = "Сайт", CreatedAt = now.AddDays(-20), PaidAmount = 1290, RefundedAmount = 290, BonusPoints = 100,
-                    Email = "maria@example.ru", Lines = [new OrderLine { ProductName = "Диффузор «Кедр» 100 мл", Quantity = 1, UnitPrice = 1290 }] },
-                new Order { Id = 103, OrderSource = "Сайт", CreatedAt = now.AddDays(-1), Status = "Отменён" },
-                new Order { Id = 104, OrderSource = "Приложение", CreatedAt = now.AddDays(-1), PaidAmount = 5000 }
-            ]);
-            d.SiteVisits.AddRange(
-            [
-                new SiteVisit { Id = 1, StartedAt = now.AddDays(-2), Source = "yandex", Medium = "cpc", Campaign = "winter", ViewedProduct = true, AddedToCart = true, Checkout = true, OrderId = 101 },
-                new SiteVisit { Id = 2, StartedAt = now.AddDays(-3), Source = "vk", Medium = "social", ViewedProduct = true },
-                new SiteVisit { Id = 3, StartedAt = now.AddDays(-40) }
-            ]);
-        });
         OpenSite("Аналитика");
 
         var shown = Ui.Show();
-        Assert.Contains($"PaidRubValue: 3{Nbsp}270 ₽", shown);
-        Assert.Contains($"NetRubValue: 2{Nbsp}980 ₽", shown);
-        Assert.Contains("RefundRubValue: 290 ₽", shown);
-        Assert.Contains($"AverageRubValue: 1{Nbsp}635 ₽", shown);
+        Assert.Contains($"PaidRubValue: 3{Nbsp}150 ₽", shown);
+        Assert.Contains($"AverageRubValue: 1{Nbsp}575 ₽", shown);
         Assert.Contains("CancelledOrdersHint: Отменено: 1", shown);
-        Assert.Contains("DiscountsHint: Скидки: 0 ₽; баллы: 100", shown);
-        Assert.Contains("SessionsValue: 2", shown);
+        Assert.Contains("DiscountsHint: Скидки: 0 ₽; баллы: 300", shown);
+        Assert.Contains("SessionsValue: 4", shown);
         Assert.Contains("ConversionValue: 50,0%", shown);
-        Assert.Contains($"AttributionHint: Выручка с атрибуцией: 1{Nbsp}980 ₽ · без атрибуции: 1{Nbsp}290 ₽. Повторных клиентов: 1.", shown);
-        Assert.Contains("Label: winter", shown);
+        Assert.Contains($"AttributionHint: Выручка с атрибуцией: 1{Nbsp}980 ₽ · без атрибуции: 1{Nbsp}170 ₽. Повторных клиентов: 1.", shown);
         Assert.Contains($"Label: 2 шт. · 1{Nbsp}980 ₽", shown);
 
         Ui.Pick("PeriodPicker", "7 дней");
+        Assert.Contains($"PaidRubValue: 1{Nbsp}170 ₽", Ui.Show());
+        Ui.Pick("PeriodPicker", "90 дней");
         shown = Ui.Show();
-        Assert.Contains($"PaidRubValue: 1{Nbsp}980 ₽", shown);
-        Assert.Contains("AttributionHint: Выручка с атрибуцией: 1\u00A0980 ₽ · без атрибуции: 0 ₽. Повторных клиентов: 1.", shown);
+        Assert.Contains($"PaidRubValue: 5{Nbsp}130 ₽", shown);
+        Assert.Contains("Label: winter-candles", shown);
     }
 
     // ---- B2B-заявки ----
@@ -652,7 +631,7 @@ public class SiteTests : AppTest
         while (Ui.Dialog is not null) Ui.Answer("ОК");
 
         var draft = Held(d => d.B2BDrafts.Single());
-        Assert.Equal(1L, kind == "supply" ? draft.LinkedOrderId : draft.LinkedManufacturingId);
+        Assert.Equal(Held(d => kind == "supply" ? d.Orders[^1].Id : d.ManufacturingOrders[^1].Id), kind == "supply" ? draft.LinkedOrderId : draft.LinkedManufacturingId);
         Assert.Equal("processed", Held(d => d.B2BLeads.Single(l => l.Id == 1).Status));
         Ui.Back();
         Assert.IsType<SiteB2BLeadsPage>(Ui.CurrentPage);

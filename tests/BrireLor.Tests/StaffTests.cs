@@ -159,6 +159,7 @@ public class StaffTests : AppTest
     [InlineData("2042", "", "Укажите пароль нового профиля.")]
     [InlineData("2042", "короткий", "Пароль должен быть не короче 10 символов.")]
     [InlineData("manager", "", "Карточка сотрудника сохранена.")]
+    [InlineData("admin", "", "Логин «admin» уже привязан к карточке «Иванов Пётр Сергеевич».")]
     public void ANewProfileNeedsAFourDigitLoginAndAPasswordWhileAKnownLoginIsLinked(string login, string password, string message)
     {
         AddEmployee("Смирнова Ирина", "active");
