@@ -294,6 +294,7 @@ public sealed partial class Store
                     Nomber = r.SaleNumber, Date = Today, Summa = (int)r.RetailAmount, PaymentType = "Безнал", WarehouseId = contract.WarehouseId!.Value,
                     Lines = [.. sold.Select(l => new SaleLine(l.ProductId, (int)l.ActualUnitPrice, l.Sold))]
                 });
+            if (r.SaleNumber is not null) PostCostOfGoods(data, data.Sales[^1]);
             r.Version++;
             return Succeeded(r.SaleNumber is null
                 ? "Сверка завершена. Продаж за период нет."
@@ -455,6 +456,7 @@ public sealed partial class Store
             return Fail(409, $"Недостаточно материала «{shortage.Name}» на складе для резерва.");
         if (action == "post-production" && input.Items.All(i => i.ActualQuantity <= 0)) return Fail(400, "Укажите фактический выпуск продукции.");
         if (action == "cancel" && string.IsNullOrWhiteSpace(input.CancellationReason)) return Fail(400, "Укажите причину отмены.");
+        if (action == "complete" && ClosedFor(data, Today) is { } closed) return Fail(400, closed);
         var bought = action == "purchase" ? materials.Find(m => m.Id == purchaseLine && m.Id > 0) : null;
         if (action == "purchase" && (bought is null || bought.Source != "Закупка под заказ" || purchaseQuantity <= 0 || purchaseCost <= 0))
             return Fail(400, "Закупка регистрируется для сохранённой строки «Закупка под заказ» с количеством и стоимостью больше нуля.");
@@ -546,6 +548,7 @@ public sealed partial class Store
                     Lines = SaleLines(shipped, (int)Math.Round(order.OrderAmount))
                 });
                 (order.SaleCreated, order.ActualCompletionDate, order.Status) = (true, Today, "Выполнен");
+                PostCostOfGoods(data, data.Sales[^1]);
                 break;
             case "cancel":
                 foreach (var line in order.Materials.Where(m => m.ReservedQuantity > 0))

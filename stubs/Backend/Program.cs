@@ -1,6 +1,9 @@
 // Part of the backend stand-in: its start. `dotnet run --project stubs/Backend` serves on the address of
 // BRIRELOR_API_URL (default http://127.0.0.1:5080/); tests start it in-process with BackendServer.StartAsync.
 using System.Globalization;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using BrireLor.Backend;
 
 var url = Environment.GetEnvironmentVariable("BRIRELOR_API_URL");
@@ -9,7 +12,7 @@ if (double.TryParse(Environment.GetEnvironmentVariable("BRIRELOR_API_TOKEN_MINUT
 {
     server.Store.AccessTokenLifetime = TimeSpan.FromMinutes(minutes);
 }
-Console.WriteLine($"Backend stand-in on {server.BaseAddress}; access tokens live {server.Store.AccessTokenLifetime}.");
+Console.WriteLine($"Backend stand-in on {server.BaseAddress} (site images on {server.Store.MediaAddress}); access tokens live {server.Store.AccessTokenLifetime}.");
 await server.WaitForShutdownAsync();
 
 namespace BrireLor.Backend
@@ -44,7 +47,16 @@ namespace BrireLor.Backend
             {
                 builder.Logging.ClearProviders();
             }
-            builder.WebHost.UseUrls(uri.GetLeftPart(UriPartial.Authority));
+            // The site serves its images over https (the app previews only https addresses): a second loopback
+            // port with a certificate made at start.
+            using var key = RSA.Create(2048);
+            var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            builder.WebHost.ConfigureKestrel(kestrel =>
+            {
+                kestrel.Listen(IPAddress.Loopback, uri.Port);
+                kestrel.Listen(IPAddress.Loopback, 0, listen => listen.UseHttps(certificate));
+            });
             var app = builder.Build();
             using var seed = typeof(Store).Assembly.GetManifestResourceStream("seed.json")!;
             var store = new Store(new StreamReader(seed).ReadToEnd());
@@ -59,7 +71,8 @@ namespace BrireLor.Backend
             store.MapStaff(app);
             await app.StartAsync();
             // With port 0 the listed address carries the port taken.
-            return new BackendServer(app, store, new Uri(app.Urls.First().TrimEnd('/') + "/"));
+            store.MediaAddress = app.Urls.First(u => u.StartsWith("https:")).TrimEnd('/') + "/site/media/";
+            return new BackendServer(app, store, new Uri(app.Urls.First(u => u.StartsWith("http:")).TrimEnd('/') + "/"));
         }
 
         public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();

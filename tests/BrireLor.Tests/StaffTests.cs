@@ -141,6 +141,18 @@ public class StaffTests : AppTest
         Assert.Null(Store.Shared.Employees.Single(e => e.FullName == "Смирнова Ирина").ProfileId);
     }
 
+    [Fact]
+    public void ALoginThatAnotherCardHasIsRefused()
+    {
+        AddEmployee("Смирнова Ирина", "active");
+        OpenCard("Смирнова");
+        Ui.Check("ApplicationAccessSwitch", true);
+        Ui.Set("LoginEntry", "admin");
+        Ui.Tap("SaveButton");
+        Assert.Contains("Логин «admin» уже привязан к карточке «Иванов Пётр Сергеевич».", Said());
+        Assert.Null(Store.Shared.Employees.Single(e => e.FullName == "Смирнова Ирина").ProfileId);
+    }
+
     // ---- work-service tasks ----
 
     static void AddServiceContract()
