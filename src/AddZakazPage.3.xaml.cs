@@ -496,7 +496,7 @@ public partial class AddZakazPage : ContentPage
         // oversized request is rejected here, before any server call.
         if (requestedPoints < 0 || requestedPoints > (subtotal - discount) / 4L)
             return await ValidationError("Списание превышает 25% стоимости товаров после скидки.");
-        var total = subtotal - discount + deliveryCost - requestedPoints;
+        var total = subtotal - discount + deliveryCost - (_loadedOrderId.HasValue ? _loadedBonusDiscount : requestedPoints);
         // The request carries amounts as int, so a total that no longer fits is refused here
         // rather than truncated.
         if (total > int.MaxValue)

@@ -64,6 +64,14 @@ public partial class AddZakazPage : ContentPage
             await PrefillB2BAsync(_b2bDraftId.Value);
     }
 
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        // Left for another menu row (not for a page above it, such as the supply documents), the
+        // menu's own editor forgets the order saved in it, so the row opens a blank form again.
+        if (args.NavigationType != NavigationType.Push && Parent is ShellContent) _requestedOrderId = null;
+    }
+
     private void SetBusy(bool busy, string message)
     {
         _isBusy = busy;

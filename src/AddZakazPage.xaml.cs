@@ -397,7 +397,7 @@ public partial class AddZakazPage : ContentPage
             // programmatic changes apart from user input.
             _cdekCitySearchCancellation?.Cancel(); _cdekSelecting = true; _cdekExistingShipment = null; _cdekLastQuote = null; _cdekLastAutoCharge = 0; _cdekCityCode = 0; _cdekPointCode = "";
             TransportCompanyPicker.SelectedIndex = 0; CdekCitySearchEntry.Text = ""; CdekCityPicker.ItemsSource = null; CdekPointPicker.ItemsSource = null; CdekCityResultsBorder.IsVisible = false; _cdekSelecting = false;
-            await ApplyOrderAsync(order); _loadedOrderId = order.Id;
+            _loadedOrderId = order.Id; await ApplyOrderAsync(order);
             // A shipment is looked up only for orders whose source is "Приложение". For any other
             // source _cdekExistingShipment stays null and the controls are unlocked below.
             _cdekExistingShipment = order.OrderSource == "Приложение" ? await _apiServices.GetTransportCdekOrderAsync(order.Id) : null;

@@ -18,7 +18,6 @@ public partial class EmployeesPage : ContentPage
         InitializeComponent();
 
         EmployeesCollection.ItemsSource = _items;
-        AddButton.IsVisible = AppAccess.CanEdit("EM");
 
         SetFilter();
 
@@ -32,6 +31,7 @@ public partial class EmployeesPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        AddButton.IsVisible = AppAccess.CanEdit("EM");
         await LoadAsync();
     }
 

@@ -19,8 +19,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<ScannerInitializerService>();
         builder.Services.AddSingleton<CurrentReceiptService>();
         builder.Services.AddSingleton<CurrentReceiptServiceForShipment>();
-        builder.Services.AddTransient<AddSale>();
-        builder.Services.AddTransient<AddOtgruzka>();
+        builder.Services.AddSingleton<AddSale>();
+        builder.Services.AddSingleton<AddOtgruzka>();
 #if WINDOWS
         builder.Services.AddSingleton<IDesktopNotificationService, WindowsDesktopNotificationService>();
 #endif

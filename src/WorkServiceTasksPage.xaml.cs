@@ -17,7 +17,6 @@ public partial class WorkServiceTasksPage : ContentPage
     {
         InitializeComponent();
         TasksCollection.ItemsSource = _items;
-        AddButton.IsVisible = AppAccess.CanEdit("WT");
         if (DeviceInfo.Platform == DevicePlatform.Android)
             Shell.SetNavBarIsVisible(this, true);
         else if (DeviceInfo.Platform == DevicePlatform.WinUI)
@@ -27,6 +26,7 @@ public partial class WorkServiceTasksPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        AddButton.IsVisible = AppAccess.CanEdit("WT");
         await LoadAsync();
     }
 
