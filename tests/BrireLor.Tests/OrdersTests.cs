@@ -172,6 +172,21 @@ public class OrdersTests : AppTest
     }
 
     [Fact]
+    public void TheMenuRowOpensABlankEditorAfterASavedSupplyOrder()
+    {
+        AddSupplyCustomer();
+        NewOrder("Поставка", "DF-CED");
+        Ui.Pick("CounterpartyPicker", "ООО «Уют» · № П-7");
+        Save("Заказ З-00001 создан");
+        Ui.Tap("Открыть");
+        Ui.Back();
+        Assert.Contains("PageTitleLabel: З-00001", Ui.Show());
+        Ui.Open("Заказы");
+        Ui.Open("Создание заказа");
+        Assert.Contains("PageTitleLabel: Новый заказ", Ui.Show());
+    }
+
+    [Fact]
     public void CdekDeliveryIsQuotedPreparedAndThenLocked()
     {
         NewOrder("Частный", "4601234567893", enter: true);
@@ -284,6 +299,19 @@ public class OrdersTests : AppTest
         Assert.Contains("OrderBonusPointsEntry: \"247\"", Ui.Show());
         Save("создан");
         Assert.Equal((247, 743, 353), (Work.Orders[0].BonusDiscount, Work.Orders[0].TotalAmount, Work.SiteCustomers[0].Balance));
+    }
+
+    [Fact]
+    public void AReopenedOrderCountsItsClubPointsAndIsCompleted()
+    {
+        lock (Store.Gate) AddOrder().BonusDiscount = 200;
+        Open("Заказы");
+        Ui.Tap("OrdersCollection#0/Открыть");
+        Assert.Contains("TotalAmountLabel: 1\u00A0780 ₽", Ui.Show());
+        Ui.Pick("StatusPicker", "Выполнен");
+        Ui.Set("PaidAmountEntry", "1780");
+        Save("сохранён");
+        Assert.Equal(("Выполнен", "Оплачено"), (Work.Orders[0].Status, Work.Orders[0].PaymentStatus));
     }
 
     [Fact]

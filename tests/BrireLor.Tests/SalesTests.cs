@@ -260,6 +260,31 @@ public class SalesTests : AppTest
         Assert.Equal([new SaleLine(2, 1490, 1)], shipment.Lines);
     }
 
+    [Fact]
+    public void TheSaleAndShipmentPagesComeBackAsTheyWereLeft()
+    {
+        OpenPage("Добавить отгрузку");
+        Ui.Pick("SkladFrom", "Основной склад");
+        Ui.Pick("SkladTo", "Магазин на Невском");
+        Ui.Open("Регистрация продажи");
+        Ui.Pick("SkladProd", "Основной склад");
+        Ui.Set("BarcodeEntry", Candle);
+        Ui.Tap("BarcodeEntry");
+        Ui.Open("Добавить отгрузку");
+        Ui.Set("BarcodeEntry", Diffuser);
+        Ui.Tap("BarcodeEntry");
+        TapCard("Отгрузить");
+        Ui.Open("Регистрация продажи");
+        Ui.Set("BarcodeEntry", Diffuser);
+        Ui.Tap("BarcodeEntry");
+        Ui.Tap("Продать");
+        Ui.Answer("Наличные");
+
+        Assert.Equal((1L, 2L), (Work.Shipments.Single().FromWarehouseId, Work.Shipments[0].ToWarehouseId));
+        Assert.Equal([new SaleLine(1, 990, 1), new SaleLine(2, 1290, 1)], Work.Sales.Single().Lines);
+        Assert.Equal((39, 23), (StockOf(1, 1), StockOf(2, 1)));
+    }
+
     // ---- shipments list and acts ----
 
     [Fact]

@@ -154,6 +154,26 @@ public class StaffTests : AppTest
         Assert.Null(Store.Shared.Employees.Single(e => e.FullName == "Смирнова Ирина").ProfileId);
     }
 
+    [Fact]
+    public void ThePlusOfTheStaffAndTaskListsFollowsTheSignedInUser()
+    {
+        lock (Store.Gate) foreach (var tab in new[] { "EM", "WT" }) Store.Users.Single(u => u.Login == "manager").Rights[tab] = TabLevel.Read;
+        Open("Сотрудники");
+        Ui.Open("Выйти из профиля");
+        Ui.Set("LoginEntry", "manager");
+        Ui.Set("PasswordEntry", ManagerPassword);
+        Ui.Tap("LoginButton");
+        Ui.Open("Задания");
+        Ui.Open("Сотрудники");
+        Assert.DoesNotContain("AddButton", Ui.Show());
+        Ui.Open("Выйти из профиля");
+        Ui.Set("LoginEntry", "admin");
+        Ui.Set("PasswordEntry", AdminPassword);
+        Ui.Tap("LoginButton");
+        Ui.Open("Задания");
+        Assert.Contains("AddButton", Ui.Show());
+    }
+
     [Theory]
     [InlineData("ivan", "длинный-пароль-1", "Логин нового профиля должен состоять из 4 цифр.")]
     [InlineData("2042", "", "Укажите пароль нового профиля.")]
