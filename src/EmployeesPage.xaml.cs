@@ -145,8 +145,8 @@ public partial class EmployeesPage : ContentPage
 
     private async void AddButton_Clicked(object sender, EventArgs e)
     {
-        // Rights are checked again here because the button's visibility is set only once, in the
-        // constructor.
+        // Rights are checked again here, as the button's visibility is set only when the page
+        // appears.
         if (!AppAccess.CanEdit("EM"))
             return;
 

@@ -100,7 +100,7 @@ public partial class WorkServiceTasksPage : ContentPage
 
     private async void AddButton_Clicked(object sender, EventArgs e)
     {
-        // Edit rights are checked again at tap time, not only when the page is built.
+        // Edit rights are checked again at tap time, not only when the page appears.
         if (AppAccess.CanEdit("WT"))
             await Shell.Current.GoToAsync("work-task-editor");
     }
