@@ -18,7 +18,6 @@ public partial class EmployeesPage : ContentPage
         InitializeComponent();
 
         EmployeesCollection.ItemsSource = _items;
-        AddButton.IsVisible = AppAccess.CanEdit("EM");
 
         SetFilter();
 
@@ -32,6 +31,7 @@ public partial class EmployeesPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        AddButton.IsVisible = AppAccess.CanEdit("EM");
         await LoadAsync();
     }
 
@@ -145,8 +145,8 @@ public partial class EmployeesPage : ContentPage
 
     private async void AddButton_Clicked(object sender, EventArgs e)
     {
-        // Rights are checked again here because the button's visibility is set only once, in the
-        // constructor.
+        // Rights are checked again here, as the button's visibility is set only when the page
+        // appears.
         if (!AppAccess.CanEdit("EM"))
             return;
 
