@@ -435,7 +435,7 @@ public class WarehouseTests : AppTest
         Ui.Set("CityEntry", "Санкт-Петербург");
         Ui.Set("SignatoryEntry", "Соколова А. В.");
         Ui.Tap("Сохранить");
-        Assert.Contains(Ui.Host.Printed, p => p.StartsWith("opened file: ") && p.EndsWith("contract-1.pdf"));
+        Assert.Contains(Ui.Host.Printed, p => p.StartsWith("opened file: ") && p.EndsWith($"Договор комиссии 1-{DateTime.Today.Year}.pdf"));
         Assert.Contains("Наименование: ИП Соколова А. В.", Ui.Show());
         var counterparty = Assert.Single(Work.Counterparties);
         Assert.Equal(("781234567890", "Санкт-Петербург"), (counterparty.Inn, counterparty.City));
