@@ -1,7 +1,9 @@
 // Part of the headless platform stand-in: MAUI Essentials' platform parts (preferences, secure
-// storage, folders, pickers, launcher, share, device and app info, main thread), installed through
-// their internal setters, plus Harmony patches for the static platform methods that have none and
-// for MauiAppBuilder.Build, which adds the host's services to the app's builder.
+// storage, folders, pickers, launcher, share, device and app info, main thread, permissions), installed
+// through their internal setters, plus Harmony patches for the static platform methods that have none,
+// for the serial ports the system lists and for MauiAppBuilder.Build, which adds the host's services
+// to the app's builder.
+using System.IO.Ports;
 using System.Reflection;
 using System.Text.Json;
 using HarmonyLib;
@@ -42,6 +44,9 @@ static class Essentials
         Patch(harmony, typeof(FileBase), "PlatformGetContentType", nameof(ContentTypePrefix));
         Patch(harmony, typeof(FileBase), "PlatformInit", nameof(SkipPrefix));
         Patch(harmony, typeof(MauiAppBuilder), nameof(MauiAppBuilder.Build), nameof(BuildPrefix));
+        Patch(harmony, typeof(Permissions.BasePlatformPermission), nameof(Permissions.BasePlatformPermission.CheckStatusAsync), nameof(GrantedPrefix));
+        Patch(harmony, typeof(Permissions.BasePlatformPermission), nameof(Permissions.BasePlatformPermission.RequestAsync), nameof(GrantedPrefix));
+        harmony.Patch(AccessTools.Method(typeof(SerialPort), nameof(SerialPort.GetPortNames)), postfix: new HarmonyMethod(typeof(Essentials), nameof(PortsPostfix)));
     }
 
     static void Set(Type type, string setter, object implementation) =>
@@ -62,7 +67,7 @@ static class Essentials
     static bool FileTypePrefix(MethodBase __originalMethod, ref FilePickerFileType __result)
     {
         var name = __originalMethod.Name["Platform".Length..^"FileType".Length];
-        __result = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.WinUI] = FileTypes[name] });
+        __result = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DeviceInfo.Current.Platform] = FileTypes[name] });
         return false;
     }
 
@@ -91,6 +96,20 @@ static class Essentials
     static bool SkipPrefix() => false;
 
     static void BuildPrefix(MauiAppBuilder __instance) => HeadlessHost.ConfigureServices(__instance.Services);
+
+    /// <summary>The user allows what the app asks for (the camera).</summary>
+    static bool GrantedPrefix(ref Task<PermissionStatus> __result)
+    {
+        __result = Task.FromResult(PermissionStatus.Granted);
+        return false;
+    }
+
+    /// <summary>The scanner is plugged in: the app's end of its pseudo-terminal (BRIRELOR_HOST_SCANNER_PORT) is listed among the ports.</summary>
+    static void PortsPostfix(ref string[] __result)
+    {
+        if (Environment.GetEnvironmentVariable("BRIRELOR_HOST_SCANNER_PORT") is { Length: > 0 } port && File.Exists(port) && !__result.Contains(port))
+            __result = [.. __result, port];
+    }
 }
 
 /// <summary>A JSON file of name/value pairs.</summary>
@@ -240,18 +259,22 @@ sealed class HostLauncher(HeadlessHost host) : ILauncher, IShare
     }
 }
 
-/// <summary>A Windows desktop, as the app's users have, with a 1920x1080 screen.</summary>
+/// <summary>
+/// A Windows desktop, as the app's users have, with a 1920x1080 screen; with BRIRELOR_HOST_DEVICE=tablet an
+/// Android tablet, where the app shows its camera buttons.
+/// </summary>
 sealed class HostDevice : IDeviceInfo, IDeviceDisplay, IAppInfo
 {
     static readonly AssemblyName App = typeof(BrireLor.Services.ApiConfiguration).Assembly.GetName();
+    readonly bool _tablet = Environment.GetEnvironmentVariable("BRIRELOR_HOST_DEVICE") == "tablet";
 
     public string Model => "Headless";
     public string Manufacturer => "BrireLor.Host";
     public string Name => Environment.MachineName;
     public string VersionString => Version.ToString();
     public Version Version => Environment.OSVersion.Version;
-    public DevicePlatform Platform => DevicePlatform.WinUI;
-    public DeviceIdiom Idiom => DeviceIdiom.Desktop;
+    public DevicePlatform Platform => _tablet ? DevicePlatform.Android : DevicePlatform.WinUI;
+    public DeviceIdiom Idiom => _tablet ? DeviceIdiom.Tablet : DeviceIdiom.Desktop;
     public DeviceType DeviceType => DeviceType.Physical;
 
     public bool KeepScreenOn { get; set; }

@@ -20,6 +20,7 @@ public sealed class HeadlessHost
 {
     static readonly List<HostDialog> Dialogs = new();
     static int _requests;
+    static long _answerPost, _answerDue;
 
     HeadlessHost(string dataFolder) => DataFolder = dataFolder;
 
@@ -47,8 +48,11 @@ public sealed class HeadlessHost
         get { lock (Dialogs) return Dialogs.FirstOrDefault(); }
     }
 
-    /// <summary>WaitIdle waits for a Task.Delay awaited on the UI thread, DispatchDelayed or a dispatcher timer's first tick due within this.</summary>
-    public TimeSpan DelayHorizon { get; set; } = TimeSpan.FromSeconds(1);
+    /// <summary>
+    /// WaitIdle waits for a Task.Delay awaited on the UI thread, DispatchDelayed or a dispatcher timer's first tick due
+    /// within this: the app's own short delays, such as the pages' 2-second messages.
+    /// </summary>
+    public TimeSpan DelayHorizon { get; set; } = TimeSpan.FromSeconds(3);
 
     /// <summary>
     /// Installs the platform, builds the app with createApp (e.g. MauiProgram.CreateMauiApp) on the UI
@@ -138,8 +142,9 @@ public sealed class HeadlessHost
     public string? LastNotificationRoute { get; internal set; }
 
     /// <summary>
-    /// Waits until the UI queue is empty, no HTTP request is in flight and no UI timer is due within
-    /// DelayHorizon, for a short settle time (40 ms); or until a dialog is pending.
+    /// Waits until the UI queue is empty, no HTTP request is in flight (one the UI started, until the UI
+    /// has its answer) and no UI timer is due within DelayHorizon, for a short settle time (40 ms); or
+    /// until a dialog is pending.
     /// False when timeout (20 s by default) passed first. Call it off the UI thread.
     /// </summary>
     public bool WaitIdle(TimeSpan? timeout = null)
@@ -150,7 +155,7 @@ public sealed class HeadlessHost
         while (clock.Elapsed < (timeout ?? TimeSpan.FromSeconds(20)))
         {
             if (Dialog is not null) return true;
-            if (Ui.IsIdle && Volatile.Read(ref _requests) == 0 && !TimerWatch.DueWithin(DelayHorizon))
+            if (Ui.IsIdle && Volatile.Read(ref _requests) == 0 && !Answering() && !TimerWatch.DueWithin(DelayHorizon))
             {
                 if (!quiet) (quiet, quietSince) = (true, clock.Elapsed);
                 else if (clock.Elapsed - quietSince > TimeSpan.FromMilliseconds(40)) return true;
@@ -160,6 +165,14 @@ public sealed class HeadlessHost
         }
         return false;
     }
+
+    /// <summary>
+    /// WaitIdle waits (1 s at most) until the UI has run what is queued to it after now: the answer to a request the
+    /// UI started, read off the UI thread; a code the serial scanner reads.
+    /// </summary>
+    public static void AwaitUi() => (_answerPost, _answerDue) = (UiThread.Instance.Posted, Environment.TickCount64 + 1000);
+
+    bool Answering() => Ui.Ran <= Volatile.Read(ref _answerPost) && Environment.TickCount64 < Volatile.Read(ref _answerDue);
 
     /// <summary>A Shell's Navigated waits for the new current page, which only a platform creates: the host creates it.</summary>
     void Hook(Page? page)
@@ -217,6 +230,7 @@ public sealed class HeadlessHost
     sealed class HttpWatch : EventListener
     {
         static HttpWatch? _listener;
+        static readonly AsyncLocal<bool> FromUi = new();
 
         public static void Install() => _listener ??= new HttpWatch();
 
@@ -227,8 +241,16 @@ public sealed class HeadlessHost
 
         protected override void OnEventWritten(EventWrittenEventArgs e)
         {
-            if (e.EventName == "RequestStart") Interlocked.Increment(ref _requests);
-            else if (e.EventName == "RequestStop") Interlocked.Decrement(ref _requests);
+            if (e.EventName == "RequestStart")
+            {
+                FromUi.Value = !UiThread.Instance.IsDispatchRequired;
+                Interlocked.Increment(ref _requests);
+            }
+            else if (e.EventName == "RequestStop")
+            {
+                if (FromUi.Value) AwaitUi();
+                Interlocked.Decrement(ref _requests);
+            }
         }
     }
 

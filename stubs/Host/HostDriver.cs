@@ -53,6 +53,7 @@ public sealed class HostDriver(HeadlessHost host)
     {
         switch (e)
         {
+            case InputView { IsReadOnly: true }: throw new InvalidOperationException($"{target}: только для чтения");
             case InputView input: input.Text = text; break;
             case DatePicker date: date.Date = DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture); break;
             case TimePicker time: time.Time = TimeSpan.Parse(text, CultureInfo.InvariantCulture); break;
@@ -85,8 +86,9 @@ public sealed class HostDriver(HeadlessHost host)
     });
 
     /// <summary>
-    /// Taps a Button, ImageButton, toolbar item, collection item (list#i: its tap gesture, else selects it)
-    /// or the nearest tap gesture around the target; on an Entry/Editor/SearchBar it presses Enter.
+    /// Taps a Button, ImageButton, toolbar item, collection item (list#i: its tap gesture, else selects it),
+    /// the nearest tap gesture around the target, else the text-less button laid over a label or inside
+    /// a border; on an Entry/Editor/SearchBar it presses Enter.
     /// </summary>
     public void Tap(string target)
     {
@@ -120,8 +122,9 @@ public sealed class HostDriver(HeadlessHost host)
                     case ListView listView: listView.SelectedItem = item; return;
                 }
             }
-            var tap = TapGesture(e) ?? throw new InvalidOperationException($"{target}: нечего нажать");
-            SendTapped.Invoke(tap.Gesture, [tap.View, null]);
+            if (TapGesture(e) is { } tap) SendTapped.Invoke(tap.Gesture, [tap.View, null]);
+            else if (Overlay(e) is { } overlay) (overlay.IsEnabled ? overlay : throw new InvalidOperationException($"{target}: недоступно")).SendClicked();
+            else throw new InvalidOperationException($"{target}: нечего нажать");
         });
     }
 
@@ -134,6 +137,7 @@ public sealed class HostDriver(HeadlessHost host)
         if (camera is not null) host.Ui.Invoke(() => camera.GetType().GetMethod("Detect", [typeof(string)])!.Invoke(camera, [code]));
         if (!string.IsNullOrEmpty(ScannerFeed))
         {
+            HeadlessHost.AwaitUi();
             using var feed = new FileStream(ScannerFeed, FileMode.Open, FileAccess.Write);
             feed.Write(Encoding.UTF8.GetBytes(code + "\r\n"));
         }
@@ -234,13 +238,15 @@ public sealed class HostDriver(HeadlessHost host)
         set <target> <text>          types into an Entry/Editor/SearchBar; DatePicker yyyy-MM-dd, TimePicker HH:mm, Stepper/Slider value
         pick <target> <item|index>   selects a Picker's item
         check <target> on|off        a CheckBox, Switch or RadioButton
-        tap <target>                 a button, toolbar item, tap gesture, item <list>#<i>; Enter in an Entry
+        tap <target>                 a button, toolbar item, tap gesture, item <list>#<i>; Enter in an Entry;
+                                     a label or border: the tap gesture around it, else the text-less button under it
         scan <code>                  a barcode to the visible camera view and the COM scanner
         file <path>                  the file the next file/photo picker returns
         back                         the back button
         notification                 clicks the last desktop notification (opens its section)
         quit
-        A target is an x:Name, else a visible text; <list>#<i>/<target> is a control inside item i.
+        A target is an x:Name, else a visible text ([] for a button with no text); <list>#<i>/<target> is a control
+        inside item i; <target>@<n> is the n-th of its matches (1 the first), e.g. tap []@2, tap PriceTable#0/[]@2.
         A shown alert, action sheet or prompt takes the next line as its answer (yes/no, a button, the text).
 
         """;
@@ -287,13 +293,22 @@ public sealed class HostDriver(HeadlessHost host)
         var page = Current() ?? throw new InvalidOperationException("Нет страницы");
         var nodes = Nodes(page);
         target = target.Trim();
+        // target@n: the n-th of its matches (1 is the first), unless the target itself is found.
+        var nth = 1;
+        if (target.LastIndexOf('@') is var at and > 0 && int.TryParse(target[(at + 1)..], out var number) && number > 0
+            && !nodes.Any(n => n.Address == target || n.Texts.Contains(target, StringComparer.OrdinalIgnoreCase)))
+            (target, nth) = (target[..at], number);
         var scope = target.LastIndexOf('/') is var slash and > 0 && target[..slash].Contains('#') ? target[..(slash + 1)] : "";
         var leaf = target[scope.Length..];
         var inScope = nodes.Where(n => n.Address.StartsWith(scope, StringComparison.Ordinal)).ToList();
-        return (inScope.FirstOrDefault(n => n.Address == target)
-            ?? inScope.FirstOrDefault(n => n.Texts.Contains(leaf))
-            ?? inScope.FirstOrDefault(n => n.Texts.Contains(leaf, StringComparer.OrdinalIgnoreCase)))?.Element
-            ?? throw new InvalidOperationException($"Не найдено: {target}");
+        var matches = new[]
+        {
+            inScope.Where(n => n.Address == target),
+            inScope.Where(n => n.Texts.Contains(leaf)),
+            inScope.Where(n => n.Texts.Contains(leaf, StringComparer.OrdinalIgnoreCase)),
+        }.FirstOrDefault(m => m.Any());
+        return matches?.ElementAtOrDefault(nth - 1)?.Element
+            ?? throw new InvalidOperationException($"Не найдено: {target}{(matches is null ? "" : $"@{nth} (совпадений: {matches.Count()})")}");
     }
 
     List<Node> Nodes(Page page)
@@ -336,7 +351,7 @@ public sealed class HostDriver(HeadlessHost host)
         var display = Display(e);
         if (display is not null)
         {
-            var off = e is VisualElement { IsEnabled: false } ? " (disabled)" : "";
+            var off = e is VisualElement { IsEnabled: false } ? " (disabled)" : e is InputView { IsReadOnly: true } ? " (read-only)" : "";
             nodes.Add(new Node(e, $"{type}{(name is null ? "" : " " + name)}: {display}{off}", scope + (name ?? display), Texts(name, Visible(e)), depth));
             return;
         }
@@ -362,7 +377,13 @@ public sealed class HostDriver(HeadlessHost host)
             _ => (null, null),
         };
         if (e is not (ItemsView or ListView)) return null;
-        var views = _itemViews.GetValue(e, _ => new());
+        // A new source or template (set again, even to the same list) gives new cards, as on a device.
+        var views = _itemViews.GetValue(e, list =>
+        {
+            var made = new Dictionary<object, Element>();
+            list.PropertyChanged += (_, a) => { if (a.PropertyName is nameof(ItemsView.ItemsSource) or nameof(ItemsView.ItemTemplate)) made.Clear(); };
+            return made;
+        });
         var result = new List<Element>();
         foreach (var item in (source ?? Array.Empty<object>()).OfType<object>())
         {
@@ -424,6 +445,11 @@ public sealed class HostDriver(HeadlessHost host)
             if (Gesture(only) is { } down) return down;
         return null;
     }
+
+    /// <summary>The one text-less button beside a label (laid over it) or inside a border or layout.</summary>
+    static Button? Overlay(Element e) =>
+        (e is Label ? e.Parent : e) is (Layout or Border or ContentView) and var layer
+        && layer.GetVisualTreeDescendants().OfType<Button>().Where(b => b.IsVisible).ToList() is [{ Text: null or "" } button] ? button : null;
 
     static (View View, TapGestureRecognizer Gesture)? Gesture(Element e) =>
         e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } gesture ? (view, gesture) : null;

@@ -9,7 +9,7 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
 {
     readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
     readonly Thread _thread;
-    int _busy;
+    long _posted, _ran;
 
     public static UiThread Instance { get; } = new();
 
@@ -29,16 +29,22 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
         {
             try { callback(state); }
             catch (Exception ex) { Errors.Enqueue(ex); }
-            finally { Interlocked.Decrement(ref _busy); }
+            finally { Interlocked.Increment(ref _ran); }
         }
     }
 
     /// <summary>No work is queued or running on the UI thread.</summary>
-    public bool IsIdle => Volatile.Read(ref _busy) == 0;
+    public bool IsIdle => Volatile.Read(ref _ran) == Volatile.Read(ref _posted);
+
+    /// <summary>Work items queued so far. Once Ran passes a count of Posted read earlier, something queued since has run.</summary>
+    public long Posted => Volatile.Read(ref _posted);
+
+    /// <summary>Work items run so far.</summary>
+    public long Ran => Volatile.Read(ref _ran);
 
     public override void Post(SendOrPostCallback d, object? state)
     {
-        Interlocked.Increment(ref _busy);
+        Interlocked.Increment(ref _posted);
         _queue.Add((d, state));
     }
 

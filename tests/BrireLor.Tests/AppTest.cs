@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 using BrireLor.Backend;
 using BrireLor.Host;
@@ -70,6 +71,10 @@ public abstract class AppTest
         Assert.Contains(text, Ui.Dialog?.ToString());
         Ui.Answer(answer);
     }
+
+    /// <summary>The page's status message (StatusLabel), which it hides again after 2 s, before the host's wait ends.</summary>
+    protected string Status() => Ui.Host.Ui.Invoke(() => Ui.CurrentPage!.GetVisualTreeDescendants()
+        .Select(e => e.GetType().GetField("StatusLabel", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(e)).OfType<Label>().First().Text);
 
     /// <summary>Waits until the condition holds (things the app does on its own, e.g. a poll), 15 s at most.</summary>
     protected static void WaitFor(Func<bool> condition)

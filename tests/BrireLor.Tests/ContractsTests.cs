@@ -368,13 +368,6 @@ public class ContractsTests : AppTest
         Ui.Host.WaitIdle();
     }
 
-    private void TapIcon(string border)
-    {
-        var button = Ui.Host.Ui.Invoke(() => ((Border)Ui.CurrentPage!.FindByName(border)).GetVisualTreeDescendants().OfType<Button>().Single());
-        Ui.Host.Ui.Invoke(button.SendClicked);
-        Ui.Host.WaitIdle();
-    }
-
     private static ManufacturingOrder AddOrder(string status, decimal reserved = 0)
     {
         lock (Store.Gate)
@@ -400,7 +393,7 @@ public class ContractsTests : AppTest
         Open("Контрактное производство");
         Assert.Contains("SummaryLabel: 1 заказов", Ui.Show());
         Assert.Contains("ООО «Ароматы»", Ui.Show());
-        TapIcon("ToggleFiltersButtonBorder");
+        Ui.Tap("ToggleFiltersButtonBorder");
         Ui.Pick("StatusPicker", "Черновик");
         Assert.Contains("SummaryLabel: 0 заказов", Ui.Show());
         Ui.Pick("StatusPicker", "В производстве");
@@ -414,7 +407,7 @@ public class ContractsTests : AppTest
     public void CreatesAnOrderWithItsCost()
     {
         Open("Контрактное производство");
-        TapIcon("NewOrderButtonBorder");
+        Ui.Tap("NewOrderButtonBorder");
         Ui.Tap("SaveButton");
         Expect("Выберите контрагента с действующим договором.");
         Ui.Pick("CounterpartyPicker", "ООО «Ароматы» · договор № КП-1");
@@ -447,7 +440,7 @@ public class ContractsTests : AppTest
     public void AMaterialLineNeedsAName()
     {
         Open("Контрактное производство");
-        TapIcon("NewOrderButtonBorder");
+        Ui.Tap("NewOrderButtonBorder");
         Ui.Pick("CounterpartyPicker", "0");
         Ui.Tap("ProductsSectionButton");
         Ui.Pick("VerticalStackLayout#0/Выберите товар", "0");
@@ -460,7 +453,7 @@ public class ContractsTests : AppTest
     public void AnEditedStockLineKeepsItsValuesWhenALineIsAdded()
     {
         Open("Контрактное производство");
-        TapIcon("NewOrderButtonBorder");
+        Ui.Tap("NewOrderButtonBorder");
         Ui.Tap("MaterialsSectionButton");
         Ui.Pick("VerticalStackLayout#0/Выберите материал", "0");
         SetField("MaterialsSectionCard", 0, "Категория", "Воск соевый");

@@ -1,11 +1,8 @@
 using System.Diagnostics;
-using System.IO.Ports;
-using System.Reflection;
 using BrireLor.Backend;
 using BrireLor.Host;
 using BrireLor.Models;
 using BrireLor.Services;
-using HarmonyLib;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -27,34 +24,6 @@ public class SalesTests : AppTest
     private static Store.Data Work => Store.For("work")!;
 
     private static int StockOf(long product, long warehouse) => Work.Stock.Find(s => s.ProductId == product && s.WarehouseId == warehouse)?.Quantity ?? 0;
-
-    /// <summary>Opens a page and lets the host wait out the pages' 2-second status messages.</summary>
-    private HostDriver OpenPage(string menuTitle)
-    {
-        Open(menuTitle);
-        Ui.Host.DelayHorizon = TimeSpan.FromSeconds(3);
-        return Ui;
-    }
-
-    /// <summary>Taps the text-less button laid over a card: a named border's or a label's grid.</summary>
-    private void TapCard(string nameOrLabel)
-    {
-        Ui.Host.Ui.Invoke(() =>
-        {
-            var page = Ui.CurrentPage!;
-            var card = page.FindByName(nameOrLabel) is Border border ? border.Content
-                : Descendants(page).OfType<Label>().First(l => l.Text == nameOrLabel).Parent;
-            ((Layout)card!).Children.OfType<Button>().Single().SendClicked();
-        });
-        Ui.Host.WaitIdle();
-    }
-
-    /// <summary>The page's elements, with the headers and footers of its lists.</summary>
-    private static IEnumerable<Element> Descendants(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()
-        .Concat(e is StructuredItemsView list ? new[] { list.Header, list.Footer }.OfType<Element>() : []).SelectMany(c => Descendants(c).Prepend(c));
-
-    private string Status() => Ui.Host.Ui.Invoke(() =>
-        ((Label)Ui.CurrentPage!.GetType().GetField("StatusLabel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Ui.CurrentPage)!).Text);
 
     private static void AddSale(string nomber, long warehouse, int summa, string payment)
     {
@@ -81,7 +50,7 @@ public class SalesTests : AppTest
         lock (Store.Gate)
             Work.AccountingAccounts.AddRange([new AccountingAccount { Id = 10, Name = "Банк", Subtype = "bank", IsMoney = true },
                 new AccountingAccount { Id = 11, Name = "Касса", Subtype = "cash", IsMoney = true }]);
-        OpenPage("Регистрация продажи");
+        Open("Регистрация продажи");
         Ui.Pick("SkladProd", "Основной склад");
         Ui.Set("BarcodeEntry", Candle);
         Ui.Tap("BarcodeEntry");
@@ -106,7 +75,7 @@ public class SalesTests : AppTest
     [Fact]
     public void RedeemsTheBonusPointsOfASiteCustomer()
     {
-        OpenPage("Регистрация продажи");
+        Open("Регистрация продажи");
         Ui.Pick("SkladProd", "Основной склад");
         Ui.Set("BarcodeEntry", Candle);
         Ui.Tap("BarcodeEntry");
@@ -130,7 +99,7 @@ public class SalesTests : AppTest
     [InlineData("1", "500", "Доступно списать 247, запрошено 500.")] // more points than a quarter of the goods
     public void ARefusedSaleStoresNothing(string quantity, string points, string shown)
     {
-        OpenPage("Регистрация продажи");
+        Open("Регистрация продажи");
         Ui.Pick("SkladProd", "Основной склад");
         Ui.Set("BarcodeEntry", Candle);
         Ui.Tap("BarcodeEntry");
@@ -155,7 +124,7 @@ public class SalesTests : AppTest
     [Fact]
     public void AnEmptyReceiptOrACancelledPaymentSellsNothing()
     {
-        OpenPage("Регистрация продажи");
+        Open("Регистрация продажи");
         Ui.Pick("SkladProd", "Основной склад");
         Ui.Tap("Продать");
         Assert.Null(Ui.Dialog);
@@ -175,7 +144,7 @@ public class SalesTests : AppTest
         AddSale("1-a", 1, 990, "Наличные");
         AddSale("2-b", 2, 1290, "Безнал");
         AddSale("2-c", 2, 2580, "Наличные");
-        OpenPage("Продажи");
+        Open("Продажи");
         var shown = Ui.Show();
         Assert.Contains("SalesTable: 1 шт.", shown);
         Assert.Contains("Label: 1-a", shown);
@@ -201,14 +170,14 @@ public class SalesTests : AppTest
     [Fact]
     public void ShipsGoodsToAnotherWarehouseAndOpensTheAct()
     {
-        OpenPage("Добавить отгрузку");
+        Open("Добавить отгрузку");
         Ui.Pick("SkladFrom", "Основной склад");
         Ui.Pick("SkladTo", "Магазин на Невском");
         Ui.Set("BarcodeEntry", Diffuser);
         Ui.Tap("BarcodeEntry");
         Ui.Tap("ReceiptList#0/[1 шт]");
         Ui.Answer("5");
-        TapCard("Отгрузить");
+        Ui.Tap("Отгрузить");
 
         var shipment = Assert.Single(Work.Shipments);
         Assert.Equal((1L, 2L, 7450), (shipment.FromWarehouseId, shipment.ToWarehouseId, shipment.Summa));
@@ -227,12 +196,12 @@ public class SalesTests : AppTest
     public void AShipmentToTheSameWarehouseIsRefusedAndOneToOzonGetsNoAct(string target, string status)
     {
         lock (Store.Gate) Work.Warehouses.Add(new Warehouse { Id = 3, Name = "Ozon FBO" });
-        OpenPage("Добавить отгрузку");
+        Open("Добавить отгрузку");
         Ui.Pick("SkladFrom", "Основной склад");
         Ui.Pick("SkladTo", target);
         Ui.Set("BarcodeEntry", Diffuser);
         Ui.Tap("BarcodeEntry");
-        TapCard("Отгрузить");
+        Ui.Tap("Отгрузить");
 
         Assert.StartsWith(status, Status());
         Assert.Equal(target == "Ozon FBO" ? 1 : 0, Work.Shipments.Count);
@@ -243,17 +212,16 @@ public class SalesTests : AppTest
     [Fact]
     public void ClearingTheShipmentKeepsTheChosenWarehouses()
     {
-        OpenPage("Добавить отгрузку");
+        Open("Добавить отгрузку");
         Ui.Pick("SkladFrom", "Основной склад");
         Ui.Pick("SkladTo", "Магазин на Невском");
         Ui.Set("BarcodeEntry", Candle);
         Ui.Tap("BarcodeEntry");
-        Ui.Host.Ui.Invoke(() => Descendants(Ui.CurrentPage!).OfType<Button>()
-            .Last(b => b.Text is null or "" && b.Parent is Grid { Children.Count: 2 }).SendClicked());
+        Ui.Tap("[]@2");
         Ui.Answer("Да");
         Ui.Set("BarcodeEntry", Diffuser);
         Ui.Tap("BarcodeEntry");
-        TapCard("Отгрузить");
+        Ui.Tap("Отгрузить");
 
         var shipment = Assert.Single(Work.Shipments);
         Assert.Equal((1L, 2L), (shipment.FromWarehouseId, shipment.ToWarehouseId));
@@ -270,7 +238,7 @@ public class SalesTests : AppTest
             Work.Shipments.Add(new Shipment { Nomber = "1-2-a", Date = Today, Summa = 2980, FromWarehouseId = 1, ToWarehouseId = 2, Lines = [new SaleLine(2, 1490, 2)] });
             Work.Shipments.Add(new Shipment { Nomber = "2-1-b", Date = Today, Summa = 990, FromWarehouseId = 2, ToWarehouseId = 1, Lines = [new SaleLine(1, 990, 1)] });
         }
-        OpenPage("Отгрузки");
+        Open("Отгрузки");
         var shown = Ui.Show();
         Assert.Contains("OtgruzkiTable: 1 шт.", shown);
         Assert.Contains("Label: Основной склад → Магазин на Невском", shown);
@@ -302,7 +270,7 @@ public class SalesTests : AppTest
     public void AnActUploadThatIsNoPdfIsRefused()
     {
         lock (Store.Gate) Work.Shipments.Add(new Shipment { Nomber = "1-2-a", Date = Today, Summa = 990, FromWarehouseId = 1, ToWarehouseId = 2 });
-        OpenPage("Отгрузки");
+        Open("Отгрузки");
         Ui.Tap("Детали");
         var text = Path.Combine(DataFolder, "act.pdf");
         File.WriteAllText(text, "not a pdf");
@@ -316,7 +284,7 @@ public class SalesTests : AppTest
 
     private HostDriver OpenReturns()
     {
-        OpenPage("Администрирование");
+        Open("Администрирование");
         Ui.Tap("ReturnsButton");
         return Ui;
     }
@@ -425,18 +393,13 @@ public class SalesTests : AppTest
     [Fact]
     public void TheCameraAddsItsCodeToTheReceipt()
     {
-        // A tablet, where the page shows the camera button, whose user allows the camera.
-        var harmony = new Harmony("BrireLor.Tests.Camera");
-        harmony.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), nameof(Permissions.BasePlatformPermission.RequestAsync)),
-            new HarmonyMethod(typeof(SalesTests), nameof(Granted)));
+        // A tablet, where the page shows the camera button.
+        Environment.SetEnvironmentVariable("BRIRELOR_HOST_DEVICE", "tablet");
         try
         {
-            SignIn();
-            typeof(DeviceInfo).GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static)!
-                .Invoke(null, [new Tablet()]);
-            Ui.Open("Регистрация продажи");
+            Open("Регистрация продажи");
             Ui.Pick("SkladProd", "Основной склад");
-            TapCard("CameraButton");
+            Ui.Tap("CameraButton");
             Assert.Equal("BarcodeScannerPage", Ui.CurrentPage?.GetType().Name);
             Ui.Scan(Candle);
 
@@ -447,26 +410,8 @@ public class SalesTests : AppTest
         }
         finally
         {
-            harmony.UnpatchAll(harmony.Id);
+            Environment.SetEnvironmentVariable("BRIRELOR_HOST_DEVICE", null);
         }
-    }
-
-    private static bool Granted(ref Task<PermissionStatus> __result)
-    {
-        __result = Task.FromResult(PermissionStatus.Granted);
-        return false;
-    }
-
-    private sealed class Tablet : IDeviceInfo
-    {
-        public string Model => "Tablet";
-        public string Manufacturer => "Test";
-        public string Name => "Tablet";
-        public string VersionString => "14";
-        public Version Version => new(14, 0);
-        public DevicePlatform Platform => DevicePlatform.Android;
-        public DeviceIdiom Idiom => DeviceIdiom.Tablet;
-        public DeviceType DeviceType => DeviceType.Physical;
     }
 
     [Fact]
@@ -475,24 +420,21 @@ public class SalesTests : AppTest
         var folder = Directory.CreateTempSubdirectory("brirelor-com-").FullName;
         var (port, feed) = (Path.Combine(folder, "scanner"), Path.Combine(folder, "feed"));
         using var socat = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={feed}");
-        // The scanner is plugged in: the system lists its port.
-        var harmony = new Harmony("BrireLor.Tests.Serial");
-        harmony.Patch(AccessTools.Method(typeof(SerialPort), nameof(SerialPort.GetPortNames)),
-            postfix: new HarmonyMethod(typeof(SalesTests), nameof(WithScanner)));
+        // The scanner is plugged in: the host lists its port and the driver scans into the feed.
+        Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER_PORT", port);
+        Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER", feed);
         try
         {
             WaitFor(() => File.Exists(port) && File.Exists(feed));
-            ScannerPort = port;
-            OpenPage("Администрирование");
+            Open("Администрирование");
             Ui.Tap("PortButton");
             Ui.Pick("PortPicker", port);
             Ui.Tap("Сохранить и запустить");
             Ui.Answer("OK");
             Ui.Open("Регистрация продажи");
             Ui.Pick("SkladProd", "Основной склад");
-            Ui.ScannerFeed = feed;
             Ui.Scan(Candle);
-            WaitFor(() => Ui.Show().Contains("Label: Свеча «Лаванда» 200 мл"));
+            Assert.Contains("Label: Свеча «Лаванда» 200 мл", Ui.Show());
 
             // A code that reaches the port in two pieces is still one code.
             using (var device = new FileStream(feed, FileMode.Open, FileAccess.Write))
@@ -507,12 +449,9 @@ public class SalesTests : AppTest
         finally
         {
             Ui?.Host.MauiApp.Services.GetService<SerialScannerService>()?.Stop();
-            harmony.UnpatchAll(harmony.Id);
+            Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER_PORT", null);
+            Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER", null);
             socat.Kill();
         }
     }
-
-    private static string ScannerPort = "";
-
-    private static void WithScanner(ref string[] __result) => __result = [.. __result, ScannerPort];
 }

@@ -1,9 +1,6 @@
 using System.Diagnostics;
-using System.IO.Ports;
-using System.Reflection;
 using BrireLor.Backend;
 using BrireLor.Services;
-using HarmonyLib;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 using Xunit;
@@ -17,32 +14,6 @@ namespace BrireLor.Tests;
 public class WarehouseTests : AppTest
 {
     private static Store.Data Work => Store.For("work")!;
-
-    /// <summary>Taps the n-th button with no text (an icon button) on the page, or on card `card` of its list.</summary>
-    private void TapIcon(int n, int? card = null)
-    {
-        Ui.Host.Ui.Invoke(() =>
-        {
-            Element scope = Ui.CurrentPage!;
-            if (card is int i)
-            {
-                var list = scope.GetVisualTreeDescendants().OfType<CollectionView>().First();
-                var view = (View)list.ItemTemplate.CreateContent();
-                view.BindingContext = list.ItemsSource.Cast<object>().ElementAt(i);
-                scope = view;
-            }
-            scope.GetVisualTreeDescendants().OfType<Button>().Where(b => string.IsNullOrEmpty(b.Text)).ElementAt(n).SendClicked();
-        });
-        Assert.True(Ui.Host.WaitIdle());
-    }
-
-    /// <summary>Waits out a status banner (shown for 2 s) and what follows it, so that none of it runs into later steps.</summary>
-    private void WaitForBanner()
-    {
-        Ui.Host.DelayHorizon = TimeSpan.FromSeconds(3);
-        Assert.True(Ui.Host.WaitIdle());
-        Ui.Host.DelayHorizon = TimeSpan.FromSeconds(1);
-    }
 
     private string Photo(int width, int height)
     {
@@ -98,8 +69,7 @@ public class WarehouseTests : AppTest
             Ui.Pick("Metrica", unit);
             Ui.Set("Pri", price);
             Ui.Tap("Добавить");
-            Assert.Contains("StatusLabel: Данные успешно внесены ✅", Ui.Show());
-            WaitForBanner();
+            Assert.Equal("Данные успешно внесены ✅", Status());
         }
         Add("Фитили", "Деревянный фитиль", "100", "штуки", "1200");
         Add("Воск", "Соевый воск", "1000", "граммы", "1000");
@@ -122,8 +92,7 @@ public class WarehouseTests : AppTest
         Ui.Pick("Metrica", "граммы");
         Ui.Set("Pri", "300");
         Ui.Tap("Добавить");
-        Assert.Contains("StatusLabel: Не хватает данных ❌", Ui.Show());
-        WaitForBanner();
+        Assert.Equal("Не хватает данных ❌", Status());
         Assert.Equal(4, Work.Materials.Count);
     }
 
@@ -154,8 +123,7 @@ public class WarehouseTests : AppTest
         Assert.Contains("CandleNameLable: Свеча «Бергамот» 200 мл", summary);
         Assert.Contains("2. Отдушка «Лаванда» - 14,5 граммы", summary);
         Ui.Tap("Сохранить и выйти");
-        Assert.Contains("StatusLabel: Добавление свечи успешно!", Ui.Show());
-        WaitForBanner();
+        Assert.Equal("Добавление свечи успешно!", Status());
         Assert.Contains("Picker PickerCategory: — ", Ui.Show());
 
         var candle = Work.Products.Single(p => p.Name == "Свеча «Бергамот» 200 мл");
@@ -175,8 +143,7 @@ public class WarehouseTests : AppTest
         Open("Состав свечей");
         FillCandle("контейнерные свечи", "Свеча «Лаванда» 200 мл", "0", ("Воск", "200"), ("Контейнеры", "1"));
         Ui.Tap("Сохранить и выйти");
-        Assert.Contains("StatusLabel: Добавление свечи успешно!", Ui.Show());
-        WaitForBanner();
+        Assert.Equal("Добавление свечи успешно!", Status());
         var candle = Work.Products.Single(p => p.Id == 1);
         Assert.Equal(new CompositionLine[] { new(1, 200), new(3, 1) }, candle.Composition);
         Assert.Equal((175, 990, 40), (candle.Prime, candle.Retail, Store.StockOf(Work, 1, 1).Quantity));
@@ -191,8 +158,7 @@ public class WarehouseTests : AppTest
         Open("Состав свечей");
         FillCandle("контейнерные свечи", "Новый товар", count, withWax ? [("Воск", "180")] : []);
         Ui.Tap("Сохранить и выйти");
-        Assert.Contains("Свеча не добавлена", Ui.Show());
-        WaitForBanner();
+        Assert.Contains("Свеча не добавлена", Status());
         Assert.Equal(2, Work.Products.Count);
         Assert.Equal(20000, Work.Materials[0].Stock);
     }
@@ -229,7 +195,7 @@ public class WarehouseTests : AppTest
     public void OpensTheProductLabel()
     {
         Open("Каталог");
-        TapIcon(1, card: 0);
+        Ui.Tap("PriceTable#0/4601234567893");
         var opened = Assert.Single(Ui.Host.Printed, p => p.StartsWith("opened file: "))["opened file: ".Length..];
         var pdf = File.ReadAllText(opened, System.Text.Encoding.Latin1);
         Assert.StartsWith("%PDF", pdf);
@@ -274,21 +240,28 @@ public class WarehouseTests : AppTest
         // A socat pseudo-terminal pair stands in for the scanner: the app reads one end, the driver writes the other.
         var scanner = Path.Combine(DataFolder, "scanner");
         using var socat = Process.Start("socat", $"pty,raw,echo=0,link={scanner} pty,raw,echo=0,link={scanner}-feed");
+        Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER_PORT", scanner);
+        Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER", scanner + "-feed");
         try
         {
-            Open("Каталог");
             SpinWait.SpinUntil(() => File.Exists(scanner + "-feed"), 5000);
-            var service = Ui.Host.MauiApp.Services.GetRequiredService<SerialScannerService>();
-            service.Start(scanner);
-            Ui.Tap("PriceTable#0/[]");
-            Ui.ScannerFeed = scanner + "-feed";
+            Open("Администрирование");
+            Ui.Tap("Порт сканера");
+            Ui.Pick("PortPicker", scanner);
+            Ui.Tap("Сохранить и запустить");
+            Ui.Answer("OK");
+            Ui.Open("Каталог");
+            Ui.Tap("PriceTable#0/Открыть");
             Ui.Scan("4650001112223");
-            SpinWait.SpinUntil(() => Ui.Show().Contains("Считано через COM: 4650001112223"), 5000);
-            Assert.Contains("OzonBarcodeEntry: \"4650001112223\"", Ui.Show());
-            service.Stop();
+            var shown = Ui.Show();
+            Assert.Contains("Считано через COM: 4650001112223", shown);
+            Assert.Contains("OzonBarcodeEntry: \"4650001112223\"", shown);
         }
         finally
         {
+            Ui?.Host.MauiApp.Services.GetService<SerialScannerService>()?.Stop();
+            Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER_PORT", null);
+            Environment.SetEnvironmentVariable("BRIRELOR_HOST_SCANNER", null);
             socat.Kill();
         }
     }
@@ -443,7 +416,7 @@ public class WarehouseTests : AppTest
     public void CreatesAWarehouseWithItsCounterpartyAndContract()
     {
         OpenWarehouses();
-        TapIcon(1);
+        Ui.Tap("[]@2");
         Ui.Set("NameEntry", "ИП Соколова А. В.");
         Ui.Set("INNEntry", "781234567890");
         Ui.Set("CityEntry", "Санкт-Петербург");
@@ -462,7 +435,7 @@ public class WarehouseTests : AppTest
     public void AWarehouseNeedsACounterpartyName()
     {
         OpenWarehouses();
-        TapIcon(1);
+        Ui.Tap("[]@2");
         Ui.Set("INNEntry", "781234567890");
         Ui.Tap("Сохранить");
         Expect("Не удалось получить PDF");
