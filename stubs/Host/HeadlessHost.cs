@@ -145,22 +145,28 @@ public sealed class HeadlessHost
     /// Waits until the UI queue is empty, no HTTP request is in flight (one the UI started, until the UI
     /// has its answer) and no UI timer is due within DelayHorizon, for a short settle time (40 ms); or
     /// until a dialog is pending.
-    /// False when timeout (20 s by default) passed first. Call it off the UI thread.
+    /// False when timeout (20 s by default) passed first. Call it off the UI thread. waiting runs once each time
+    /// the app is otherwise idle but waits on its own delay (e.g. while it shows a message).
     /// </summary>
-    public bool WaitIdle(TimeSpan? timeout = null)
+    public bool WaitIdle(TimeSpan? timeout = null, Action? waiting = null)
     {
         var clock = Stopwatch.StartNew();
         var quietSince = TimeSpan.Zero;
-        var quiet = false;
+        var (quiet, paused) = (false, false);
         while (clock.Elapsed < (timeout ?? TimeSpan.FromSeconds(20)))
         {
             if (Dialog is not null) return true;
-            if (Ui.IsIdle && Volatile.Read(ref _requests) == 0 && !Answering() && !TimerWatch.DueWithin(DelayHorizon))
+            var calm = Ui.IsIdle && Volatile.Read(ref _requests) == 0 && !Answering();
+            if (calm && !TimerWatch.DueWithin(DelayHorizon))
             {
                 if (!quiet) (quiet, quietSince) = (true, clock.Elapsed);
                 else if (clock.Elapsed - quietSince > TimeSpan.FromMilliseconds(40)) return true;
             }
-            else quiet = false;
+            else
+            {
+                if (calm && !paused) waiting?.Invoke();
+                (quiet, paused) = (false, calm);
+            }
             Thread.Sleep(2);
         }
         return false;

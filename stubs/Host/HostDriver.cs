@@ -248,6 +248,8 @@ public sealed class HostDriver(HeadlessHost host)
         A target is an x:Name, else a visible text ([] for a button with no text); <list>#<i>/<target> is a control
         inside item i; <target>@<n> is the n-th of its matches (1 the first), e.g. tap []@2, tap PriceTable#0/[]@2.
         A shown alert, action sheet or prompt takes the next line as its answer (yes/no, a button, the text).
+        After each command the host waits until the page has settled; a message it showed and hid meanwhile is
+        printed as «показано: …».
 
         """;
 
@@ -281,7 +283,15 @@ public sealed class HostDriver(HeadlessHost host)
 
     void Settle()
     {
-        if (!host.WaitIdle()) throw new TimeoutException("Приложение занято дольше 20 с");
+        // A label the page shows while it waits on its own delay and hides before the wait ends (a short
+        // message such as «Продажа сохранена!») is printed, as the user saw it.
+        var passing = new List<Node>();
+        if (!host.WaitIdle(waiting: () => passing.AddRange(host.Ui.Invoke(() => Current() is { } page ? Nodes(page) : []))))
+            throw new TimeoutException("Приложение занято дольше 20 с");
+        if (passing.Count == 0) return;
+        var shown = host.Ui.Invoke(() => Current() is { } page ? Nodes(page).Select(n => n.Element).ToHashSet() : []);
+        foreach (var text in passing.Where(n => n.Element is Label && !n.Address.Contains('#') && !shown.Contains(n.Element)).Select(n => Display(n.Element)).Distinct())
+            if (!string.IsNullOrWhiteSpace(text)) host.Print("показано: " + text);
     }
 
     // ---- what is on the page ----

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Xunit;
 using BrireLor.Backend;
 using BrireLor.Host;
@@ -72,9 +71,8 @@ public abstract class AppTest
         Ui.Answer(answer);
     }
 
-    /// <summary>The page's status message (StatusLabel), which it hides again after 2 s, before the host's wait ends.</summary>
-    protected string Status() => Ui.Host.Ui.Invoke(() => Ui.CurrentPage!.GetVisualTreeDescendants()
-        .Select(e => e.GetType().GetField("StatusLabel", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(e)).OfType<Label>().First().Text);
+    /// <summary>The last short message a page showed and hid again before the host's wait ended.</summary>
+    protected string Status() => Ui.Host.Printed.Last(p => p.StartsWith("показано: "))["показано: ".Length..];
 
     /// <summary>Waits until the condition holds (things the app does on its own, e.g. a poll), 15 s at most.</summary>
     protected static void WaitFor(Func<bool> condition)
