@@ -245,7 +245,8 @@ public sealed class HostDriver(HeadlessHost host)
         back                         the back button
         notification                 clicks the last desktop notification (opens its section)
         quit
-        A target is an x:Name, else a visible text ([] for a button with no text); <list>#<i>/<target> is a control
+        A target is an x:Name, else a visible text ([] for a button with no text; a picker's title, else its
+        choice); <list>#<i>/<target> is a control
         inside item i; <target>@<n> is the n-th of its matches (1 the first), e.g. tap []@2, tap PriceTable#0/[]@2.
         A shown alert, action sheet or prompt takes the next line as its answer (yes/no, a button, the text).
         After each command the host waits until the page has settled; a message it showed and hid meanwhile is
@@ -439,7 +440,7 @@ public sealed class HostDriver(HeadlessHost host)
         Label label => label.FormattedText?.ToString() ?? label.Text,
         Button button => button.Text,
         InputView input => string.IsNullOrEmpty(input.Text) ? input.Placeholder : input.Text,
-        Picker picker => picker.Title,
+        Picker picker => string.IsNullOrEmpty(picker.Title) && picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : picker.Title,
         RadioButton radio => radio.Content?.ToString(),
         _ => null,
     };
