@@ -433,6 +433,21 @@ public sealed partial class Store
 
     private static readonly Encoding Cp1251 = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
 
+    /// <summary>
+    /// The font's widths for its codes 32-255 (in 1/1000 of the size): Helvetica's own for its Latin glyphs, the Cyrillic
+    /// letters at the widths of their shapes, so that a viewer sets the letters side by side.
+    /// </summary>
+    private const string Widths =
+        "278 278 355 556 556 889 667 191 333 333 389 584 278 333 278 278 556 556 556 556 556 556 556 556 556 " +
+        "556 278 278 584 584 584 556 1015 667 667 722 722 667 611 778 722 278 500 667 556 833 722 778 667 778 " +
+        "722 667 611 722 667 944 667 667 611 278 278 278 469 556 333 556 556 500 556 556 278 556 556 222 222 " +
+        "500 222 833 556 556 556 556 333 500 278 556 500 722 500 500 500 334 260 334 584 0 556 0 222 556 333 " +
+        "1000 556 556 333 1000 667 333 1000 0 611 0 0 222 222 333 333 350 556 1000 584 1000 500 333 944 0 500 " +
+        "667 278 333 556 556 556 556 260 556 667 737 370 556 584 333 737 333 400 584 333 333 333 556 537 278 " +
+        "556 1000 365 556 834 834 834 611 667 667 667 556 722 667 944 611 722 722 667 667 833 722 778 722 667 " +
+        "722 611 667 833 667 722 667 944 944 778 889 667 722 1000 722 556 556 500 389 556 556 722 500 556 556 " +
+        "500 556 667 556 556 556 556 500 444 500 833 500 556 500 833 833 611 722 500 500 778 556";
+
     /// <summary>An A4 page of text lines: the renderer's stand-in for acts, reports and other documents.</summary>
     public static byte[] Pdf(IEnumerable<string> lines) => Pdf(595, 842, 10, lines);
 
@@ -451,7 +466,7 @@ public sealed partial class Store
         [
             "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>"),
-            $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding << /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [152 /multiply 168 /uni0401 184 /uni0451 185 /uni2116 192 {cyrillic}] >> >>",
+            $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /FirstChar 32 /LastChar 255 /Widths [{Widths}] /Encoding << /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [152 /multiply 168 /uni0401 184 /uni0451 185 /uni2116 192 {cyrillic}] >> >>",
             $"<< /Length {content.Length} >>\nstream\n"
         ];
         using var pdf = new MemoryStream();
