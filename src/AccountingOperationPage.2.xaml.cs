@@ -174,9 +174,10 @@ public partial class AccountingOperationPage : ContentPage
         DueDatePicker.Date = operation.PaymentDate == DateTime.MinValue ? operation.Date : operation.PaymentDate;
 
         bool isTransfer = IsTransferOperation();
-        // Only one of the destination and category fields stays in the grid. The destination is
-        // removed first so Add never inserts it twice.
+        // Only one of the destination and category fields stays in the grid. Both are removed
+        // first so Add never inserts either twice.
         ReferenceFieldsGrid.Children.Remove(DestinationAccountField);
+        ReferenceFieldsGrid.Children.Remove(CategoryField);
         ReferenceFieldsGrid.Children.Add(isTransfer ? DestinationAccountField : CategoryField);
         ReferenceFieldsGrid.Children.Remove(isTransfer ? CategoryField : DestinationAccountField);
         AccountLabel.Text = isTransfer ? AppStrings.Accounting.FromAccount : AppStrings.Accounting.Account;
@@ -226,6 +227,7 @@ public partial class AccountingOperationPage : ContentPage
 
         // With no counterparty, or a type that has no contracts, only the contract state is
         // refreshed; the contract and due date fields are kept.
+        operation.CounterpartyId = (CounterpartyPicker.SelectedItem as ReferenceItem)?.Id ?? string.Empty;
         if (CounterpartyPicker.SelectedItem is not ReferenceItem selected || !ShouldLoadContractState(operation.EntryTypeId))
         {
             _ = LoadContractStateAsync();
@@ -877,7 +879,13 @@ public partial class AccountingOperationPage : ContentPage
             EntryTypeId = selectedType?.Id ?? string.Empty,
             EntryTypeName = selectedType?.Name ?? string.Empty,
             AccountId = selectedAccount?.Id ?? string.Empty,
-            AccountName = selectedAccount?.Name ?? operation.AccountName
+            AccountName = selectedAccount?.Name ?? operation.AccountName,
+            Currency = operation.Currency,
+            CurrencyId = operation.CurrencyId,
+            CurrencyShortName = operation.CurrencyShortName,
+            CurrencyName = operation.CurrencyName,
+            CurrencyCountryCode = operation.CurrencyCountryCode,
+            ProgramUser = operation.ProgramUser
         };
 
         AmountEntry.Text = string.Empty;
