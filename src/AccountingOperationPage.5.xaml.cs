@@ -222,12 +222,12 @@ namespace BrireLor
                     // wrong row.
                     if (_externalPrinterEnabled)
                     {
-                        var pi = LookAndPayTypePaymentSupported.FindIndex(p => p.id == payMethodIdx);
+                        var pi = CurrentLookAndPayTypePaymentSupported.ToList().FindIndex(p => p.id == payMethodIdx);
                         if (pi >= 0) PaymentMethodPicker.SelectedIndex = pi;
                     }
                     else
                     {
-                        var pi = MenuPaymentList.FindIndex(p => p.id == payMethodIdx);
+                        var pi = CurrentMenuPaymentList.ToList().FindIndex(p => p.id == payMethodIdx);
                         if (pi >= 0) PaymentMethodPicker.SelectedIndex = pi;
                     }
                 }
