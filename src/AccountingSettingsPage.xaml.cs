@@ -278,7 +278,9 @@ public partial class AccountingSettingsPage
         value = value.Trim().Replace(" ", string.Empty);
         // Tries the current culture first, then retries with commas turned into dots under the
         // invariant culture, so both "1234,5" and "1234.5" parse whatever the device locale is.
-        return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-            || decimal.TryParse(value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        // Group separators are allowed only by the last attempt.
+        return decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+            || decimal.TryParse(value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
     }
 }
