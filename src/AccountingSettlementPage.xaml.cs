@@ -232,11 +232,13 @@ public partial class AccountingSettlementPage : ContentPage
     private static bool TryAmount(string? value, out decimal amount)
     {
         value = value?.Trim().Replace(" ", string.Empty);
-        if (decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out amount)) return true;
+        if (decimal.TryParse(value, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out amount)) return true;
         // Falls back to the invariant culture after turning commas into dots, so "12,50" and
         // "12.50" both read as 12.5 whichever culture the device uses. Spaces are stripped first
-        // so grouped input such as "1 500" parses.
+        // so grouped input such as "1 500" parses; other group separators are allowed only by
+        // the last attempt.
         return decimal.TryParse(value?.Replace(',', '.'),
-            System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount);
+            System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount)
+            || decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out amount);
     }
 }
