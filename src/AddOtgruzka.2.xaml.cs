@@ -117,7 +117,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
         _typingCts = new CancellationTokenSource();
         var cts = _typingCts;
 
-        _ = Task.Run(async () =>
+        _ = MainThread.InvokeOnMainThreadAsync(async () =>
         {
             // Debounce for typed input: each keystroke cancels the previous wait, so only text
             // left unchanged for 350 ms gets this far. A cancel during the delay throws inside
@@ -139,6 +139,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
 
     private void BarcodeEntry_Completed(object sender, EventArgs e)
     {
+        _typingCts?.Cancel();
         var text = BarcodeEntry?.Text?.Trim();
         if (string.IsNullOrWhiteSpace(text)) return;
         _ = ProcessBarcodeInput(text);
@@ -527,7 +528,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
             SkladTo.SelectedIndex = -1;
             SkladTo.SelectedItem = null;
 
-            var otgr = ApiService.Client.GetOtgr(nSkladFrom, 0, 0).Result;
+            var otgr = await ApiService.Client.GetOtgr(nSkladFrom, 0, 0);
 
             if (otgr.Count > 0)
             {
@@ -535,7 +536,7 @@ public partial class AddOtgruzka : ContentPage, INotifyPropertyChanged
                 // returned.
                 foreach (var ot in otgr)
                 {
-                    SkladTo.SelectedIndex = ot.SkladToId;
+                    SkladTo.SelectedIndex = Skladi2.FindIndex(s => s.Id == ot.SkladToId);
                     var detList = ot.ListDetails;
                     Otgruzka.Initialize(detList);
                     Receipts = Otgruzka.Receipts;
