@@ -303,7 +303,7 @@ public partial class AddSale : ContentPage
         foreach (var item in _receipt.Receipt.Items)
         {
             // Items whose barcode is not in the current warehouse index keep their old price.
-            if (_index.TryGetValue(item.Barcode, out var product))
+            if (item.Barcode != null && _index.TryGetValue(item.Barcode, out var product))
             {
                 item.Price = GetPrice(product);
             }
@@ -347,8 +347,15 @@ public partial class AddSale : ContentPage
     }
     private async Task LoadSklady()
     {
-        var sklad = await _apiServices.ActiveSkladySvechReading();
-        SkladProd.ItemsSource = sklad;
+        try
+        {
+            var sklad = await _apiServices.ActiveSkladySvechReading();
+            SkladProd.ItemsSource = sklad;
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("Ошибка", ex.Message, "ОК");
+        }
     }
 
     private async void SkladProd_SelectedIndexChanged(object sender, EventArgs e)
@@ -462,10 +469,12 @@ public partial class AddSale : ContentPage
     private void AddProductToReceipt(OstatkiForProd product)
     {
         var receipt = _receipt.Receipt;
-        // Receipt lines are matched by the product's main barcode, so a scan by articul or Ozon
-        // code adds to the same line as a scan by barcode.
+        // Receipt lines are matched by the product's main barcode (a product without one, by its
+        // stock row), so a scan by articul or Ozon code adds to the same line as a scan by barcode.
         var existing = receipt.Items
-            .FirstOrDefault(x => x.Barcode == product.barcode);
+            .FirstOrDefault(x => string.IsNullOrEmpty(product.barcode)
+                ? x.OstatokId == product.id
+                : x.Barcode == product.barcode);
         if (existing == null)
         {
             receipt.Items.Add(new ReceiptItem
