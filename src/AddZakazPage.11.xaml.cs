@@ -67,6 +67,7 @@ public partial class AddZakazPage
         // The row's own item is passed as the command parameter so the remove button knows which
         // line to act on.
         itemButton.SetBinding(Button.CommandParameterProperty, Binding.SelfPath);
+        itemButton.Clicked += OnDraftItemRemoveClicked;
 
         return new VerticalStackLayout
         {
@@ -78,6 +79,14 @@ public partial class AddZakazPage
             }
         };
     });
+
+    static void OnDraftItemRemoveClicked(object? sender, EventArgs e)
+    {
+        if (sender is not Button { CommandParameter: OrderDraftItemModel item } button) { return; }
+        Element? element = button;
+        while (element is not null and not AddZakazPage) { element = element.Parent; }
+        if (element is AddZakazPage page && page.DraftItems.Remove(item)) { page.UpdateTotalDisplay(); }
+    }
 
     async Task LoadB2BDraftFromPromotionSpecialAsync(string promotionSpecialId)
     {
