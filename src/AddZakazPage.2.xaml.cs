@@ -557,7 +557,7 @@ public partial class AddZakazPage : ContentPage
 				? "Подходящие товары не найдены"
 				: $"Найдено: {ProductResults.Count}";
 		}
-		catch (OperationCanceledException)
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{
 			// Cancellation is passed back to the debounced caller, which ignores it, so a
 			// superseded search never overwrites the hint text.
