@@ -35,7 +35,7 @@ public class NonNegativeDecimalConverter : IValueConverter
         // Tries the current culture first, so a comma-decimal culture reads "1,5" as 1.5.
         if (decimal.TryParse(
                 text,
-                NumberStyles.Number,
+                NumberStyles.Number & ~NumberStyles.AllowThousands,
                 CultureInfo.CurrentCulture,
                 out var localizedNumber)
             && localizedNumber >= 0)
@@ -53,6 +53,18 @@ public class NonNegativeDecimalConverter : IValueConverter
             && invariantNumber >= 0)
         {
             return invariantNumber;
+        }
+
+        // Group separators are allowed only here, so "1 500" still reads as 1500 in a culture
+        // that groups with spaces.
+        if (decimal.TryParse(
+                text,
+                NumberStyles.Number,
+                CultureInfo.CurrentCulture,
+                out var groupedNumber)
+            && groupedNumber >= 0)
+        {
+            return groupedNumber;
         }
 
         return Binding.DoNothing;
