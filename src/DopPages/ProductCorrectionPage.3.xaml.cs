@@ -299,8 +299,8 @@ public partial class ProductCorrectionPage : Microsoft.Maui.Controls.ContentPage
         nome.Text = Quattro.Text;
         txb_prezzo.Text = Cinque.Text;
         // Each numeric field falls back to 0 when its text doesn't parse. The barcode is the
-        // button text with "Scan code " removed, so it is 0 unless what remains is a plain int
-        // within Int32 range.
+        // button text with "Scan: " and "Scan code " removed, so it is 0 unless what remains is a
+        // plain int within Int32 range.
         ProductCorrectionViewModel x = new ProductCorrectionViewModel()
         {
             Data = Data.Text,
@@ -318,7 +318,7 @@ public partial class ProductCorrectionPage : Microsoft.Maui.Controls.ContentPage
             Prezzo = float.TryParse(Prezzo.Text, out float valueD) ? valueD : 0.0f,
             Frequenza = int.TryParse(Frequenza.Text, out int valueE) ? valueE : 0,
             totalegiacenza = int.TryParse(totalegiacenza.Text, out int valueF) ? valueF : 0,
-            barcode = int.TryParse(BarCodeButtonaA.Text.Replace("Scan code ", "").ToString(), out int valueG) ? valueG : 0
+            barcode = int.TryParse(BarCodeButtonaA.Text.Replace("Scan: ", "").Replace("Scan code ", "").ToString(), out int valueG) ? valueG : 0
         };
         // The flag is reset on every press. It is set only when the name field parses to an int of
         // 1000 or more; text that doesn't parse counts as 0, so the flag stays false.
