@@ -12,6 +12,7 @@ public partial class EmployeesPage : ContentPage
 
     private string? _status;
     private bool _loading;
+    private bool _reloadPending;
 
     public EmployeesPage()
     {
@@ -44,9 +45,13 @@ public partial class EmployeesPage : ContentPage
 
     private async Task LoadAsync()
     {
-        // A call made while a load is running is dropped, not queued. A filter change or search
-        // made meanwhile is not reloaded until the next trigger.
-        if (_loading) return;
+        // A call made while a load is running is queued once. A filter change or search made
+        // meanwhile is reloaded as soon as the running load finishes.
+        if (_loading)
+        {
+            _reloadPending = true;
+            return;
+        }
         _loading = true;
 
         try
@@ -76,6 +81,12 @@ public partial class EmployeesPage : ContentPage
             _loading = false;
             // Runs on failure too, so the pull-to-refresh spinner always stops.
             Refresh.IsRefreshing = false;
+
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 
