@@ -5,6 +5,8 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using System.Net.Http;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 
 namespace BrireLor;
 
@@ -158,7 +160,7 @@ public partial class NewPage1 : ContentPage
 	/// </summary>
 	private static CollectionView CreateItemsView(Func<object> loadTemplate)
 	{
-		var view = new CollectionView();
+		var view = new CollectionView { SelectionMode = SelectionMode.Single };
 		// The "DataItems" path is resolved against the page's binding context, which is inherited
 		// from the page, so every list shows the same source.
 		view.SetBinding(ItemsView.ItemsSourceProperty, new Binding("DataItems"));
@@ -169,6 +171,11 @@ public partial class NewPage1 : ContentPage
 		// instance.
 		view.ItemTemplate = new DataTemplate(loadTemplate);
 		return view;
+	}
+
+	private static string EscapeJson(string text)
+	{
+		return JsonEncodedText.Encode(text ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString();
 	}
 
 	/// <summary>
@@ -190,7 +197,7 @@ public partial class NewPage1 : ContentPage
 				""candleIsADate"": true,
 				""params"": {{
 					""category"": ""null"",
-					""name"": ""{naimenov.Text}"",
+					""name"": ""{EscapeJson(naimenov.Text)}"",
 					""quantity"": {kolvov.Text}
 				    }}
 				}}";
@@ -203,7 +210,7 @@ public partial class NewPage1 : ContentPage
 				""params"": {{
 					""dataSvechi"": {{
 						""category"": ""{Categor.Items[Categor.SelectedIndex]}"",
-						""name"": ""{naimenov.Text}"",
+						""name"": ""{EscapeJson(naimenov.Text)}"",
 						""quantity"": {kolvov.Text}
 						}}
 					}}
@@ -238,7 +245,7 @@ public partial class NewPage1 : ContentPage
 			""candleIsADate"": false,
 			""params"": {{
 				""category"": ""{OtdushkiView.SelectedItem}"",
-				""name"": ""{naimenov.Text}"",
+				""name"": ""{EscapeJson(naimenov.Text)}"",
 				""quantity"": {kolvov.Text}
 				}}
 			}}";
@@ -267,7 +274,7 @@ public partial class NewPage1 : ContentPage
 			""candleIsADate"": false,
 			""params"": {{
 				""category"": ""{VoskView.SelectedItem}"",
-				""name"": ""{naimenov.Text}"",
+				""name"": ""{EscapeJson(naimenov.Text)}"",
 				""quantity"": {kolvov.Text}
 				}}
 			}}";
@@ -292,7 +299,7 @@ public partial class NewPage1 : ContentPage
 			""candleIsADate"": false,
 			""params"": {{
 				""category"": ""{FitilView.SelectedItem}"",
-				""name"": ""{naimenov.Text}"",
+				""name"": ""{EscapeJson(naimenov.Text)}"",
 				""quantity"": {kolvov.Text}
 				}}
 			}}";
@@ -317,7 +324,7 @@ public partial class NewPage1 : ContentPage
 			""candleIsADate"": false,
 			""params"": {{
 				""category"": ""{UpackView.SelectedItem}"",
-				""name"": ""{naimenov.Text}"",
+				""name"": ""{EscapeJson(naimenov.Text)}"",
 				""quantity"": {kolvov.Text}
 				}}
 			}}";
@@ -342,7 +349,7 @@ public partial class NewPage1 : ContentPage
 			""candleIsADate"": false,
 			""params"": {{
 				""category"": ""{EticView.SelectedItem}"",
-				""name"": ""{naimenov.Text}"",
+				""name"": ""{EscapeJson(naimenov.Text)}"",
 				""quantity"": {kolvov.Text}
 				}}
 			}}";
@@ -367,7 +374,7 @@ public partial class NewPage1 : ContentPage
 			""candleIsADate"": false,
 			""params"": {{
 				""category"": ""{ConteinerView.SelectedItem}"",
-				""name"": ""{naimenov.Text}"",
+				""name"": ""{EscapeJson(naimenov.Text)}"",
 				""quantity"": {kolvov.Text}
 				}}
 			}}";
