@@ -60,12 +60,15 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
     public string IPUpload;
 
     private bool _isBusyMelt = false;
+    private int _meltLoopGen = 0;
     
 
     private bool _isBusyForm = false;
+    private int _formLoopGen = 0;
     
 
     private bool _isBusyDiffu = false;
+    private int _diffuLoopGen = 0;
 
     public string UserText { get; set; }
    
@@ -170,8 +173,9 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                 // The flag is set inside the task, not before it, so a second call made before the
                 // task starts can also pass the guard above.
                 _isBusyForm = true;
+                var gen = System.Threading.Interlocked.Increment(ref _formLoopGen);
                 
-                while (_isBusyForm)
+                while (_isBusyForm && gen == _formLoopGen)
                 {
                     // This polls once a second and fires only after TimeFormStart plus 11 seconds
                     // has passed. TimeFormPause stops this loop and starts a new one.
@@ -182,7 +186,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                         {
                             // The call is not awaited, so the pause runs alongside this loop and
                             // this loop continues until the flag is cleared.
-                            _ = TimeFormPause(forms.id.ToString());
+                            _ = MainThread.InvokeOnMainThreadAsync(() => TimeFormPause(forms.id.ToString()));
                             
                         }
                         
@@ -216,7 +220,8 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
             await System.Threading.Tasks.Task.Run(async () =>
             {
                 _isBusyMelt = true;
-                while (_isBusyMelt)
+                var gen = System.Threading.Interlocked.Increment(ref _meltLoopGen);
+                while (_isBusyMelt && gen == _meltLoopGen)
                 {
 
                     if (Mehtod.TimeMeltStart.AddSeconds(10) <= DateTime.Now)
@@ -224,7 +229,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                         var melt = CrutchMelt.FirstOrDefault();
                         if (melt != null)
                         {
-                            _ = TimeMeltPause(melt.id.ToString());
+                            _ = MainThread.InvokeOnMainThreadAsync(() => TimeMeltPause(melt.id.ToString()));
                             
                         }
                             
@@ -255,14 +260,15 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
             await System.Threading.Tasks.Task.Run(async () =>
             {
                 _isBusyDiffu = true;
-                while (_isBusyDiffu)
+                var gen = System.Threading.Interlocked.Increment(ref _diffuLoopGen);
+                while (_isBusyDiffu && gen == _diffuLoopGen)
                 {
                     if (Mehtod.TimeDiffuStart.AddSeconds(10) <= DateTime.Now)
                     {
                         var diffu = CrutchDiffu.FirstOrDefault();
                         if (diffu != null)
                         {
-                            _ = TimeDiffuPause(diffu.idDiffu.ToString());
+                            _ = MainThread.InvokeOnMainThreadAsync(() => TimeDiffuPause(diffu.idDiffu.ToString()));
                             
                         }
                             
@@ -379,16 +385,14 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
     void FormTimeStart(int opt)
     {
         
-        // While FormPauseTime is positive, each run sets a new start time, records it in TimeForma
-        // as arrayForma 1, and queues itself again on a background task. The chain continues until
-        // FormPauseTime is no longer positive.
+        // While FormPauseTime is positive, each run sets a new start time and records it in TimeForma
+        // as arrayForma 1.
         if (Mehtod.FormPauseTime > 0)
         {
-            // If any arrayForma 1 entry exists, the start is now plus the pause. Otherwise the
-            // start is the last such entry's time plus the pause, or now plus the pause when there
-            // is none.
+            // If no arrayForma 1 entry exists, the start is now plus the pause. Otherwise the
+            // start is the last such entry's time plus the pause.
             var newForma = TimeForma.FirstOrDefault(f => f.arrayForma == 1);
-            if (newForma != null)
+            if (newForma == null)
             {
                 Mehtod.TimeFormStart = DateTime.Now.AddSeconds(Mehtod.FormPauseTime);
             }
@@ -412,8 +416,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                 NameTask = null,
                 xz = 1
             });
-            // The argument opt is passed along but never read.
-            _ = Task.Run(() => FormTimeStart(opt));
+            // The argument opt is never read.
         }
     }
     /// <summary>
@@ -423,7 +426,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
     void MeltTimeStart(int opt)
     {
         
-        // The opt parameter is not read here; only MeltPauseOpt decides whether the chain runs.
+        // The opt parameter is not read here; only MeltPauseOpt decides whether this runs.
         if (MeltPauseOpt == 0) {
             if (Mehtod.MeltPauseTime > 0)
             {
@@ -431,7 +434,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                 // arrayForma 0.
                 var newMelt = TimeForma.FirstOrDefault(f => f.arrayForma == 0);
 
-                if (newMelt != null)
+                if (newMelt == null)
                 {
                     Mehtod.TimeMeltStart = DateTime.Now.AddSeconds(Mehtod.MeltPauseTime);
                 }
@@ -456,9 +459,6 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                     NameTask = null,
                     xz = 1
                 });
-                // This queues itself again on a background task, like the form chain, so it
-                // continues while MeltPauseTime is positive.
-                _ = Task.Run(() => MeltTimeStart(opt));
             }
         }
     }
@@ -591,13 +591,13 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
             {
                 if (result.flag)
                 {
-                    // On success, the local master lists are cleared before the status colors are
-                    // recalculated. PodogrevGreenChange reads DataItemsCont1 and DataItems1, so it
-                    // sees empty lists here.
+                    // On success, the status colors are recalculated before the local master lists
+                    // are cleared. PodogrevGreenChange reads DataItemsCont1 and DataItems1, so it
+                    // sees them still filled here.
                     PodZakazView.ItemsSource = null;
+                    PodogrevGreenChange(CategoriaPicker.SelectedItem as string);
                     DataItemsCont1.Clear();
                     DataItems1.Clear();
-                    PodogrevGreenChange(CategoriaPicker.SelectedItem as string);
                     #pragma warning disable CS8620 // Аргумент нельзя использовать для параметра из-за различий в допустимости значений NULL для ссылочных типов.
                     PodZakazView.ItemsSource = result.Podzakaz;
                     #pragma warning restore CS8620 // Аргумент нельзя использовать для параметра из-за различий в допустимости значений NULL для ссылочных типов.
@@ -903,8 +903,7 @@ public partial class NewPage14 : ContentPage, System.ComponentModel.INotifyPrope
                 DataItems.Clear();
                 DataItems1.Clear();
                 DataItemsCont1.Clear();
-                // With a positive pause time, each of these starts a self-repeating chain, so
-                // pressing the button again starts another chain.
+                // With a positive pause time, each of these schedules the next start time.
                 FormTimeStart(1); MeltTimeStart(1); DiffuTimeStart(1);
                 if (Data != null)
                 {
