@@ -6,6 +6,7 @@ namespace BrireLor;
 public partial class NewPage2 : ContentPage {
     public ObservableCollection<DataItem> DataItems { get; set; } = new();
     private readonly PriceServ _price = new();
+    private int _loadVersion;
 
     public NewPage2()
     {
@@ -23,6 +24,7 @@ public partial class NewPage2 : ContentPage {
 
     private async void LoadData(string filterValue)
     {
+        int version = ++_loadVersion;
         try {
             // Clearing before the await drops the previous category's rows during loading and
             // leaves the list empty if the call fails.
@@ -30,6 +32,9 @@ public partial class NewPage2 : ContentPage {
 
             // An unset "UserMode" is passed as "".
             var data = await _price.GetAsync(Preferences.Get("UserMode", ""), filterValue);
+            if (version != _loadVersion) {
+                return;
+            }
             foreach (var item in data) {
                 DataItems.Add(
                     new DataItem() {
