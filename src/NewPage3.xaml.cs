@@ -83,14 +83,21 @@ namespace BrireLor
             base.OnAppearing();
             RefreshData(); // Принудительная перезагрузка
         }
-        private void RefreshData()
+        private async void RefreshData()
         {
             // Очистка и повторная загрузка
             DataItems.Clear();
             // Setting -1 raises SelectedIndexChanged, but the handler ignores -1, so no data is
             // loaded until a warehouse is picked.
             Categor.SelectedIndex = -1;
-            LoadSklady();
+            try
+            {
+                await LoadSklady();
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Ошибка", ex.Message, "ОК");
+            }
         }
 
         private async void Categor_SelectedIndexChanged(object sender, EventArgs e)
@@ -150,9 +157,9 @@ namespace BrireLor
                             // space, so Categ "A" and Name "B" give "A B".
                             var result7 = await _skladsvech.SpisanieAsync(Preferences.Get("UserMode", ""), cotega + " " + brand, records, quantity, sklad);
                             // Stock is changed by the negated quantity, so writing off 3 passes
-                            // -3. This runs even when the record call returned false. The grid
+                            // -3. This runs only when the record call succeeded. The grid
                             // reloads only when both calls succeed.
-                            var result = await _skladsvech.PlusSkladSvechAsync(sklad, Preferences.Get("UserMode", ""), brand, cotega, -quantity, 0);
+                            var result = result7 && await _skladsvech.PlusSkladSvechAsync(sklad, Preferences.Get("UserMode", ""), brand, cotega, -quantity, 0);
 
                             if (result7 && result)
                             {
@@ -182,6 +189,8 @@ namespace BrireLor
         private async void NewSklad_Clicked(object sender, EventArgs e)
         {
             string Name = await DisplayPromptAsync("Новый склад", "Наименование склада: ", "Добавить", "Отмена");
+            if (string.IsNullOrEmpty(Name))
+                return;
             var result2 = await _skladsvech.NewSkladAsync(Preferences.Get("UserMode", ""), Name);
             if (result2)
             {
