@@ -75,6 +75,7 @@ public partial class NewPage4 : ContentPage
     protected new void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        base.OnPropertyChanged(propertyName);
     }
     public NewPage4()
     {
@@ -116,7 +117,7 @@ public partial class NewPage4 : ContentPage
             // The row's own BindingContext is not set yet when the template runs, so this reads
             // the CollectionView's BindingContext; a missing key shows "~" instead of a count, and
             // the "0" set just above is always overwritten.
-            ColProdEntry.Text = ContQuantities.ContainsKey((Cont)ContView.BindingContext) ? ContQuantities[(Cont)ContView.BindingContext].ToString() : "~";
+            ColProdEntry.Text = ContView.BindingContext is Cont cont && ContQuantities.ContainsKey(cont) ? ContQuantities[cont].ToString() : "~";
             ColProdEntry.Completed += (sender, e) => UpdateWithEntry(sender, e);
             // Focusing a quantity entry hides the sale-data grid and maxsize, which keeps the list
             // being edited in view while the keyboard is up.
@@ -174,7 +175,7 @@ public partial class NewPage4 : ContentPage
             };
             // Same lookup as the container candles row, keyed on the Car view's context with a "~"
             // fallback.
-            ColProdEntry.Text = CarQuantities.ContainsKey((Car)CarView.BindingContext) ? CarQuantities[(Car)CarView.BindingContext].ToString() : "~";
+            ColProdEntry.Text = CarView.BindingContext is Car car && CarQuantities.ContainsKey(car) ? CarQuantities[car].ToString() : "~";
             ColProdEntry.Completed += (sender, e) => UpdateWithEntry(sender, e);
             ColProdEntry.Focused += (sender, e) =>
             {
@@ -222,7 +223,7 @@ public partial class NewPage4 : ContentPage
                 Text = "0",
                 Keyboard = Keyboard.Numeric,
             };
-            ColProdEntry.Text = MeltsQuantities.ContainsKey((Melts)MeltsView.BindingContext) ? MeltsQuantities[(Melts)MeltsView.BindingContext].ToString() : "~";
+            ColProdEntry.Text = MeltsView.BindingContext is Melts melts && MeltsQuantities.ContainsKey(melts) ? MeltsQuantities[melts].ToString() : "~";
             ColProdEntry.Completed += (sender, e) => UpdateWithEntry(sender, e);
             ColProdEntry.Focused += (sender, e) =>
             {
@@ -275,7 +276,7 @@ public partial class NewPage4 : ContentPage
                 Text = "0",
                 Keyboard = Keyboard.Numeric,
             };
-            ColProdEntry.Text = FormQuantities.ContainsKey((Form)FormView.BindingContext) ? FormQuantities[(Form)FormView.BindingContext].ToString() : "~";
+            ColProdEntry.Text = FormView.BindingContext is Form form && FormQuantities.ContainsKey(form) ? FormQuantities[form].ToString() : "~";
             ColProdEntry.Completed += (sender, e) => UpdateWithEntry(sender, e);
             ColProdEntry.Focused += (sender, e) =>
             {
@@ -326,7 +327,7 @@ public partial class NewPage4 : ContentPage
             };
 
             // Diffusers keep their own dictionary; a product with no entry there shows "~".
-            ColProdEntry.Text = DiffuQuantities.ContainsKey((Diffu)DiffuView.BindingContext) ? DiffuQuantities[(Diffu)DiffuView.BindingContext].ToString() : "~";
+            ColProdEntry.Text = DiffuView.BindingContext is Diffu diffu && DiffuQuantities.ContainsKey(diffu) ? DiffuQuantities[diffu].ToString() : "~";
             ColProdEntry.Completed += (sender, e) => UpdateWithEntry(sender, e);
             ColProdEntry.Focused += (sender, e) =>
             {
