@@ -140,8 +140,8 @@ public partial class NewPage5 : ContentPage
                 try
                 {
                     List<KeyValuePair<string, int>> numchec = new List<KeyValuePair<string, int>>();
-                    // The list is assigned before the server call, so a failed AddOtg still counts
-                    // as started and is not retried on the next click.
+                    // The list is assigned before the server call and cleared again if AddOtg
+                    // fails, so the next click retries.
                     _otgruzedItems = numchec;
 
                     var response = await validateTokModel.SKLAD_MODE_TOK.Client.PostAsJsonAsync("MethodsDB/AddOtg", new { });
@@ -157,6 +157,7 @@ public partial class NewPage5 : ContentPage
                 }
                 catch
                 {
+                    _otgruzedItems = null;
                     return;
                 }
             }
@@ -212,7 +213,7 @@ public partial class NewPage5 : ContentPage
         var collectionView = button.Parent.Parent as CollectionView;   //Фильтрация модели по заготовке CollectionView. (Использовал для определения CarView, ContView...)
         if (collectionView != null)
         {
-            var contView = collectionView.Parent as CollectionView;
+            var contView = collectionView;
             var name = contView.StyleId;
             skladName = name.ToString(); 
         }
