@@ -242,17 +242,22 @@ public partial class PurchaseSettingsPage : ContentPage
     private static bool TryReadNonNegativeDouble(string? text, out double value)
     {
         // Tries the current culture first, then the invariant culture with a comma turned into a
-        // dot, so both "2,5" and "2.5" read as 2.5. Negative, NaN and infinite values are
-        // rejected.
+        // dot, so both "2,5" and "2.5" read as 2.5; group separators are allowed only by the
+        // last attempt. Negative, NaN and infinite values are rejected.
         return (double.TryParse(
                     text,
-                    NumberStyles.Number,
+                    NumberStyles.Number & ~NumberStyles.AllowThousands,
                     CultureInfo.CurrentCulture,
                     out value) ||
                 double.TryParse(
                     text?.Replace(',', '.'),
                     NumberStyles.Number,
                     CultureInfo.InvariantCulture,
+                    out value) ||
+                double.TryParse(
+                    text,
+                    NumberStyles.Number,
+                    CultureInfo.CurrentCulture,
                     out value)) &&
                value >= 0 &&
                !double.IsNaN(value) &&
