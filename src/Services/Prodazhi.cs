@@ -144,7 +144,7 @@ public class Prodazhi
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         
             // 1. Десериализуем обертку
-            var wrapper = JsonSerializer.Deserialize<WrapperClass>(json, options);
+            var wrapper = json.TrimStart().StartsWith("[") ? null : JsonSerializer.Deserialize<WrapperClass>(json, options);
         
             // 2. Если обертка есть, извлекаем данные из свойства "data"
             if (wrapper?.Data != null)
