@@ -66,7 +66,12 @@ public static class ProductPhotoCacheService
         {
             // Cancelling stops only this wait; the shared download keeps running for other
             // callers.
-            return await download.Value.WaitAsync(cancellationToken);
+            var path = await download.Value.WaitAsync(cancellationToken);
+            // A failed download gives null; only this entry is removed so a later call starts
+            // a new one.
+            if (path == null)
+                Downloads.TryRemove(new KeyValuePair<string, Lazy<Task<string?>>>(url, download));
+            return path;
         }
         catch when (!cancellationToken.IsCancellationRequested)
         {
