@@ -115,6 +115,13 @@ public partial class SiteArticlesPage : ContentPage
             PopulateEditor(article);
             HideOperation();
         }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = $"Ошибка: {ex.Message}";
+            StatusLabel.TextColor = Color.FromArgb("#8B1E17");
+            _currentArticleId = 0;
+            HideOperation();
+        }
         finally
         {
             _isLoadingArticle = false;
@@ -327,6 +334,7 @@ public partial class SiteArticlesPage : ContentPage
         }
         if (!await ShowConfirmAsync("Удалить статью?", "Удаление необратимо. Изображения в тексте останутся на сервере, но статья исчезнет из журнала."))
             return;
+        _isDeletingArticle = true;
         ArticleTitle.Text = "Удаление…";
         StatusLabel.Text = "";
         ShowOperation("Удаляем статью…", busy: true);
@@ -345,10 +353,20 @@ public partial class SiteArticlesPage : ContentPage
             StatusLabel.TextColor = Color.FromArgb("#8B1E17");
             ArticleTitle.Text = "Редактор статьи";
             HideOperation("Нет ответа от сервера");
+            _isDeletingArticle = false;
+            return;
+        }
+        if (deleting.IsFaulted || deleting.IsCanceled)
+        {
+            StatusLabel.Text = deleting.Exception?.GetBaseException().Message ?? "Не удалось удалить статью";
+            StatusLabel.TextColor = Color.FromArgb("#8B1E17");
+            ArticleTitle.Text = "Редактор статьи";
+            HideOperation("Не удалось удалить статью");
+            _isDeletingArticle = false;
             return;
         }
         // Awaiting here does not block, because the WhenAny above shows the task has already
-        // finished. It only unwraps the result or rethrows its exception.
+        // finished. It only unwraps the result.
         var result = await deleting;
         if (result.IsError || result.Value is not ApiResult apiResult || !apiResult.isDone)
         {
@@ -356,6 +374,7 @@ public partial class SiteArticlesPage : ContentPage
             StatusLabel.TextColor = Color.FromArgb("#8B1E17");
             ArticleTitle.Text = "Редактор статьи";
             HideOperation(result.IsError ? result.Status.Msg : (result.Value as ApiResult)?.Msg);
+            _isDeletingArticle = false;
             return;
         }
         _currentArticleId = 0;
@@ -366,6 +385,7 @@ public partial class SiteArticlesPage : ContentPage
         await LoadArticlesAsync();
         ArticleTitle.Text = "Редактор статьи";
         HideOperation();
+        _isDeletingArticle = false;
     }
 
     private async void SaveArticle_Clicked(object? sender, EventArgs e)
@@ -426,8 +446,17 @@ public partial class SiteArticlesPage : ContentPage
             request.Cancel();
             StatusLabel.Text = "Превышено время сохранения статьи";
             StatusLabel.TextColor = Color.FromArgb("#8B1E17");
-            ArticleTitle.Text = "Редактор статьи";
+            ArticleTitle.Text = article.Title;
             HideOperation("Нет ответа от сервера");
+            _isSavingArticle = false;
+            return;
+        }
+        if (saving.IsFaulted || saving.IsCanceled)
+        {
+            StatusLabel.Text = saving.Exception?.GetBaseException().Message ?? "Не удалось сохранить статью";
+            StatusLabel.TextColor = Color.FromArgb("#8B1E17");
+            ArticleTitle.Text = article.Title;
+            HideOperation("Не удалось сохранить статью");
             _isSavingArticle = false;
             return;
         }
@@ -436,7 +465,7 @@ public partial class SiteArticlesPage : ContentPage
         {
             StatusLabel.Text = result.IsError ? result.Status.Msg : (result.Value as ApiResult)?.Msg ?? "Не удалось сохранить статью";
             StatusLabel.TextColor = Color.FromArgb("#8B1E17");
-            ArticleTitle.Text = "Редактор статьи";
+            ArticleTitle.Text = article.Title;
             HideOperation(result.IsError ? result.Status.Msg : (result.Value as ApiResult)?.Msg);
             _isSavingArticle = false;
             return;
