@@ -47,6 +47,7 @@ public partial class SiteDeliverySettingsPage : ContentPage
         base.OnAppearing();
         if (!CanViewSite())
         {
+            ApplyAccess();
             StatusLabel.Text = "Недостаточно прав для управления сайтом.";
             ShowNotice("Недостаточно прав для этого раздела", false);
             return;
