@@ -112,7 +112,7 @@ public partial class SitePromotionsEditorPage : ContentPage
             // the error.
             _promos.Add(new PromoChoice(id, $"#{id} · {title} · {code ?? "авто"}", title, code, r.GetProperty("percent").GetInt32(),
                 r.TryGetProperty("discountkind", out var kind) ? kind.GetString() ?? "percent" : "percent",
-                r.TryGetProperty("fixedrub", out var fixedRub) ? fixedRub.GetInt32() : 0,
+                r.TryGetProperty("fixedrub", out var fixedRub) && fixedRub.ValueKind == JsonValueKind.Number ? fixedRub.GetInt32() : 0,
                 r.GetProperty("minimumrub").GetInt32(), maxUses, r.GetProperty("active").GetBoolean(),
                 r.TryGetProperty("productid", out var pid) && pid.ValueKind == JsonValueKind.Number ? pid.GetInt64() : null,
                 r.TryGetProperty("startsat", out var ps) && ps.ValueKind == JsonValueKind.String ? ps.GetDateTimeOffset() : null,
