@@ -142,14 +142,18 @@ public partial class SiteRelatedProductsPage : ContentPage
     private async void RelationMainChanged(object sender, EventArgs e)
     {
         if (RelationMainPicker.SelectedItem is not ProductChoice selected) return;
-        RelationProduct.Text = selected.Id.ToString();
+        RelationProduct.Text = "";
+        RelationIds.Text = "";
+        RelationNames.Text = Names(RelationIds.Text);
         await Run(async () =>
         {
             var data = await _api.GrowthReadAsync($"site-growth-admin/relations/{selected.Id}");
+            if (!Equals(RelationMainPicker.SelectedItem, selected)) return;
             // Replaces the working list with the saved relations, so unsaved additions for the
             // previously chosen product are lost.
             RelationIds.Text = string.Join(",", data.EnumerateArray().Select(x => x.GetProperty("relatedproductid").GetInt64()));
             RelationNames.Text = Names(RelationIds.Text);
+            RelationProduct.Text = selected.Id.ToString();
         });
     }
 
