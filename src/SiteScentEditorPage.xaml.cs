@@ -434,8 +434,8 @@ public partial class SiteScentEditorPage : ContentPage
 
         target.Children.Clear();
         var selected = checkedKeys.ToHashSet(StringComparer.Ordinal);
-        // This check compares the mode case-sensitively, unlike CanViewSite.
-        bool canEdit = Preferences.Default.Get("UserMode", "") == "work" && AppAccess.CanEdit("SI");
+        // This check compares the mode case-insensitively, like CanViewSite.
+        bool canEdit = CanEditSite();
         // Hidden options are still listed when the current profile uses them, so saving does not
         // silently drop their codes. They are shown disabled with a marker.
         foreach (var option in _taxonomy.Where(x => x.Kind == kind && (x.IsActive || selected.Contains(x.Code)))
