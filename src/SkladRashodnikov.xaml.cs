@@ -129,6 +129,8 @@ public partial class SkladRashodnikov : ContentPage
             // The "UserMode" preference is sent with every request and defaults to an empty
             // string.
             var SkladList = await _apiServices.GetSkladAsync((Preferences.Get("UserMode", "")), category, name);
+            if (token.IsCancellationRequested)
+                return;
             SkladTable.ItemsSource = SkladList;
 
         }
