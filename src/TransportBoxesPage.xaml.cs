@@ -199,12 +199,14 @@ namespace BrireLor
 
         /// <summary>
         /// Tries the current culture first, then treats ',' as '.' under the invariant culture, so
-        /// both "12,5" and "12.5" read as 12.5. Null fails both parses.
+        /// both "12,5" and "12.5" read as 12.5. Group separators are allowed only by the last
+        /// attempt. Null fails all parses.
         /// </summary>
         private static bool TryDecimal(string value, out decimal result)
         {
-            return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result) ||
-                decimal.TryParse(value?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out result);
+            return decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result) ||
+                decimal.TryParse(value?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out result) ||
+                decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result);
         }
     }
 }
