@@ -526,11 +526,12 @@ public partial class WorkServiceTaskPage : ContentPage
     /// <summary>
     /// Tries the device culture first, then treats a comma as a decimal point under the invariant
     /// culture, so "1500,50" parses on an en-US device and "1500.50" on a ru-RU one. Grouping
-    /// separators are allowed by NumberStyles.Number.
+    /// separators are allowed only by the last attempt, with NumberStyles.Number.
     /// </summary>
     private static bool TryDecimal(string? value, out decimal result) =>
-        decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result)
-        || decimal.TryParse(value?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out result);
+        decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result)
+        || decimal.TryParse(value?.Replace(',', '.'), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)
+        || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result);
 
     private static bool TryOptionalDecimal(string? value, out decimal? result)
     {
