@@ -191,6 +191,11 @@ public partial class ZakazDetailPage : ContentPage, INotifyPropertyChanged
     //Сохранить
     private async void Button_Clicked_1(object sender, EventArgs e)
     {
+        if (ZakazStatus.SelectedIndex < 0 || TypeOplaty.SelectedIndex < 0 || StatusOplaty.SelectedIndex < 0 || Delivery.SelectedIndex < 0)
+        {
+            await DisplayAlert("Ошибка", "Ошибка сохранения", "Ок");
+            return;
+        }
         string statuz = ZakazStatus.Items[ZakazStatus.SelectedIndex];
         string client = Client.Text;
         string contact = Contact.Text;
@@ -200,8 +205,12 @@ public partial class ZakazDetailPage : ContentPage, INotifyPropertyChanged
         string statup = StatusOplaty.Items[StatusOplaty.SelectedIndex];
         string delivery = Delivery.Items[Delivery.SelectedIndex];
         string comment = Comment.Text;
-        // The date sent is today's date, not the order date shown on the screen.
+        // The date sent is the order date shown on the screen; today's date is used only if it cannot be read.
         DateOnly dat = DateOnly.FromDateTime(DateTime.Now);
+        if (DateTime.TryParse(ZakazDate.Text, out DateTime parsedDate))
+        {
+            dat = DateOnly.FromDateTime(parsedDate);
+        }
 
         bool result = await _apiServices.PlusZak(Preferences.Get("UserMode", ""), Preferences.Get("ZakazNomber", ""), client, dat, contact, Convert.ToInt32(summ), type, statup, statuz, comment, delivery);
         if (result == true)
