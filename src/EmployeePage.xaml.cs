@@ -203,9 +203,10 @@ public partial class EmployeePage : ContentPage
     private static string StatusCode(int index) => index switch { 1 => "vacation", 2 => "sick_leave", 3 => "dismissed", _ => "active" };
     /// <summary>
     /// If the current culture rejects the text, commas become dots and it is parsed again with the
-    /// invariant culture. For example, "0.5" under a comma culture gives 0.5.
+    /// invariant culture. For example, "0.5" under a comma culture gives 0.5. Group separators are
+    /// allowed only by the last attempt, so "0,5" under a point culture gives 0.5, not 5.
     /// </summary>
-    private static bool TryDecimal(string? value, out decimal result) => decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result) || decimal.TryParse(value?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out result);
+    private static bool TryDecimal(string? value, out decimal result) => decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result) || decimal.TryParse(value?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out result) || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result);
     private static string? Clean(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     private static string? DigitsOnly(string? value) { var text = Clean(value); if (text == null) return null; var digits = new string(text.Where(char.IsDigit).ToArray()); return digits.Length == 0 ? null : digits; }
 }
