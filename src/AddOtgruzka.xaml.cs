@@ -66,9 +66,16 @@ public partial class AddOtgruzka : ContentPage
     }
     private async Task LoadSklady()
     {
-        var activeSklady = await _apiServices.ActiveSkladySvechReading();
-        SkladFrom.ItemsSource = activeSklady;
-        SkladTo.ItemsSource = activeSklady;
+        try
+        {
+            var activeSklady = await _apiServices.ActiveSkladySvechReading();
+            SkladFrom.ItemsSource = activeSklady;
+            SkladTo.ItemsSource = activeSklady;
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlertAsync("Ошибка", ex.Message, "ОК");
+        }
     }
     private async void SkladOtgr_SelectedIndexChanged(object sender, EventArgs e)
     {
@@ -151,7 +158,7 @@ public partial class AddOtgruzka : ContentPage
         {
             // Items are matched by their own barcode only. An item whose barcode is missing from
             // the current warehouse index keeps its old price when the mode changes.
-            if (_indexotgr.TryGetValue(item.Barcode, out var prod))
+            if (item.Barcode != null && _indexotgr.TryGetValue(item.Barcode, out var prod))
             {
                 item.Price = GetPrice(prod);
             }
@@ -278,9 +285,12 @@ public partial class AddOtgruzka : ContentPage
     {
         var receipt = _receiptForShipment.ReceiptForShipment;
 
-        // Lines are merged by the product's main barcode. A second scan of the same product raises
-        // its quantity and re-prices it in the current mode instead of adding a row.
-        var existing = receipt.Items.FirstOrDefault(x => x.Barcode == product.barcode);
+        // Lines are merged by the product's main barcode (a product without one, by its stock row).
+        // A second scan of the same product raises its quantity and re-prices it in the current
+        // mode instead of adding a row.
+        var existing = receipt.Items.FirstOrDefault(x => string.IsNullOrEmpty(product.barcode)
+            ? x.OstatokId == product.id
+            : x.Barcode == product.barcode);
         if (existing == null)
         {
             receipt.Items.Add(new ReceiptItem
