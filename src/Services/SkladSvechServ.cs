@@ -43,7 +43,7 @@ namespace BrireLor.Services
             {
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 // Попробуем десериализовать в обертку
-                var wrapper = JsonSerializer.Deserialize<WrapperClass>(json, options);
+                var wrapper = json.TrimStart().StartsWith("[") ? null : JsonSerializer.Deserialize<WrapperClass>(json, options);
                 if (wrapper?.Data != null)
                 {
                     var list = new List<SkladSvech>();
@@ -96,7 +96,7 @@ namespace BrireLor.Services
             {
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 // Попробуем десериализовать в обертку
-                var wrapper = JsonSerializer.Deserialize<WrapperClass>(json, options);
+                var wrapper = json.TrimStart().StartsWith("[") ? null : JsonSerializer.Deserialize<WrapperClass>(json, options);
                 if (wrapper?.Data != null)
                 {
                     var list = new List<SkladySvechModel>();
