@@ -136,6 +136,33 @@ public class SalesTests : AppTest
         Assert.Contains("ReceiptList: 1 шт.", Ui.Show());
     }
 
+    [Fact]
+    public void GoodsWithoutABarcodeGetALineEachInASaleAndAShipment()
+    {
+        lock (Store.Gate) Work.Products.ForEach(p => p.Barcode = null);
+        Open("Регистрация продажи");
+        Ui.Pick("SkladProd", "Основной склад");
+        foreach (var articul in new[] { "CS-LAV-200", "DF-CED-100" })
+        {
+            Ui.Set("BarcodeEntry", articul);
+            Ui.Tap("BarcodeEntry");
+        }
+        Ui.Tap("Продать");
+        Ui.Answer("Наличные");
+        Ui.Open("Добавить отгрузку");
+        Ui.Pick("SkladFrom", "Основной склад");
+        Ui.Pick("SkladTo", "Магазин на Невском");
+        foreach (var articul in new[] { "CS-LAV-200", "DF-CED-100" })
+        {
+            Ui.Set("BarcodeEntry", articul);
+            Ui.Tap("BarcodeEntry");
+        }
+        Ui.Tap("Отгрузить");
+
+        Assert.Equal([new SaleLine(1, 990, 1), new SaleLine(2, 1290, 1)], Work.Sales.Single().Lines);
+        Assert.Equal([new SaleLine(1, 1190, 1), new SaleLine(2, 1490, 1)], Work.Shipments.Single().Lines);
+    }
+
     // ---- sales list and detail ----
 
     [Fact]
