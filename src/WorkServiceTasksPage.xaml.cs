@@ -12,6 +12,7 @@ public partial class WorkServiceTasksPage : ContentPage
     private string? _status;
     private string? _type;
     private bool _loading;
+    private bool _reloadPending;
 
     public WorkServiceTasksPage()
     {
@@ -38,9 +39,9 @@ public partial class WorkServiceTasksPage : ContentPage
 
     private async Task LoadAsync()
     {
-        // A request that arrives while a load is running is dropped, not queued, so a filter
-        // change made mid-load is only applied by the next trigger.
-        if (_loading) return;
+        // A request that arrives while a load is running is queued once, so a filter change made
+        // mid-load is applied as soon as the running load ends.
+        if (_loading) { _reloadPending = true; return; }
         _loading = true;
         try
         {
@@ -60,6 +61,7 @@ public partial class WorkServiceTasksPage : ContentPage
             // Reset on every path, including the skipped-load early return never reaching here;
             // this path ends the pull-to-refresh spinner after a load.
             Refresh.IsRefreshing = false;
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
         }
     }
 
