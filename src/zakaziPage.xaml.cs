@@ -10,6 +10,7 @@ public partial class ZakaziPage : ContentPage
     private readonly ObservableCollection<OrderListItemModel> _orders = new();
     private readonly ObservableCollection<OrderWarehouseModel> _warehouses = new();
     private bool _isLoading;
+    private bool _reloadPending;
     private bool _warehousesLoaded;
 
     public ZakaziPage()
@@ -231,9 +232,10 @@ public partial class ZakaziPage : ContentPage
     private async Task LoadOrdersAsync()
     {
         // Guard against overlapping loads. A refresh, search or apply that arrives while a load is
-        // running is dropped, not queued, so its filter changes only take effect on the next load.
+        // running is queued once, so its filter changes take effect as soon as that load ends.
         if (_isLoading)
         {
+            _reloadPending = true;
             return;
         }
 
@@ -284,6 +286,12 @@ public partial class ZakaziPage : ContentPage
             _isLoading = false;
             BusyCard.IsVisible = false;
             OrdersRefreshView.IsRefreshing = false;
+
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadOrdersAsync();
+            }
         }
     }
 
