@@ -63,9 +63,10 @@ public partial class SiteArticlesPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // Without view rights nothing is loaded and access is not reapplied.
+        // Without view rights nothing is loaded, and access is reapplied so editing stays off.
         if (!CanViewSite())
         {
+            ApplyAccess();
             StatusLabel.Text = "Недостаточно прав для управления сайтом.";
             ShowNotice("Недостаточно прав для этого раздела", false);
             return;
