@@ -88,6 +88,7 @@ public partial class SiteGiftSetsEditorPage : ContentPage
 	}
 	private async Task Run(Func<Task> action)
 	{
+		if (!Allowed()) { NoticeLabel.Text = "Недостаточно прав для этого раздела"; return; }
 		try { await action(); NoticeLabel.Text = "✓ Готово"; }
 		catch (Exception exception) { NoticeLabel.Text = exception.Message; }
 	}
