@@ -98,6 +98,11 @@ public partial class SiteMailingsEditorPage : ContentPage
     /// </summary>
     private async Task Run(Func<Task> action)
     {
+        if (!Allowed())
+        {
+            NoticeLabel.Text = "Недостаточно прав для этого раздела";
+            return;
+        }
         try
         {
             await action();
