@@ -54,7 +54,7 @@ public partial class SiteB2BLeadsPage : ContentPage
         base.OnAppearing();
         // Outside work mode, or without view rights, nothing is loaded and only the notice is
         // shown.
-        if (Preferences.Default.Get("UserMode", "") != "work" || !AppAccess.CanView("SI"))
+        if (!Preferences.Default.Get("UserMode", "").Equals("work", StringComparison.OrdinalIgnoreCase) || !AppAccess.CanView("SI"))
         { Notice.Text = "Доступно только сотрудникам с правом просмотра сайта."; return; }
         await LoadAsync();
     }
