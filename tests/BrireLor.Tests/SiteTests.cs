@@ -507,6 +507,13 @@ public class SiteTests : AppTest
         Ui.Tap("Добавить");
         Ui.Tap("Сохранить рекомендации");
         Assert.Equal([2L], Held(d => d.SiteRelations[1]));
+
+        // A product whose relations failed to load gets no other product's list saved under it.
+        lock (Store.Gate) Store.Users.Single(u => u.Login == "admin").Rights["SI"] = TabLevel.Hidden;
+        Ui.Pick("RelationMainPicker", "Диффузор «Кедр» 100 мл · #2");
+        lock (Store.Gate) Store.Users.Single(u => u.Login == "admin").Rights["SI"] = TabLevel.Edit;
+        Ui.Tap("Сохранить рекомендации");
+        Assert.Equal([1L], Held(d => d.SiteRelations[2]));
     }
 
     [Fact]
