@@ -70,6 +70,7 @@ public partial class SiteContentEditorPage : ContentPage
 
         if (!CanViewSite())
         {
+            ApplyAccess();
             StatusLabel.Text = "Недостаточно прав для управления сайтом.";
             ShowNotice("Недостаточно прав для этого раздела", false);
             return;
