@@ -60,6 +60,7 @@ public partial class SiteScentEditorPage : ContentPage
         base.OnAppearing();
         if (!CanViewSite())
         {
+            ApplyAccess();
             StatusLabel.Text = "Недостаточно прав для управления сайтом.";
             ShowNotice("Недостаточно прав для этого раздела", false);
             return;
