@@ -71,7 +71,7 @@ public partial class SitePromotionsEditorPage : ContentPage
     }
 
     private async Task Run(Func<Task> action)
-    { try { await action(); NoticeLabel.Text = "✓ Готово"; } catch (Exception ex) { NoticeLabel.Text = ex.Message; } }
+    { if (!Allowed()) { NoticeLabel.Text = "Недостаточно прав для этого раздела"; return; } try { await action(); NoticeLabel.Text = "✓ Готово"; } catch (Exception ex) { NoticeLabel.Text = ex.Message; } }
 
     private async Task LoadSection()
     {
