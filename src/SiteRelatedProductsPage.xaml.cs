@@ -66,6 +66,7 @@ public partial class SiteRelatedProductsPage : ContentPage
     {
         // The success notice shows only if the action completes; any exception replaces it with
         // its message.
+        if (!Allowed()) { NoticeLabel.Text = "Недостаточно прав для этого раздела"; return; }
         try { await action(); NoticeLabel.Text = "✓ Готово"; }
         catch (Exception ex) { NoticeLabel.Text = ex.Message; }
     }
