@@ -121,7 +121,7 @@ public partial class ManufacturingOrderPage : ContentPage
         ProfitPercentEntry.IsReadOnly = !editableStatus;
         PrepaymentPercentEntry.IsReadOnly = !editableStatus;
         PaidAmountEntry.IsReadOnly = !nonTerminal;
-        // The delivery fields are always set to locked here, whatever the status.
+        // The delivery fields follow the status and delivery type; loaded values are kept here.
         ApplyDeliveryFieldState(false);
         // Documents need a saved order, so new orders show a hint instead of the documents card.
         DocumentsCard.IsVisible = _order.Id > 0;
