@@ -93,7 +93,7 @@ public partial class ManualReturnsPage : ContentPage
         _selected.Clear();
         SelectedLinesLabel.Text = "";
         foreach (var item in data.GetProperty("items").EnumerateArray())
-            _lines.Add(new((long)item.GetProperty("id").GetInt64(), $"{item.GetProperty("productname").GetString()} · {item.GetProperty("quantity").GetInt32()} шт.", item.GetProperty("quantity").GetInt32()));
+            _lines.Add(new(item.GetProperty("id").GetInt64(), $"{item.GetProperty("productname").GetString()} · {item.GetProperty("quantity").GetInt32()} шт.", item.GetProperty("quantity").GetInt32()));
         CreatePanel.IsVisible = true;
         ShowReturnHistory(data);
     });

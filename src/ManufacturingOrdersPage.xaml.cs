@@ -151,8 +151,8 @@ public partial class ManufacturingOrdersPage : ContentPage
                 SearchEntry.Text,
                 StatusPicker.SelectedIndex > 0 ? StatusPicker.SelectedItem?.ToString() : null,
                 null,
-                DateFilters.IsVisible ? DateOnly.FromDateTime(DateFromPicker.Date ?? DateTime.Today) : (DateOnly?)null,
-                DateFilters.IsVisible ? DateOnly.FromDateTime(DateToPicker.Date ?? DateTime.Today) : (DateOnly?)null,
+                DateFilters.IsVisible ? DateOnly.FromDateTime(DateFromPicker.Date ?? DateTime.Today) : null,
+                DateFilters.IsVisible ? DateOnly.FromDateTime(DateToPicker.Date ?? DateTime.Today) : null,
                 cancellation.Token);
 
             // A newer load or OnDisappearing may cancel after the request returns; checking here

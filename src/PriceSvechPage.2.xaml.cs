@@ -166,7 +166,7 @@ namespace BrireLor
             CategoryPickerGrid.Children.Add(ViborPreview);
 
             FiltersLayout.Children.Add(CategoryPickerGrid);
-            FiltersColumn.Content = (View)FiltersLayout;
+            FiltersColumn.Content = FiltersLayout;
             ContentFlex.Add(FiltersColumn);
 
             var SearchColumn = new Border();
@@ -184,9 +184,9 @@ namespace BrireLor
             SearchBar.BackgroundColor = Colors.Transparent;
             SearchBar.FontSize = 14;
             SearchBar.TextChanged += SearchBar_TextChanged;
-            SearchColumn.Content = (View)SearchBar;
+            SearchColumn.Content = SearchBar;
             ContentFlex.Add(SearchColumn);
-            TopPanel.Content = (View)ContentFlex;
+            TopPanel.Content = ContentFlex;
             PageContent.Children.Add(TopPanel);
 
             var SiteSettingsSection = new VerticalStackLayout();
@@ -262,7 +262,7 @@ namespace BrireLor
             AcquiringEntry.BackgroundColor = Colors.Transparent;
             AcquiringEntry.TextColor = Color.FromArgb("#3D302B");
             AcquiringEntry.FontSize = 14;
-            AcquiringBorder.Content = (View)AcquiringEntry;
+            AcquiringBorder.Content = AcquiringEntry;
             AcquiringColumn.Children.Add(AcquiringBorder);
             EditorsLayout.Add(AcquiringColumn);
 
@@ -287,7 +287,7 @@ namespace BrireLor
             TaxEntry.BackgroundColor = Colors.Transparent;
             TaxEntry.TextColor = Color.FromArgb("#3D302B");
             TaxEntry.FontSize = 14;
-            TaxBorder.Content = (View)TaxEntry;
+            TaxBorder.Content = TaxEntry;
             TaxColumn.Children.Add(TaxBorder);
             EditorsLayout.Add(TaxColumn);
 
@@ -312,7 +312,7 @@ namespace BrireLor
             ProfitEntry.BackgroundColor = Colors.Transparent;
             ProfitEntry.TextColor = Color.FromArgb("#3D302B");
             ProfitEntry.FontSize = 14;
-            ProfitBorder.Content = (View)ProfitEntry;
+            ProfitBorder.Content = ProfitEntry;
             ProfitColumn.Children.Add(ProfitBorder);
             EditorsLayout.Add(ProfitColumn);
 
@@ -337,7 +337,7 @@ namespace BrireLor
             ExtraEntry.BackgroundColor = Colors.Transparent;
             ExtraEntry.TextColor = Color.FromArgb("#3D302B");
             ExtraEntry.FontSize = 14;
-            ExtraBorder.Content = (View)ExtraEntry;
+            ExtraBorder.Content = ExtraEntry;
             ExtraColumn.Children.Add(ExtraBorder);
             EditorsLayout.Add(ExtraColumn);
 
@@ -362,7 +362,7 @@ namespace BrireLor
             RoundingEntry.BackgroundColor = Colors.Transparent;
             RoundingEntry.TextColor = Color.FromArgb("#3D302B");
             RoundingEntry.FontSize = 14;
-            RoundingBorder.Content = (View)RoundingEntry;
+            RoundingBorder.Content = RoundingEntry;
             RoundingColumn.Children.Add(RoundingBorder);
             EditorsLayout.Add(RoundingColumn);
 
@@ -387,7 +387,7 @@ namespace BrireLor
             SiteMonthlyEntry.BackgroundColor = Colors.Transparent;
             SiteMonthlyEntry.TextColor = Color.FromArgb("#3D302B");
             SiteMonthlyEntry.FontSize = 14;
-            SiteMonthlyBorder.Content = (View)SiteMonthlyEntry;
+            SiteMonthlyBorder.Content = SiteMonthlyEntry;
             SiteMonthlyColumn.Children.Add(SiteMonthlyBorder);
             EditorsLayout.Add(SiteMonthlyColumn);
 
@@ -412,7 +412,7 @@ namespace BrireLor
             MailMonthlyEntry.BackgroundColor = Colors.Transparent;
             MailMonthlyEntry.TextColor = Color.FromArgb("#3D302B");
             MailMonthlyEntry.FontSize = 14;
-            MailMonthlyBorder.Content = (View)MailMonthlyEntry;
+            MailMonthlyBorder.Content = MailMonthlyEntry;
             MailMonthlyColumn.Children.Add(MailMonthlyBorder);
             EditorsLayout.Add(MailMonthlyColumn);
 
@@ -437,7 +437,7 @@ namespace BrireLor
             AdsMonthlyEntry.BackgroundColor = Colors.Transparent;
             AdsMonthlyEntry.TextColor = Color.FromArgb("#3D302B");
             AdsMonthlyEntry.FontSize = 14;
-            AdsMonthlyBorder.Content = (View)AdsMonthlyEntry;
+            AdsMonthlyBorder.Content = AdsMonthlyEntry;
             AdsMonthlyColumn.Children.Add(AdsMonthlyBorder);
             EditorsLayout.Add(AdsMonthlyColumn);
 
@@ -462,7 +462,7 @@ namespace BrireLor
             ProjectedUnitsEntry.BackgroundColor = Colors.Transparent;
             ProjectedUnitsEntry.TextColor = Color.FromArgb("#3D302B");
             ProjectedUnitsEntry.FontSize = 14;
-            ProjectedUnitsBorder.Content = (View)ProjectedUnitsEntry;
+            ProjectedUnitsBorder.Content = ProjectedUnitsEntry;
             ProjectedUnitsColumn.Children.Add(ProjectedUnitsBorder);
             EditorsLayout.Add(ProjectedUnitsColumn);
 
@@ -487,7 +487,7 @@ namespace BrireLor
             AdsPerOrderEntry.BackgroundColor = Colors.Transparent;
             AdsPerOrderEntry.TextColor = Color.FromArgb("#3D302B");
             AdsPerOrderEntry.FontSize = 14;
-            AdsPerOrderBorder.Content = (View)AdsPerOrderEntry;
+            AdsPerOrderBorder.Content = AdsPerOrderEntry;
             AdsPerOrderColumn.Children.Add(AdsPerOrderBorder);
             EditorsLayout.Add(AdsPerOrderColumn);
 
@@ -512,7 +512,7 @@ namespace BrireLor
             DeliveryPerOrderEntry.BackgroundColor = Colors.Transparent;
             DeliveryPerOrderEntry.TextColor = Color.FromArgb("#3D302B");
             DeliveryPerOrderEntry.FontSize = 14;
-            DeliveryPerOrderBorder.Content = (View)DeliveryPerOrderEntry;
+            DeliveryPerOrderBorder.Content = DeliveryPerOrderEntry;
             DeliveryPerOrderColumn.Children.Add(DeliveryPerOrderBorder);
             EditorsLayout.Add(DeliveryPerOrderColumn);
 
@@ -537,7 +537,7 @@ namespace BrireLor
             UnitsPerOrderEntry.BackgroundColor = Colors.Transparent;
             UnitsPerOrderEntry.TextColor = Color.FromArgb("#3D302B");
             UnitsPerOrderEntry.FontSize = 14;
-            UnitsPerOrderBorder.Content = (View)UnitsPerOrderEntry;
+            UnitsPerOrderBorder.Content = UnitsPerOrderEntry;
             UnitsPerOrderColumn.Children.Add(UnitsPerOrderBorder);
             EditorsLayout.Add(UnitsPerOrderColumn);
             EditorsStack.Children.Add(EditorsLayout);
@@ -561,8 +561,8 @@ namespace BrireLor
             SiteSettingsSave.Released += SiteSettingsButton_Released;
             SiteSettingsSave.Clicked += SiteSettingsSave_Clicked;
             EditorsStack.Children.Add(SiteSettingsSave);
-            SiteSettingsScroll.Content = (View)EditorsStack;
-            SiteSettingsPanel.Content = (View)SiteSettingsScroll;
+            SiteSettingsScroll.Content = EditorsStack;
+            SiteSettingsPanel.Content = SiteSettingsScroll;
             SiteSettingsSection.Children.Add(SiteSettingsPanel);
             PageContent.Children.Add(SiteSettingsSection);
 
@@ -601,13 +601,13 @@ namespace BrireLor
             PriceEmptyHint.TextColor = textSecondary;
             PriceEmptyHint.HorizontalTextAlignment = TextAlignment.Center;
             PriceEmptyStack.Children.Add(PriceEmptyHint);
-            PriceEmptyPanel.Content = (View)PriceEmptyStack;
+            PriceEmptyPanel.Content = PriceEmptyStack;
             PriceTable.EmptyView = PriceEmptyPanel;
 
             PriceTable.ItemTemplate = CreateProductCardTemplate();
             PageContent.Children.Add(PriceTable);
             RootGrid.Children.Add(PageContent);
-            this.Content = (View)RootGrid;
+            this.Content = RootGrid;
 
             this.PageContent = PageContent;
             this.Categor = Categor;
