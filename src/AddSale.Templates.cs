@@ -2,8 +2,9 @@ namespace BrireLor;
 
 public partial class AddSale
 {
-    // Item templates of AddSale.xaml, bound by name: the receipt card (.5), the customer row (.4)
-    // and the product suggestion (.3). The card handlers run on this page (root).
+    // Item templates of AddSale.xaml, bound by name: the receipt card (AddSale.ReceiptItemTemplate.xaml.cs), the
+    // customer row (AddSale.CustomerResultTemplate.xaml.cs) and the product suggestion
+    // (AddSale.ProductSuggestionTemplate.xaml.cs). The card handlers run on this page (root).
     public DataTemplate ReceiptItemTemplate => new(() => new ji { root = this }.LoadDataTemplate());
     public DataTemplate PrivateCustomerResultTemplate =>
         new(() => new CustomerResultTemplate { root = this }.LoadDataTemplate());
