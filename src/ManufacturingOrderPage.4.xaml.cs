@@ -1,7 +1,0 @@
-namespace BrireLor;
-
-[QueryProperty(nameof(OrderId), "id")]
-[QueryProperty(nameof(B2BDraftParameter), "b2bdraft")]
-public partial class ManufacturingOrderPage : ContentPage
-{
-}
