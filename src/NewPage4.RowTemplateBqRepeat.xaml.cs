@@ -66,7 +66,7 @@ public partial class NewPage4 : ContentPage
             textEntry.SetBinding(Entry.TextProperty, new Binding("EntryText"));
             Grid.SetColumn(textEntry, 2);
 
-            var __that = new Grid()
+            var rowGrid = new Grid()
             {
                 Padding = new Thickness(10d),
                 ColumnSpacing = 10d,
@@ -95,8 +95,8 @@ public partial class NewPage4 : ContentPage
                 },
             };
             // Each row gets its own name scope, separate from the page and from the other rows.
-            global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(__that, new global::Microsoft.Maui.Controls.Internals.NameScope());
-            return __that;
+            global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(rowGrid, new global::Microsoft.Maui.Controls.Internals.NameScope());
+            return rowGrid;
         }
     }
 }
