@@ -1145,9 +1145,8 @@ public partial class AccountingOperationPage : ContentPage
 
         if (showDueDate)
         {
-            // In the wide layout both contract and due date target row 2, column 1, so when both
-            // are shown they overlap.
-            Grid.SetRow(DueDateField, 2);
+            // In the wide layout the due date goes under the contract when that is shown.
+            Grid.SetRow(DueDateField, showContract ? 3 : 2);
             Grid.SetColumn(DueDateField, 1);
             MainFieldsGrid.Children.Add(DueDateField);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -179,6 +180,16 @@ public partial class NewPage1 : ContentPage
 	}
 
 	/// <summary>
+	/// The quantity as a JSON number, or null when the text holds no number (an empty field, as
+	/// after every save).
+	/// </summary>
+	private static string JsonNumber(string text)
+	{
+		return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var number)
+			? number.ToString(CultureInfo.InvariantCulture) : "null";
+	}
+
+	/// <summary>
 	/// Performs external API interaction to save candle date item data uppon "Добавить" click.
 	/// </summary>
     private async Task DataSpingo()
@@ -190,28 +201,27 @@ public partial class NewPage1 : ContentPage
 		// entry is sent flat with the category given as the text "null"; otherwise the candle
 		// fields are nested under a "dataSvechi" object.
 		if (InoeView.IsVisible) {
-			// The quantity is placed into the JSON without quotes, so the field must hold numeric
-			// text for the body to parse as a number.
+			// The quantity goes in as a JSON number, or null when the field holds no number.
 			json = $@"{{
 				""poluch"": false,
 				""candleIsADate"": true,
 				""params"": {{
 					""category"": ""null"",
 					""name"": ""{EscapeJson(naimenov.Text)}"",
-					""quantity"": {kolvov.Text}
+					""quantity"": {JsonNumber(kolvov.Text)}
 				    }}
 				}}";
 		} else {
-			// The category is the text of the chosen picker entry, so a category must be selected
-			// before this branch runs.
+			// The category is the text of the chosen picker entry; with none chosen it goes empty,
+			// as in the other sections.
 			json = $@"{{
 				""poluch"": false,
 				""candleIsADate"": true,
 				""params"": {{
 					""dataSvechi"": {{
-						""category"": ""{Categor.Items[Categor.SelectedIndex]}"",
+						""category"": ""{Categor.SelectedItem}"",
 						""name"": ""{EscapeJson(naimenov.Text)}"",
-						""quantity"": {kolvov.Text}
+						""quantity"": {JsonNumber(kolvov.Text)}
 						}}
 					}}
 				}}";
@@ -246,7 +256,7 @@ public partial class NewPage1 : ContentPage
 			""params"": {{
 				""category"": ""{OtdushkiView.SelectedItem}"",
 				""name"": ""{EscapeJson(naimenov.Text)}"",
-				""quantity"": {kolvov.Text}
+				""quantity"": {JsonNumber(kolvov.Text)}
 				}}
 			}}";
 
@@ -275,7 +285,7 @@ public partial class NewPage1 : ContentPage
 			""params"": {{
 				""category"": ""{VoskView.SelectedItem}"",
 				""name"": ""{EscapeJson(naimenov.Text)}"",
-				""quantity"": {kolvov.Text}
+				""quantity"": {JsonNumber(kolvov.Text)}
 				}}
 			}}";
 
@@ -300,7 +310,7 @@ public partial class NewPage1 : ContentPage
 			""params"": {{
 				""category"": ""{FitilView.SelectedItem}"",
 				""name"": ""{EscapeJson(naimenov.Text)}"",
-				""quantity"": {kolvov.Text}
+				""quantity"": {JsonNumber(kolvov.Text)}
 				}}
 			}}";
 
@@ -325,7 +335,7 @@ public partial class NewPage1 : ContentPage
 			""params"": {{
 				""category"": ""{UpackView.SelectedItem}"",
 				""name"": ""{EscapeJson(naimenov.Text)}"",
-				""quantity"": {kolvov.Text}
+				""quantity"": {JsonNumber(kolvov.Text)}
 				}}
 			}}";
 
@@ -350,7 +360,7 @@ public partial class NewPage1 : ContentPage
 			""params"": {{
 				""category"": ""{EticView.SelectedItem}"",
 				""name"": ""{EscapeJson(naimenov.Text)}"",
-				""quantity"": {kolvov.Text}
+				""quantity"": {JsonNumber(kolvov.Text)}
 				}}
 			}}";
 
@@ -375,7 +385,7 @@ public partial class NewPage1 : ContentPage
 			""params"": {{
 				""category"": ""{ConteinerView.SelectedItem}"",
 				""name"": ""{EscapeJson(naimenov.Text)}"",
-				""quantity"": {kolvov.Text}
+				""quantity"": {JsonNumber(kolvov.Text)}
 				}}
 			}}";
 

@@ -542,6 +542,9 @@ public partial class SiteArticlesPage : ContentPage
         // resize.
         if (_compactLayout == (_compactLayout = IsCompactLayout(Width)))
             return;
+        // The reload resets the editor, so unsaved edits are confirmed first, as on a new pick.
+        if (!await ConfirmDiscardChangesAsync())
+            return;
 
         await LoadArticlesAsync();
     }

@@ -109,7 +109,7 @@ namespace BrireLor
                 // The summary reads IsSwitchToggled straight from the shared Rashodniki items.
                 // Toggles therefore carry across tabs and search filters until the data is
                 // reloaded.
-                IngridientsCollection.ItemsSource = _data.Rashodniki.Where(r => r.IsSwitchToggled);
+                IngridientsCollection.ItemsSource = _data.Rashodniki?.Where(r => r.IsSwitchToggled);
                 return;
             }
             else
@@ -238,7 +238,8 @@ namespace BrireLor
                 {
                     idcategory = CategoryItem.id;
                     // Loading the category's candles resets PickerCandle to no selection, which in
-                    // turn hides the name entry through PickerCandle_SelectedIndexChanged.
+                    // turn hides the name entry and clears the chosen candle id through
+                    // PickerCandle_SelectedIndexChanged.
                     await LoadSvechi(idcategory);
                 }
             }
@@ -285,6 +286,7 @@ namespace BrireLor
                 LablePickerCandle.IsVisible = true;
                 EntryName.IsVisible = false;
                 EntryName.Text = null;
+                idsvechi = 0;
             }
         }
 
@@ -350,11 +352,12 @@ namespace BrireLor
 
             string searchText = searchBar.Text?.Trim().ToLower() ?? "";
 
-            // Items are matched to the tab by exact category text. Search is a lowercase substring
+            // Items are matched to the tab by exact category text, a null category to "Без
+            // категории" as in LoadTabsAsync. Search is a lowercase substring
             // match on Name, and items with a null name are dropped whenever a search term is
             // present.
             var filtered = _data.Rashodniki
-                .Where(x => x.Categr == _currentTab &&
+                .Where(x => (x.Categr ?? "Без категории") == _currentTab &&
                             (string.IsNullOrWhiteSpace(searchText) ||
                              (x.Name?.ToLower().Contains(searchText) ?? false)));
 

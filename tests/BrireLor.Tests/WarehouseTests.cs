@@ -168,6 +168,16 @@ public class WarehouseTests : AppTest
         Ui.Tap("Завершить");
         Ui.Tap("Сохранить и выйти");
         Expect("Пожалуйста, заполните все данные на первой вкладке.");
+
+        // A candle chosen in one category is dropped when the category changes.
+        Ui.Tap("TabsCollection#0/Данные свечи");
+        FillCandle("контейнерные свечи", "Свеча «Лаванда» 200 мл", "1", ("Воск", "50"));
+        Ui.Tap("TabsCollection#0/Данные свечи");
+        Ui.Pick("PickerCategory", "диффузоры");
+        Ui.Tap("Завершить");
+        Ui.Tap("Сохранить и выйти");
+        Expect("Пожалуйста, заполните все данные на первой вкладке.");
+        Assert.Equal(20000, Work.Materials[0].Stock);
     }
 
     // ---- Catalog and product editor ----
